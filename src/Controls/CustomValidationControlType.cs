@@ -1,0 +1,12 @@
+namespace Tordadex.MsiEditor.Wpf.Controls
+{
+	/// <summary>
+	/// Values follow declaration order, so reordering changes their integers.
+	/// </summary>
+	public enum CustomValidationControlType
+	{
+		TextBox,
+		NumericComboBox,
+		MultiLineTextBox
+	}
+}

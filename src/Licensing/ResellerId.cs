@@ -1,0 +1,11 @@
+namespace Tordadex.MsiEditor.Wpf.Licensing
+{
+	/// <summary>
+	/// Values follow declaration order, so reordering changes their integers.
+	/// </summary>
+	public enum ResellerId
+	{
+		Tordadex,
+		ShareIt
+	}
+}

@@ -1,0 +1,52 @@
+using System;
+
+namespace Tordadex.MsiEditor.Wpf.ViewModels
+{
+    /// <summary>
+    /// Sorts by TableName using the culture-sensitive string CompareTo. A null TableName on this
+    /// instance throws, and so does a null other.
+    /// </summary>
+    public class Table : ViewModelBase, IComparable<Table>
+    {
+        private bool ischecked;
+
+        /// <summary>
+        /// Checked
+        /// </summary>
+        public bool Cheked
+        {
+            get
+            {
+                return this.ischecked;
+            }
+
+            set
+            {
+                this.ischecked = value;
+                // The notification name must match the property's spelling, "Cheked", and bindings
+                // must use that spelling too.
+                this.OnPropertyChanged("Cheked");
+            }
+        }
+
+        /// <summary>
+        /// TableName
+        /// </summary>
+        public string TableName
+        {
+            get;
+            set;
+        }
+
+
+        /// <summary>
+        /// CompareTo
+        /// </summary>
+        /// <param name="other">other</param>
+        /// <returns>Compares the current object with another object of the same type.</returns>
+        public int CompareTo(Table other)
+        {
+            return this.TableName.CompareTo(other.TableName);
+        }
+    }
+}
