@@ -1,0 +1,47 @@
+using System;
+
+namespace Tordadex.MsiEditor
+{
+    /// <summary>
+    /// A column of a table.
+    /// </summary>
+    public class MsiColumn
+    {
+        public MsiColumn(string columnName, MsiColumnInfo columnInfo, int index, bool isKeyColumn)
+        {
+            this.ColumnName = columnName;
+            this.ColumnInfo = columnInfo;
+            this.IndexOf = index;
+            this.IsKeyColumn = isKeyColumn;
+        }
+
+        public string ColumnName { get; private set; }
+
+        public MsiColumnInfo ColumnInfo { get; private set; }
+
+        /// <summary>
+        /// Gets the type of the values: string, short, int or <see cref="MsiBinary"/>.
+        /// </summary>
+        public Type DataType
+        {
+            get { return this.ColumnInfo.Type; }
+        }
+
+        /// <summary>
+        /// Gets the position of the column in its table (and in each row's values).
+        /// </summary>
+        public int IndexOf { get; private set; }
+
+        public bool IsKeyColumn { get; private set; }
+
+        /// <summary>
+        /// Gets or sets whether the grid shows no editor for this column.
+        /// </summary>
+        public bool IsReadOnly { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether integer values are shown in hexadecimal.
+        /// </summary>
+        public bool ShowHex { get; set; }
+    }
+}

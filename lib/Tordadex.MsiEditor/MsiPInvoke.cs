@@ -1,0 +1,137 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
+using Tordadex.MsiEditor.Exceptions;
+
+namespace Tordadex.MsiEditor
+{
+    /// <summary>
+    /// The native calls of the core: Windows Installer's msi.dll (the W entry points) and the one
+    /// user32 call that brings a window of the program to the front.
+    /// </summary>
+    public static class MsiPInvoke
+    {
+        internal const uint ErrorSuccess = 0;
+        internal const uint ErrorMoreData = 234;
+        internal const uint ErrorNoMoreItems = 259;
+        internal const int MsiNullInteger = unchecked((int)0x80000000);
+
+        internal static readonly IntPtr MsiDbOpenReadOnly = IntPtr.Zero;
+        internal static readonly IntPtr MsiDbOpenTransact = new IntPtr(1);
+
+        internal const int MsiColInfoNames = 0;
+        internal const int MsiColInfoTypes = 1;
+
+        // Summary information property types.
+        internal const uint VtEmpty = 0;
+        internal const uint VtI2 = 2;
+        internal const uint VtI4 = 3;
+        internal const uint VtLpstr = 30;
+        internal const uint VtFiletime = 64;
+
+        [DllImport("user32.dll")]
+        public static extern void SwitchToThisWindow(IntPtr hWnd, bool fAltTab);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiOpenDatabaseW(string szDatabasePath, IntPtr szPersist, out uint phDatabase);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiCloseHandle(uint hAny);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiDatabaseOpenViewW(uint hDatabase, string szQuery, out uint phView);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiViewExecute(uint hView, uint hRecord);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiViewFetch(uint hView, out uint phRecord);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiViewClose(uint hView);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiViewGetColumnInfo(uint hView, int eColumnInfo, out uint phRecord);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiDatabaseGetPrimaryKeysW(uint hDatabase, string szTableName, out uint phRecord);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiRecordGetFieldCount(uint hRecord);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern bool MsiRecordIsNull(uint hRecord, uint iField);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern int MsiRecordGetInteger(uint hRecord, uint iField);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiRecordGetStringW(uint hRecord, uint iField, StringBuilder szValueBuf, ref uint pcchValueBuf);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiRecordReadStream(uint hRecord, uint iField, byte[] szDataBuf, ref uint pcbDataBuf);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiRecordDataSize(uint hRecord, uint iField);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiGetSummaryInformationW(uint hDatabase, string szDatabasePath, uint uiUpdateCount, out uint phSummaryInfo);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiSummaryInfoGetPropertyW(uint hSummaryInfo, uint uiProperty, out uint puiDataType, out int piValue, ref long pftValue, StringBuilder szValueBuf, ref uint pcchValueBuf);
+
+        /// <summary>
+        /// Throws an <see cref="MsiException"/> naming the call when msi.dll answers an error.
+        /// </summary>
+        internal static void Check(uint result, string call)
+        {
+            if (result != ErrorSuccess)
+            {
+                throw new MsiException(string.Format("{0} failed with error {1}.", call, result));
+            }
+        }
+
+        internal static void Close(uint handle)
+        {
+            if (handle != 0)
+            {
+                MsiCloseHandle(handle);
+            }
+        }
+
+        /// <summary>
+        /// A record field as text, grown to the length msi.dll asks for.
+        /// </summary>
+        internal static string GetString(uint record, uint field)
+        {
+            uint size = 256;
+            var buffer = new StringBuilder((int)size);
+            uint result = MsiRecordGetStringW(record, field, buffer, ref size);
+            if (result == ErrorMoreData)
+            {
+                size++;
+                buffer = new StringBuilder((int)size);
+                result = MsiRecordGetStringW(record, field, buffer, ref size);
+            }
+
+            Check(result, "MsiRecordGetString");
+            return buffer.ToString();
+        }
+
+        /// <summary>
+        /// The whole stream of a record field.
+        /// </summary>
+        internal static byte[] ReadStream(uint record, uint field)
+        {
+            uint size = MsiRecordDataSize(record, field);
+            var data = new byte[size];
+            uint read = size;
+            if (size > 0)
+            {
+                Check(MsiRecordReadStream(record, field, data, ref read), "MsiRecordReadStream");
+            }
+
+            return data;
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Tordadex.MsiEditor.Lookup.ConfigurationXmlStructure;
+using Tordadex.MsiEditor.UndoRedo;
+
+namespace Tordadex.MsiEditor.Tests
+{
+    /// <summary>
+    /// The test package: Data/Sample.wxs built once with wixl, handed to each test as a copy in a
+    /// folder of its own.
+    /// </summary>
+    internal static class TestPackage
+    {
+        private static readonly Lazy<string> Built = new Lazy<string>(() => BuildWithWixl("Sample.wxs"));
+
+        public static string DataFolder
+        {
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data"); }
+        }
+
+        /// <summary>
+        /// A fresh copy of the test package.
+        /// </summary>
+        public static string Copy()
+        {
+            string path = Path.Combine(NewFolder(), "sample.msi");
+            File.Copy(Built.Value, path);
+            return path;
+        }
+
+        public static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "msieditor-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// Opens the package at <paramref name="path"/> as the program does.
+        /// </summary>
+        public static Msi Open(string path)
+        {
+            var msi = new Msi(new UndoRedoHistory(), new LookupConfig());
+            msi.Load(path);
+            return msi;
+        }
+
+        private static string BuildWithWixl(string wxs)
+        {
+            string output = Path.Combine(NewFolder(), Path.ChangeExtension(wxs, ".msi"));
+            var start = new ProcessStartInfo("wixl", string.Format("-o \"{0}\" \"{1}\"", output, wxs))
+            {
+                WorkingDirectory = DataFolder,
+                UseShellExecute = false,
+                RedirectStandardError = true,
+            };
+            using (Process process = Process.Start(start))
+            {
+                string errors = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    throw new InvalidOperationException("wixl failed: " + errors);
+                }
+            }
+
+            return output;
+        }
+    }
+}
