@@ -7,6 +7,8 @@ using System.Windows.Threading;
 using Tordadex.Common.Logging;
 using Tordadex.MsiEditor.Exceptions;
 using Tordadex.MsiEditor.Lookup.ConfigurationXmlStructure;
+using Tordadex.MsiEditor.Lookup.MsiStandartTables;
+using Tordadex.MsiEditor.Schema;
 using Tordadex.MsiEditor.UndoRedo;
 
 namespace Tordadex.MsiEditor
@@ -24,6 +26,7 @@ namespace Tordadex.MsiEditor
         /// </summary>
         private const int SmallTableRowCount = 1000;
 
+        private readonly List<MsiTable> removedTables = new List<MsiTable>();
         private uint database;
 
         public Msi(UndoRedoHistory undoRedoHistory, LookupConfig lookupConfig)
@@ -35,6 +38,11 @@ namespace Tordadex.MsiEditor
             this.SyncRoot = new object();
             this.TempFolder = Path.Combine(Path.GetTempPath(), "MSI Editor", Guid.NewGuid().ToString("N"));
         }
+
+        /// <summary>
+        /// Raised when a table, row or cell of the package changes.
+        /// </summary>
+        public event Action<MsiTable, MsiRow, MsiColumn, MsiChangeType> MsiChanged;
 
         /// <summary>
         /// Raised through the dispatcher when every table is read.
@@ -130,6 +138,26 @@ namespace Tordadex.MsiEditor
             get { return ".mopr"; }
         }
 
+        /// <summary>
+        /// Gets whether the package has changes that are not saved.
+        /// </summary>
+        public bool IsChanged
+        {
+            get
+            {
+                return this.removedTables.Count > 0 || this.IsSummaryChanged
+                    || this.Tables.Any(table => table.TableState == MsiTableState.New || (!table.IsTableloading && table.Rows.Any(row => row.RowState != MsiRowState.NotChanged)));
+            }
+        }
+
+        /// <summary>
+        /// Gets whether the summary information has changes that are not saved.
+        /// </summary>
+        public bool IsSummaryChanged
+        {
+            get { return this.SummaryInformation.IsChanged; }
+        }
+
         internal object SyncRoot { get; private set; }
 
         /// <summary>
@@ -182,6 +210,96 @@ namespace Tordadex.MsiEditor
             {
                 table.Load();
             }
+        }
+
+        /// <summary>
+        /// Saves the changes: into the package file when <paramref name="path"/> is null (or the
+        /// file's own path), else into a copy at <paramref name="path"/>, which the package then
+        /// continues from.
+        /// </summary>
+        /// <exception cref="MsiOriginalFileIOException">The file cannot be written.</exception>
+        public void Save(string path)
+        {
+            lock (this.SyncRoot)
+            {
+                string target = path == null ? this.OriginalMsiFilePath : Path.GetFullPath(path);
+                if (string.Equals(target, this.OriginalMsiFilePath, StringComparison.OrdinalIgnoreCase))
+                {
+                    if (this.IsReadOnlyMode)
+                    {
+                        throw new MsiOriginalFileIOException(string.Format("The package '{0}' was opened read-only.", target));
+                    }
+                }
+                else
+                {
+                    this.SwitchTo(target);
+                }
+
+                new MsiWriter(this).Write(this.removedTables);
+                this.SummaryInformation.Write(this.database);
+                uint result = MsiPInvoke.MsiDatabaseCommit(this.database);
+                if (result != MsiPInvoke.ErrorSuccess)
+                {
+                    throw new MsiOriginalFileIOException(string.Format("The package '{0}' could not be written (error {1}).", target, result));
+                }
+
+                this.AcceptChanges();
+            }
+        }
+
+        /// <summary>
+        /// Every table counts as unchanged (a history read back holds the changes).
+        /// </summary>
+        public void ClearModifiedTables()
+        {
+            foreach (MsiTable table in this.Tables)
+            {
+                table.TableState = MsiTableState.NotChanged;
+            }
+        }
+
+        /// <summary>
+        /// Writes the data of a binary cell to a file.
+        /// </summary>
+        public void SaveBinaryToFile(string tableName, int rowIndex, string columnName, string filePath)
+        {
+            MsiTable table = this.Tables[tableName];
+            MsiRow row = table.Rows[rowIndex];
+            MsiColumn column = table.Columns[columnName];
+            var binary = row[column.IndexOf] as MsiBinary;
+            if (binary != null && binary.FilePath != null)
+            {
+                File.Copy(binary.FilePath, filePath, true);
+                return;
+            }
+
+            File.WriteAllBytes(filePath, binary == null ? new byte[0] : this.ReadStream(table, row.KeyValues(row.OriginalValues), column));
+        }
+
+        /// <summary>
+        /// Adds the standard table <paramref name="standardTable"/> with its documented columns;
+        /// a table the package has already is returned as it is.
+        /// </summary>
+        public MsiTable AddPredefinedTable(MsiStandardTables standardTable)
+        {
+            string name = standardTable.GetTableName();
+            MsiTable table = this.Tables[name];
+            if (table != null)
+            {
+                return table;
+            }
+
+            TableBase schema;
+            if (!TableBase.SchemaStorage.Tables.TryGetValue(name, out schema))
+            {
+                throw new MsiException(string.Format("No schema is known for the table {0}.", name));
+            }
+
+            table = new MsiTable(this, name, new MsiColumnCollection(schema.Columns.Select((column, index) => new MsiColumn(column.Key, new MsiColumnInfo(column.Value), index, schema.Keys.Contains(column.Key)))), 0);
+            table.IsInDatabase = false;
+            table.MarkLoaded();
+            this.AddTable(table);
+            return table;
         }
 
         /// <summary>
@@ -251,6 +369,62 @@ namespace Tordadex.MsiEditor
             }
         }
 
+        internal void OnMsiChanged(MsiTable table, MsiRow row, MsiColumn column, MsiChangeType changeType)
+        {
+            if (this.MsiChanged != null)
+            {
+                this.MsiChanged(table, row, column, changeType);
+            }
+        }
+
+        /// <summary>
+        /// Adds a table that is new to the package, or puts back one taken out.
+        /// </summary>
+        internal void AddTable(MsiTable table)
+        {
+            this.removedTables.Remove(table);
+            this.Tables.Add(table);
+            table.TableState = MsiTableState.New;
+            this.OnTableStateChanged(table, MsiTableState.New);
+            this.OnMsiChanged(table, null, null, MsiChangeType.Change);
+        }
+
+        /// <summary>
+        /// Takes a table out of the package; one that is in the file is dropped when saving.
+        /// </summary>
+        internal void RemoveTable(MsiTable table)
+        {
+            this.Tables.Remove(table);
+            if (table.IsInDatabase)
+            {
+                this.removedTables.Add(table);
+            }
+
+            this.OnTableStateChanged(table, MsiTableState.Removed);
+            this.OnMsiChanged(table, null, null, MsiChangeType.TableDelete);
+        }
+
+        /// <summary>
+        /// Runs a statement, with <paramref name="parameters"/> for its "?" markers.
+        /// </summary>
+        internal void Execute(string sql, params object[] parameters)
+        {
+            this.Query(sql, null, parameters);
+        }
+
+        /// <summary>
+        /// The data of a binary cell as it is in the package, found by the row's keys.
+        /// </summary>
+        internal byte[] ReadStream(MsiTable table, object[] keys, MsiColumn column)
+        {
+            byte[] data = new byte[0];
+            this.Query(
+                string.Format("SELECT `{0}` FROM `{1}` WHERE {2}", column.ColumnName, table.TableName, string.Join(" AND ", table.KeyColumns.Select(key => "`" + key.ColumnName + "` = ?"))),
+                record => data = MsiPInvoke.ReadStream(record, 1),
+                keys);
+            return data;
+        }
+
         internal void OnTableStateChanged(MsiTable table, MsiTableState state)
         {
             if (this.TableStateChanged != null)
@@ -287,19 +461,21 @@ namespace Tordadex.MsiEditor
         }
 
         /// <summary>
-        /// Runs a query on the package and hands each fetched record to <paramref name="onRecord"/>.
+        /// Runs a query on the package and hands each fetched record to <paramref name="onRecord"/>
+        /// (none for a statement that fetches nothing).
         /// </summary>
-        internal void Query(string sql, Action<uint> onRecord)
+        internal void Query(string sql, Action<uint> onRecord, params object[] parameters)
         {
             lock (this.SyncRoot)
             {
                 uint view;
                 MsiPInvoke.Check(MsiPInvoke.MsiDatabaseOpenViewW(this.database, sql, out view), "MsiDatabaseOpenView: " + sql);
+                uint parameterRecord = parameters.Length == 0 ? 0 : CreateRecord(parameters);
                 try
                 {
-                    MsiPInvoke.Check(MsiPInvoke.MsiViewExecute(view, 0), "MsiViewExecute: " + sql);
+                    MsiPInvoke.Check(MsiPInvoke.MsiViewExecute(view, parameterRecord), "MsiViewExecute: " + sql);
                     uint record;
-                    while (MsiPInvoke.MsiViewFetch(view, out record) == MsiPInvoke.ErrorSuccess)
+                    while (onRecord != null && MsiPInvoke.MsiViewFetch(view, out record) == MsiPInvoke.ErrorSuccess)
                     {
                         try
                         {
@@ -315,9 +491,44 @@ namespace Tordadex.MsiEditor
                 }
                 finally
                 {
+                    MsiPInvoke.Close(parameterRecord);
                     MsiPInvoke.Close(view);
                 }
             }
+        }
+
+        /// <summary>
+        /// A record holding <paramref name="values"/>: numbers, text, files of binary cells; a
+        /// DBNull field stays null.
+        /// </summary>
+        private static uint CreateRecord(object[] values)
+        {
+            uint record = MsiPInvoke.MsiCreateRecord((uint)values.Length);
+            for (uint field = 1; field <= values.Length; field++)
+            {
+                object value = values[field - 1];
+                uint result = MsiPInvoke.ErrorSuccess;
+                if (value is short || value is int)
+                {
+                    result = MsiPInvoke.MsiRecordSetInteger(record, field, Convert.ToInt32(value));
+                }
+                else if (value is MsiBinary)
+                {
+                    result = MsiPInvoke.MsiRecordSetStreamW(record, field, ((MsiBinary)value).FilePath);
+                }
+                else if (value is string)
+                {
+                    result = MsiPInvoke.MsiRecordSetStringW(record, field, (string)value);
+                }
+
+                if (result != MsiPInvoke.ErrorSuccess)
+                {
+                    MsiPInvoke.Close(record);
+                    MsiPInvoke.Check(result, "MsiRecordSet");
+                }
+            }
+
+            return record;
         }
 
         private static object ReadField(uint record, uint field, Type dataType)
@@ -369,6 +580,48 @@ namespace Tordadex.MsiEditor
             catch (UnauthorizedAccessException)
             {
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// Copies the package to <paramref name="target"/> and goes on with the copy.
+        /// </summary>
+        private void SwitchTo(string target)
+        {
+            uint handle;
+            try
+            {
+                File.Copy(this.OriginalMsiFilePath, target, true);
+                File.SetAttributes(target, File.GetAttributes(target) & ~FileAttributes.ReadOnly);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is NotSupportedException)
+            {
+                throw new MsiOriginalFileIOException(string.Format("The package could not be written to '{0}'.", target), ex);
+            }
+
+            uint result = MsiPInvoke.MsiOpenDatabaseW(target, MsiPInvoke.MsiDbOpenTransact, out handle);
+            if (result != MsiPInvoke.ErrorSuccess)
+            {
+                throw new MsiOriginalFileIOException(string.Format("The package '{0}' could not be opened for writing (error {1}).", target, result));
+            }
+
+            MsiPInvoke.Close(this.database);
+            this.database = handle;
+            this.OriginalMsiFilePath = target;
+            this.FileName = Path.GetFileName(target);
+            this.IsReadOnlyMode = false;
+        }
+
+        /// <summary>
+        /// After a save, the package file holds every change.
+        /// </summary>
+        private void AcceptChanges()
+        {
+            this.removedTables.Clear();
+            this.SummaryInformation.AcceptChanges();
+            foreach (MsiTable table in this.Tables.Where(table => !table.IsTableloading))
+            {
+                table.AcceptChanges();
             }
         }
 

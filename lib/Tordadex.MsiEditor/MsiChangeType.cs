@@ -6,11 +6,9 @@ namespace Tordadex.MsiEditor
     public enum MsiChangeType
     {
         Change,
-        RowAdded,
         RowChanged,
         RowDelete,
         RowDeleted,
-        TableAdded,
         TableDelete,
         TransformApplied
     }

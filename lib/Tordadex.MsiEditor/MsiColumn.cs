@@ -7,6 +7,8 @@ namespace Tordadex.MsiEditor
     /// </summary>
     public class MsiColumn
     {
+        private bool showHex;
+
         public MsiColumn(string columnName, MsiColumnInfo columnInfo, int index, bool isKeyColumn)
         {
             this.ColumnName = columnName;
@@ -35,6 +37,11 @@ namespace Tordadex.MsiEditor
         public bool IsKeyColumn { get; private set; }
 
         /// <summary>
+        /// Gets the table of the column.
+        /// </summary>
+        public MsiTable Table { get; internal set; }
+
+        /// <summary>
         /// Gets or sets whether the grid shows no editor for this column.
         /// </summary>
         public bool IsReadOnly { get; set; }
@@ -42,6 +49,21 @@ namespace Tordadex.MsiEditor
         /// <summary>
         /// Gets or sets whether integer values are shown in hexadecimal.
         /// </summary>
-        public bool ShowHex { get; set; }
+        public bool ShowHex
+        {
+            get
+            {
+                return this.showHex;
+            }
+
+            set
+            {
+                this.showHex = value;
+                if (this.Table != null)
+                {
+                    this.Table.DefaultView.TriggerShowHex = value;
+                }
+            }
+        }
     }
 }

@@ -57,6 +57,21 @@ namespace Tordadex.MsiEditor
         internal static extern uint MsiDatabaseGetPrimaryKeysW(uint hDatabase, string szTableName, out uint phRecord);
 
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiDatabaseCommit(uint hDatabase);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiCreateRecord(uint cParams);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiRecordSetInteger(uint hRecord, uint iField, int iValue);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiRecordSetStringW(uint hRecord, uint iField, string szValue);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiRecordSetStreamW(uint hRecord, uint iField, string szFilePath);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         internal static extern uint MsiRecordGetFieldCount(uint hRecord);
 
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
@@ -79,6 +94,12 @@ namespace Tordadex.MsiEditor
 
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         internal static extern uint MsiSummaryInfoGetPropertyW(uint hSummaryInfo, uint uiProperty, out uint puiDataType, out int piValue, ref long pftValue, StringBuilder szValueBuf, ref uint pcchValueBuf);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiSummaryInfoSetPropertyW(uint hSummaryInfo, uint uiProperty, uint uiDataType, int iValue, ref long pftValue, string szValue);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiSummaryInfoPersist(uint hSummaryInfo);
 
         /// <summary>
         /// Throws an <see cref="MsiException"/> naming the call when msi.dll answers an error.

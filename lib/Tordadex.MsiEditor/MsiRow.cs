@@ -1,14 +1,20 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using Tordadex.MsiEditor.Validation;
 
 namespace Tordadex.MsiEditor
 {
     /// <summary>
-    /// A row of a table: one value per column, DBNull for a null cell.
+    /// A row of a table: one value per column, DBNull for a null cell. A changed row keeps the
+    /// values it had in the package until the package is saved.
     /// </summary>
     public class MsiRow
     {
-        private readonly object[] values;
+        private readonly Dictionary<int, StateFlags> cellStates = new Dictionary<int, StateFlags>();
+        private object[] values;
+        private object[] originalValues;
 
         /// <summary>
         /// Initializes a new row of <paramref name="table"/> with every cell null; it becomes part
@@ -33,6 +39,11 @@ namespace Tordadex.MsiEditor
         public MsiRowState RowState { get; internal set; }
 
         /// <summary>
+        /// Gets or sets whether the row is in its table's rows (a new row is not until it is added).
+        /// </summary>
+        internal bool IsAttached { get; set; }
+
+        /// <summary>
         /// Gets the position of the row in its table, or -1.
         /// </summary>
         public int IndexOf
@@ -45,8 +56,19 @@ namespace Tordadex.MsiEditor
         /// </summary>
         public object[] Keys
         {
-            get { return this.Table.KeyColumns.Select(column => this.values[column.IndexOf]).ToArray(); }
+            get { return this.KeyValues(this.values); }
         }
+
+        /// <summary>
+        /// Gets the values the row had before one of its key cells was first changed (indexed
+        /// like the columns), or null while no key cell was changed.
+        /// </summary>
+        public object OldKeyValue { get; private set; }
+
+        /// <summary>
+        /// Gets or sets whether an editor holds a value for this row that is not valid.
+        /// </summary>
+        public bool ErrorAvaliable { get; set; }
 
         public object this[int index]
         {
@@ -55,15 +77,21 @@ namespace Tordadex.MsiEditor
 
         public object this[string columnName]
         {
-            get
-            {
-                return this.values[this.ColumnIndex(columnName)];
-            }
+            get { return this.values[this.Column(columnName).IndexOf]; }
+            set { this.SetValue(this.Column(columnName), value); }
+        }
 
-            set
-            {
-                this.values[this.ColumnIndex(columnName)] = value ?? DBNull.Value;
-            }
+        /// <summary>
+        /// Gets the values of the row as they are in the package.
+        /// </summary>
+        internal object[] OriginalValues
+        {
+            get { return this.originalValues ?? this.values; }
+        }
+
+        internal object[] Values
+        {
+            get { return this.values; }
         }
 
         /// <summary>
@@ -79,7 +107,181 @@ namespace Tordadex.MsiEditor
             return GetDictionaryKey(this.Keys);
         }
 
-        private int ColumnIndex(string columnName)
+        public void SetDataValidationError(string columnName, bool isError)
+        {
+            this.SetCellState(columnName, StateFlags.Invalid, isError);
+        }
+
+        /// <summary>
+        /// Whether the cell is marked invalid, by the editors or by an ICE.
+        /// </summary>
+        public bool GetDataValidationError(string columnName)
+        {
+            return this.HasCellState(columnName, StateFlags.Invalid) || this.HasCellState(columnName, StateFlags.IceInvalid);
+        }
+
+        /// <summary>
+        /// Whether the cell carries a warning, from an ICE or from the soft validation.
+        /// </summary>
+        public bool GetDataValidationWarning(string columnName)
+        {
+            return this.HasCellState(columnName, StateFlags.IceWarning) || this.HasCellState(columnName, StateFlags.SoftInvalid);
+        }
+
+        public void SetIceValidationError(string columnName, bool isError)
+        {
+            this.SetCellState(columnName, StateFlags.IceInvalid, isError);
+        }
+
+        public void SetIceValidationWarning(string columnName, bool isWarning)
+        {
+            this.SetCellState(columnName, StateFlags.IceWarning, isWarning);
+        }
+
+        public void SetSoftValidationError(string columnName, bool isError)
+        {
+            this.SetCellState(columnName, StateFlags.SoftInvalid, isError);
+        }
+
+        /// <summary>
+        /// Marks the cell as changed or not.
+        /// </summary>
+        public void UpdateCellState(string columnName, bool isChanged)
+        {
+            this.SetCellState(columnName, StateFlags.Modified, isChanged);
+        }
+
+        internal bool HasCellState(string columnName, StateFlags flag)
+        {
+            MsiColumn column = this.Table.Columns[columnName];
+            StateFlags state;
+            return column != null && this.cellStates.TryGetValue(column.IndexOf, out state) && (state & flag) == flag;
+        }
+
+        /// <summary>
+        /// Sets a cell; the value is converted to the column's type (text "" or null gives DBNull).
+        /// The first change keeps the values of the package, and the row becomes Modified.
+        /// </summary>
+        internal void SetValue(MsiColumn column, object value)
+        {
+            value = Convert(column, value);
+            int index = column.IndexOf;
+            if (Equals(this.values[index], value))
+            {
+                return;
+            }
+
+            string oldKey = this.GetDictionaryKey();
+            if (column.IsKeyColumn && this.OldKeyValue == null && this.RowState != MsiRowState.New)
+            {
+                this.OldKeyValue = this.values.Clone();
+            }
+
+            if (this.RowState == MsiRowState.NotChanged)
+            {
+                this.originalValues = (object[])this.values.Clone();
+                this.RowState = MsiRowState.Modified;
+            }
+
+            this.values[index] = value;
+            if (this.originalValues != null)
+            {
+                this.SetCellState(index, StateFlags.Modified, !Equals(this.originalValues[index], value));
+            }
+
+            if (this.IsAttached)
+            {
+                if (column.IsKeyColumn)
+                {
+                    this.Table.Rows.ChangeKey(this, oldKey);
+                }
+
+                this.Table.OnRowChanged(this, column, MsiChangeType.RowChanged);
+            }
+        }
+
+        /// <summary>
+        /// Puts the values of the package back, or sets them all (for undo).
+        /// </summary>
+        internal void SetValues(object[] newValues, MsiRowState state)
+        {
+            string oldKey = this.GetDictionaryKey();
+            if (this.originalValues == null && this.RowState != MsiRowState.New && !this.values.SequenceEqual(newValues))
+            {
+                // Going back past a save: the package holds the present values.
+                this.originalValues = this.values;
+                if (state == MsiRowState.NotChanged)
+                {
+                    state = MsiRowState.Modified;
+                }
+            }
+
+            this.values = (object[])newValues.Clone();
+            this.RowState = state;
+            if (state == MsiRowState.NotChanged)
+            {
+                this.AcceptChanges();
+            }
+            else if (this.originalValues != null)
+            {
+                for (int index = 0; index < this.values.Length; index++)
+                {
+                    this.SetCellState(index, StateFlags.Modified, !Equals(this.originalValues[index], this.values[index]));
+                }
+            }
+
+            if (this.IsAttached)
+            {
+                this.Table.Rows.ChangeKey(this, oldKey);
+                this.Table.OnRowChanged(this, null, MsiChangeType.RowChanged);
+            }
+        }
+
+        /// <summary>
+        /// The row now stands in the package as it is.
+        /// </summary>
+        internal void AcceptChanges()
+        {
+            this.originalValues = null;
+            this.OldKeyValue = null;
+            this.RowState = MsiRowState.NotChanged;
+            foreach (int index in this.cellStates.Keys.ToList())
+            {
+                this.cellStates[index] &= ~StateFlags.Modified;
+            }
+        }
+
+        internal object[] KeyValues(object[] rowValues)
+        {
+            return this.Table.KeyColumns.Select(column => rowValues[column.IndexOf]).ToArray();
+        }
+
+        internal static object Convert(MsiColumn column, object value)
+        {
+            if (value == null || value is DBNull || (value is string && (string)value == string.Empty))
+            {
+                return DBNull.Value;
+            }
+
+            if (column.DataType == typeof(short) && !(value is short))
+            {
+                return System.Convert.ToInt16(value, CultureInfo.InvariantCulture);
+            }
+
+            if (column.DataType == typeof(int) && !(value is int))
+            {
+                return System.Convert.ToInt32(value, CultureInfo.InvariantCulture);
+            }
+
+            if (column.DataType == typeof(string) && !(value is string))
+            {
+                return System.Convert.ToString(value, CultureInfo.InvariantCulture);
+            }
+
+            return value;
+        }
+
+        private MsiColumn Column(string columnName)
         {
             MsiColumn column = this.Table.Columns[columnName];
             if (column == null)
@@ -87,7 +289,19 @@ namespace Tordadex.MsiEditor
                 throw new ArgumentException(string.Format("The table {0} has no column {1}.", this.Table.TableName, columnName), "columnName");
             }
 
-            return column.IndexOf;
+            return column;
+        }
+
+        private void SetCellState(string columnName, StateFlags flag, bool isSet)
+        {
+            this.SetCellState(this.Column(columnName).IndexOf, flag, isSet);
+        }
+
+        private void SetCellState(int index, StateFlags flag, bool isSet)
+        {
+            StateFlags state;
+            this.cellStates.TryGetValue(index, out state);
+            this.cellStates[index] = isSet ? state | flag : state & ~flag;
         }
     }
 }

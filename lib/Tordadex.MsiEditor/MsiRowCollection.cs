@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -54,8 +55,43 @@ namespace Tordadex.MsiEditor
 
         internal void Add(MsiRow row)
         {
-            this.rows.Add(row);
+            this.Insert(this.rows.Count, row);
+        }
+
+        internal void Insert(int index, MsiRow row)
+        {
+            this.rows.Insert(Math.Min(Math.Max(index, 0), this.rows.Count), row);
+            row.IsAttached = true;
             this.DictionaryOfRows[row.GetDictionaryKey()] = row;
+        }
+
+        internal void Remove(MsiRow row)
+        {
+            this.rows.Remove(row);
+            row.IsAttached = false;
+            string key = row.GetDictionaryKey();
+            MsiRow keyed;
+            if (this.DictionaryOfRows.TryGetValue(key, out keyed) && keyed == row)
+            {
+                this.DictionaryOfRows.Remove(key);
+            }
+        }
+
+        /// <summary>
+        /// Files the row under its key again after a key cell changed.
+        /// </summary>
+        internal void ChangeKey(MsiRow row, string oldKey)
+        {
+            MsiRow keyed;
+            if (this.DictionaryOfRows.TryGetValue(oldKey, out keyed) && keyed == row)
+            {
+                this.DictionaryOfRows.Remove(oldKey);
+            }
+
+            if (this.rows.Contains(row))
+            {
+                this.DictionaryOfRows[row.GetDictionaryKey()] = row;
+            }
         }
     }
 }

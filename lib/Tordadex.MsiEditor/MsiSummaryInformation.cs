@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 
 namespace Tordadex.MsiEditor
@@ -33,13 +34,32 @@ namespace Tordadex.MsiEditor
         private const int WordCountNoElevation = 8;
 
         private readonly Dictionary<uint, object> values = new Dictionary<uint, object>();
+        private readonly Dictionary<uint, object> saved = new Dictionary<uint, object>();
 
         public event EventHandler SummaryInfoChanged;
 
         /// <summary>
         /// Gets whether a property was set since the package was opened or saved.
         /// </summary>
-        public bool IsChanged { get; internal set; }
+        public bool IsChanged
+        {
+            get { return this.Changed.Any(); }
+        }
+
+        /// <summary>
+        /// Gets the properties whose values differ from those in the package.
+        /// </summary>
+        private IEnumerable<uint> Changed
+        {
+            get
+            {
+                return this.values.Keys.Where(property =>
+                {
+                    object value;
+                    return !this.saved.TryGetValue(property, out value) || !Equals(value, this.values[property]);
+                }).ToList();
+            }
+        }
 
         public short CodePage
         {
@@ -217,7 +237,7 @@ namespace Tordadex.MsiEditor
                     }
                 }
 
-                this.IsChanged = false;
+                this.AcceptChanges();
             }
             finally
             {
@@ -225,10 +245,55 @@ namespace Tordadex.MsiEditor
             }
         }
 
+        /// <summary>
+        /// Writes the changed properties into the summary information of a database open for
+        /// writing.
+        /// </summary>
+        internal void Write(uint database)
+        {
+            if (!this.IsChanged)
+            {
+                return;
+            }
+
+            uint summary;
+            List<uint> properties = this.Changed.ToList();
+            MsiPInvoke.Check(MsiPInvoke.MsiGetSummaryInformationW(database, null, (uint)properties.Count, out summary), "MsiGetSummaryInformation");
+            try
+            {
+                foreach (uint property in properties)
+                {
+                    object value = this.values[property];
+                    long fileTime = 0;
+                    uint result = value is int
+                        ? MsiPInvoke.MsiSummaryInfoSetPropertyW(summary, property, property == PidCodePage ? MsiPInvoke.VtI2 : MsiPInvoke.VtI4, (int)value, ref fileTime, null)
+                        : MsiPInvoke.MsiSummaryInfoSetPropertyW(summary, property, MsiPInvoke.VtLpstr, 0, ref fileTime, (string)value ?? string.Empty);
+                    MsiPInvoke.Check(result, "MsiSummaryInfoSetProperty");
+                }
+
+                MsiPInvoke.Check(MsiPInvoke.MsiSummaryInfoPersist(summary), "MsiSummaryInfoPersist");
+            }
+            finally
+            {
+                MsiPInvoke.Close(summary);
+            }
+        }
+
+        /// <summary>
+        /// The written properties now stand in the package.
+        /// </summary>
+        internal void AcceptChanges()
+        {
+            this.saved.Clear();
+            foreach (KeyValuePair<uint, object> value in this.values)
+            {
+                this.saved.Add(value.Key, value.Value);
+            }
+        }
+
         private void Set(uint property, object value)
         {
             this.values[property] = value;
-            this.IsChanged = true;
             if (this.SummaryInfoChanged != null)
             {
                 this.SummaryInfoChanged(this, EventArgs.Empty);

@@ -52,6 +52,11 @@ namespace Tordadex.MsiEditor
             this.tables.Add(table);
         }
 
+        internal void Remove(MsiTable table)
+        {
+            this.tables.Remove(table);
+        }
+
         internal void Clear()
         {
             this.tables.Clear();

@@ -29,6 +29,17 @@ namespace Tordadex.MsiEditor.Tests
             return path;
         }
 
+        /// <summary>
+        /// A fresh copy of the test package built without its Registry row, so without a
+        /// Registry table.
+        /// </summary>
+        public static string CopyWithoutRegistry()
+        {
+            string path = Copy();
+            Run("msibuild", string.Format("\"{0}\" -q \"DROP TABLE `Registry`\"", path), DataFolder);
+            return path;
+        }
+
         public static string NewFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "msieditor-tests", Guid.NewGuid().ToString("N"));
@@ -49,9 +60,18 @@ namespace Tordadex.MsiEditor.Tests
         private static string BuildWithWixl(string wxs)
         {
             string output = Path.Combine(NewFolder(), Path.ChangeExtension(wxs, ".msi"));
-            var start = new ProcessStartInfo("wixl", string.Format("-o \"{0}\" \"{1}\"", output, wxs))
+            Run("wixl", string.Format("-o \"{0}\" \"{1}\"", output, wxs), DataFolder);
+            return output;
+        }
+
+        /// <summary>
+        /// Runs a tool of msitools, failing the test when it fails.
+        /// </summary>
+        public static void Run(string tool, string arguments, string folder)
+        {
+            var start = new ProcessStartInfo(tool, arguments)
             {
-                WorkingDirectory = DataFolder,
+                WorkingDirectory = folder,
                 UseShellExecute = false,
                 RedirectStandardError = true,
             };
@@ -61,11 +81,9 @@ namespace Tordadex.MsiEditor.Tests
                 process.WaitForExit();
                 if (process.ExitCode != 0)
                 {
-                    throw new InvalidOperationException("wixl failed: " + errors);
+                    throw new InvalidOperationException(tool + " failed: " + errors);
                 }
             }
-
-            return output;
         }
     }
 }

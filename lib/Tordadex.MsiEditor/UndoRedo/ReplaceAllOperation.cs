@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Tordadex.MsiEditor.UndoRedo
+{
+    /// <summary>
+    /// The cell edits of one "replace all", undone as one.
+    /// </summary>
+    public class ReplaceAllOperation : GroupOperation
+    {
+        public ReplaceAllOperation()
+        {
+        }
+
+        public ReplaceAllOperation(List<EditCellOperation> operations, Msi msi)
+            : base(operations.Cast<BaseUndoRedo>().ToList(), msi, string.Format("Replace all: {0} cell(s)", operations.Count), operations.Count > 0 ? operations[0].TableName : null, null)
+        {
+        }
+
+        /// <summary>
+        /// Brings the lookups up to date after the edits, which did not update them one by one.
+        /// </summary>
+        public void UpdateLookups()
+        {
+            foreach (MsiTable table in this.Operations.Select(operation => this.Msi.Tables[operation.TableName]).Where(table => table != null).Distinct())
+            {
+                table.UpdateLayout();
+            }
+        }
+    }
+}
