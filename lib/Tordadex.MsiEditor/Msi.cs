@@ -19,7 +19,7 @@ namespace Tordadex.MsiEditor
     /// and the rows of the small tables; <see cref="LoadToEnd"/> reads the other tables in the
     /// background. Changes are kept in memory until the package is saved.
     /// </summary>
-    public class Msi
+    public partial class Msi
     {
         /// <summary>
         /// Tables with fewer rows than this are read when the package opens.
