@@ -28,6 +28,7 @@ namespace Tordadex.MsiEditor
 
         private readonly List<MsiTable> removedTables = new List<MsiTable>();
         private uint database;
+        private Dispatcher dispatcher;
 
         public Msi(UndoRedoHistory undoRedoHistory, LookupConfig lookupConfig)
         {
@@ -309,6 +310,7 @@ namespace Tordadex.MsiEditor
         /// </summary>
         public void LoadToEnd(Dispatcher dispatcher)
         {
+            this.dispatcher = dispatcher;
             var thread = new Thread(() =>
             {
                 try
@@ -384,7 +386,7 @@ namespace Tordadex.MsiEditor
         {
             this.removedTables.Remove(table);
             this.Tables.Add(table);
-            table.TableState = MsiTableState.New;
+            table.TableState = table.IsInDatabase ? MsiTableState.NotChanged : MsiTableState.New;
             this.OnTableStateChanged(table, MsiTableState.New);
             this.OnMsiChanged(table, null, null, MsiChangeType.Change);
         }

@@ -14,6 +14,7 @@ namespace Tordadex.MsiEditor
         internal const uint ErrorSuccess = 0;
         internal const uint ErrorMoreData = 234;
         internal const uint ErrorNoMoreItems = 259;
+        internal const uint ErrorNoData = 232;
         internal const int MsiNullInteger = unchecked((int)0x80000000);
 
         internal static readonly IntPtr MsiDbOpenReadOnly = IntPtr.Zero;
@@ -100,6 +101,15 @@ namespace Tordadex.MsiEditor
 
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         internal static extern uint MsiSummaryInfoPersist(uint hSummaryInfo);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiDatabaseApplyTransformW(uint hDatabase, string szTransformFile, int iErrorConditions);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiDatabaseGenerateTransformW(uint hDatabase, uint hDatabaseReference, string szTransformFile, int iReserved1, int iReserved2);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiCreateTransformSummaryInfoW(uint hDatabase, uint hDatabaseReference, string szTransformFile, int iErrorConditions, int iValidation);
 
         /// <summary>
         /// Throws an <see cref="MsiException"/> naming the call when msi.dll answers an error.

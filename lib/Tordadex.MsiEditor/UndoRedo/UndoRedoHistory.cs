@@ -186,6 +186,28 @@ namespace Tordadex.MsiEditor.UndoRedo
             this.zeroIndex = 0;
         }
 
+        /// <summary>
+        /// The transform operations in force, in order.
+        /// </summary>
+        public List<TransformOperation> GetTransfromOperations()
+        {
+            return this.Operations.Take(this.CurrentIndex).OfType<TransformOperation>().ToList();
+        }
+
+        /// <summary>
+        /// The file of the first transform in force, or null.
+        /// </summary>
+        public string IsContainsTransformOperation()
+        {
+            TransformOperation transform = this.GetTransfromOperations().FirstOrDefault();
+            return transform == null ? null : transform.FileName;
+        }
+
+        public bool Exist(TransformOperation operation)
+        {
+            return this.Contains(operation);
+        }
+
         public bool Contains(BaseUndoRedo operation)
         {
             return this.Operations.Contains(operation);
