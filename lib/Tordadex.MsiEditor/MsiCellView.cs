@@ -62,7 +62,10 @@ namespace Tordadex.MsiEditor
         /// <summary>
         /// Gets the messages of the ICEs that reported the cell.
         /// </summary>
-        public string IceValidationResult { get; internal set; }
+        public string IceValidationResult
+        {
+            get { return this.RowView.Row.IceMessage(this.Column.IndexOf); }
+        }
 
         public bool CellState(StateFlags flag)
         {

@@ -11,10 +11,17 @@ namespace Tordadex.MsiEditor
     /// </summary>
     public static class MsiPInvoke
     {
+        /// <summary>
+        /// The installer's external user interface handler: context, message type, message.
+        /// </summary>
+        [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Unicode)]
+        internal delegate int InstallUiHandler(IntPtr context, uint messageType, string message);
+
         internal const uint ErrorSuccess = 0;
         internal const uint ErrorMoreData = 234;
         internal const uint ErrorNoMoreItems = 259;
         internal const uint ErrorNoData = 232;
+        internal const uint ErrorFunctionFailed = 1627;
         internal const int MsiNullInteger = unchecked((int)0x80000000);
 
         internal static readonly IntPtr MsiDbOpenReadOnly = IntPtr.Zero;
@@ -110,6 +117,18 @@ namespace Tordadex.MsiEditor
 
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         internal static extern uint MsiCreateTransformSummaryInfoW(uint hDatabase, uint hDatabaseReference, string szTransformFile, int iErrorConditions, int iValidation);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiDatabaseMergeW(uint hDatabase, uint hDatabaseMerge, string szTableName);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiOpenPackageW(string szPackagePath, out uint hProduct);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern InstallUiHandler MsiSetExternalUIW(InstallUiHandler puiHandler, uint dwMessageFilter, IntPtr pvContext);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiDoActionW(uint hInstall, string szAction);
 
         /// <summary>
         /// Throws an <see cref="MsiException"/> naming the call when msi.dll answers an error.

@@ -13,6 +13,7 @@ namespace Tordadex.MsiEditor
     public class MsiRow
     {
         private readonly Dictionary<int, StateFlags> cellStates = new Dictionary<int, StateFlags>();
+        private readonly Dictionary<int, string> iceMessages = new Dictionary<int, string>();
         private object[] values;
         private object[] originalValues;
 
@@ -149,6 +150,35 @@ namespace Tordadex.MsiEditor
         public void UpdateCellState(string columnName, bool isChanged)
         {
             this.SetCellState(columnName, StateFlags.Modified, isChanged);
+        }
+
+        /// <summary>
+        /// The ICE messages about a cell, or null.
+        /// </summary>
+        internal string IceMessage(int index)
+        {
+            string message;
+            return this.iceMessages.TryGetValue(index, out message) ? message : null;
+        }
+
+        /// <summary>
+        /// Marks a cell with an ICE error or warning and adds the message to the cell's.
+        /// </summary>
+        internal void SetIceMark(string columnName, bool isError, string message)
+        {
+            int index = this.Column(columnName).IndexOf;
+            this.SetCellState(index, isError ? StateFlags.IceInvalid : StateFlags.IceWarning, true);
+            string previous = this.IceMessage(index);
+            this.iceMessages[index] = previous == null ? message : previous + Environment.NewLine + message;
+        }
+
+        internal void ClearIceMarks()
+        {
+            this.iceMessages.Clear();
+            foreach (int index in this.cellStates.Keys.ToList())
+            {
+                this.cellStates[index] &= ~(StateFlags.IceInvalid | StateFlags.IceWarning);
+            }
         }
 
         internal bool HasCellState(string columnName, StateFlags flag)

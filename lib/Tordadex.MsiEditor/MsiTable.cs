@@ -41,6 +41,11 @@ namespace Tordadex.MsiEditor
         public event Action<MsiTable, bool> LoadStatusChanged;
 
         /// <summary>
+        /// Raised when the table's ICE marks change; the flag tells whether an error is present.
+        /// </summary>
+        public event Action<MsiTable, bool> IceValidationErrorChanged;
+
+        /// <summary>
         /// Raised when the grid showing the table must show its rows again.
         /// </summary>
         public event EventHandler Update;
@@ -99,6 +104,16 @@ namespace Tordadex.MsiEditor
         }
 
         public MsiTableState TableState { get; internal set; }
+
+        /// <summary>
+        /// Gets whether an ICE reported an error in this table.
+        /// </summary>
+        public bool IsIceErrorPresent { get; private set; }
+
+        /// <summary>
+        /// Gets whether an ICE reported a warning in this table.
+        /// </summary>
+        public bool IsIceWarningPresent { get; private set; }
 
         /// <summary>
         /// Gets whether the default view has a filter.
@@ -266,6 +281,19 @@ namespace Tordadex.MsiEditor
             if (this.Update != null)
             {
                 this.Update(this, EventArgs.Empty);
+            }
+        }
+
+        /// <summary>
+        /// Sets the table's ICE marks and tells the views.
+        /// </summary>
+        internal void SetIceMarks(bool isError, bool isWarning)
+        {
+            this.IsIceErrorPresent = isError;
+            this.IsIceWarningPresent = isWarning;
+            if (this.IceValidationErrorChanged != null)
+            {
+                this.IceValidationErrorChanged(this, isError);
             }
         }
 
