@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-packages=(mono-complete libmsi-dev libgsf-1-dev libgcab-dev msitools wixl pkg-config make gcc)
+packages=(mono-complete libmsi-dev libgsf-1-dev libgcab-dev gcab msitools wixl pkg-config make gcc)
 missing=()
 for package in "${packages[@]}"; do
   dpkg -s "$package" >/dev/null 2>&1 || missing+=("$package")
