@@ -9,6 +9,7 @@ using Tordadex.MsiEditor.Exceptions;
 using Tordadex.MsiEditor.Lookup.ConfigurationXmlStructure;
 using Tordadex.MsiEditor.Lookup.MsiStandartTables;
 using Tordadex.MsiEditor.Schema;
+using Tordadex.MsiEditor.SoftValidation;
 using Tordadex.MsiEditor.UndoRedo;
 
 namespace Tordadex.MsiEditor
@@ -75,6 +76,11 @@ namespace Tordadex.MsiEditor
         public UndoRedoHistory UndoRedoHistory { get; set; }
 
         public LookupConfig LookupConfig { get; private set; }
+
+        /// <summary>
+        /// Gets or sets the soft validation the editors run on cell values.
+        /// </summary>
+        public SoftValidationConfig SoftValidationConfig { get; set; }
 
         public MsiTableCollection Tables { get; private set; }
 

@@ -1,4 +1,5 @@
 using System;
+using Tordadex.MsiEditor.SoftValidation;
 
 namespace Tordadex.MsiEditor
 {
@@ -45,6 +46,18 @@ namespace Tordadex.MsiEditor
         /// Gets or sets whether the grid shows no editor for this column.
         /// </summary>
         public bool IsReadOnly { get; set; }
+
+        /// <summary>
+        /// Gets what the soft validation of the package checks this column's values as.
+        /// </summary>
+        public ValidationColumnType SoftValidationColumnType
+        {
+            get
+            {
+                SoftValidationConfig config = this.Table == null ? null : this.Table.Msi.SoftValidationConfig;
+                return config == null ? ValidationColumnType.None : config.GetColumnType(this.Table.TableName, this.ColumnName);
+            }
+        }
 
         /// <summary>
         /// Gets or sets whether integer values are shown in hexadecimal.
