@@ -18,6 +18,7 @@ namespace Tordadex.MsiEditor.UndoRedo
     [XmlInclude(typeof(EditSummaryInfoOperation))]
     [XmlInclude(typeof(AddPredefinedTableOperation))]
     [XmlInclude(typeof(PasteTableOperation))]
+    [XmlInclude(typeof(ImportRegFileOperation))]
     public class BaseUndoRedo
     {
         /// <summary>
