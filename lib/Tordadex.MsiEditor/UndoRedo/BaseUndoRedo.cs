@@ -19,6 +19,7 @@ namespace Tordadex.MsiEditor.UndoRedo
     [XmlInclude(typeof(AddPredefinedTableOperation))]
     [XmlInclude(typeof(PasteTableOperation))]
     [XmlInclude(typeof(TransformOperation))]
+    [XmlInclude(typeof(ImportRegFileOperation))]
     public class BaseUndoRedo
     {
         /// <summary>
