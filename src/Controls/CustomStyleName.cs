@@ -22,6 +22,11 @@ namespace Tordadex.MsiEditor.Wpf.Controls
 		TableWarningStyle,
 		TableSelectedStyle,
 		TableEmptyStyle,
-		DataGridCellSelectedStyle
+		DataGridCellSelectedStyle,
+		CellDefaultStyle,
+		CellStandardStyle,
+		CellAdvertiserStyle,
+		CellInheritedStyle,
+		CellOldStyle
 	}
 }

@@ -1,0 +1,279 @@
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+
+namespace Tordadex.MsiEditor.Wpf.Controls
+{
+    /// <summary>
+    /// A text box that checks its text against warning and error rules on every change and shows
+    /// an icon with the first failing rule's message for each kind.
+    /// </summary>
+    public partial class CustomValidationControl
+    {
+        /// <summary>
+        /// The text when focus entered the control; restored when focus leaves with an error and
+        /// DisallowInvalidValue is set.
+        /// </summary>
+        private string oldValue;
+
+        public CustomValidationControl()
+        {
+            // Per instance: a collection given as metadata default would be shared by all.
+            this.WarningValidationRules = new Collection<ValidationRule>();
+            this.ErrorValidationRules = new Collection<ValidationRule>();
+
+            this.oldValue = string.Empty;
+
+            this.InitializeComponent();
+        }
+
+        #region DependencyProperty
+
+        public static readonly DependencyProperty WarningToolTipProperty = DependencyProperty.Register(
+            "WarningToolTip",
+            typeof(string),
+            typeof(CustomValidationControl));
+
+        public static readonly DependencyProperty ErrorToolTipProperty = DependencyProperty.Register(
+            "ErrorToolTip",
+            typeof(string),
+            typeof(CustomValidationControl));
+
+        public static readonly DependencyProperty HasWarningProperty = DependencyProperty.Register(
+            "HasWarning",
+            typeof(bool),
+            typeof(CustomValidationControl));
+
+        public static readonly DependencyProperty HasErrorProperty = DependencyProperty.Register(
+            "HasError",
+            typeof(bool),
+            typeof(CustomValidationControl));
+
+        /// <summary>
+        /// Any change reruns all rules; the inner text box writes here on every keystroke.
+        /// </summary>
+        public static readonly DependencyProperty MainTextProperty = DependencyProperty.Register(
+            "MainText",
+            typeof(string),
+            typeof(CustomValidationControl),
+            new PropertyMetadata(null, MainTextPropertyChangedCallback));
+
+        /// <summary>
+        /// Assigning a new rule collection revalidates the current text.
+        /// </summary>
+        public static readonly DependencyProperty WarningValidationRulesProperty = DependencyProperty.Register(
+            "WarningValidationRules",
+            typeof(Collection<ValidationRule>),
+            typeof(CustomValidationControl),
+            new PropertyMetadata(null, MainTextPropertyChangedCallback));
+
+        public static readonly DependencyProperty ErrorValidationRulesProperty = DependencyProperty.Register(
+            "ErrorValidationRules",
+            typeof(Collection<ValidationRule>),
+            typeof(CustomValidationControl),
+            new PropertyMetadata(null, MainTextPropertyChangedCallback));
+
+        public static readonly DependencyProperty DisallowInvalidValueProperty = DependencyProperty.Register(
+            "DisallowInvalidValue",
+            typeof(bool),
+            typeof(CustomValidationControl));
+
+        public string WarningToolTip
+        {
+            get
+            {
+                return (string)this.GetValue(WarningToolTipProperty);
+            }
+
+            private set
+            {
+                this.SetValue(WarningToolTipProperty, value);
+            }
+        }
+
+        public string ErrorToolTip
+        {
+            get
+            {
+                return (string)this.GetValue(ErrorToolTipProperty);
+            }
+
+            private set
+            {
+                this.SetValue(ErrorToolTipProperty, value);
+            }
+        }
+
+        public bool HasWarning
+        {
+            get
+            {
+                return (bool)this.GetValue(HasWarningProperty);
+            }
+
+            private set
+            {
+                this.SetValue(HasWarningProperty, value);
+            }
+        }
+
+        public bool HasError
+        {
+            get
+            {
+                return (bool)this.GetValue(HasErrorProperty);
+            }
+
+            private set
+            {
+                this.SetValue(HasErrorProperty, value);
+            }
+        }
+
+        public string MainText
+        {
+            get
+            {
+                return (string)this.GetValue(MainTextProperty);
+            }
+
+            set
+            {
+                this.SetValue(MainTextProperty, value);
+            }
+        }
+
+        public Collection<ValidationRule> WarningValidationRules
+        {
+            get
+            {
+                return (Collection<ValidationRule>)this.GetValue(WarningValidationRulesProperty);
+            }
+
+            set
+            {
+                this.SetValue(WarningValidationRulesProperty, value);
+            }
+        }
+
+        public Collection<ValidationRule> ErrorValidationRules
+        {
+            get
+            {
+                return (Collection<ValidationRule>)this.GetValue(ErrorValidationRulesProperty);
+            }
+
+            set
+            {
+                this.SetValue(ErrorValidationRulesProperty, value);
+            }
+        }
+
+        public bool DisallowInvalidValue
+        {
+            get
+            {
+                return (bool)this.GetValue(DisallowInvalidValueProperty);
+            }
+
+            set
+            {
+                this.SetValue(DisallowInvalidValueProperty, value);
+            }
+        }
+
+        #endregion
+
+        #region Property Changed Handler
+
+        /// <summary>
+        /// Warning and error rules are judged separately, so both icons can show at once. Each
+        /// kind reports its first failing rule only, and later rules of that kind do not run.
+        /// </summary>
+        private static void MainTextPropertyChangedCallback(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs dependencyPropertyChangedEventArgs)
+        {
+            var control = dependencyObject as CustomValidationControl;
+            if (control == null)
+            {
+                return;
+            }
+
+            control.HasError = false;
+            control.HasWarning = false;
+            control.WarningToolTip = string.Empty;
+            control.ErrorToolTip = string.Empty;
+
+            if (control.WarningValidationRules != null)
+            {
+                ValidationResult warningResult = control.WarningValidationRules
+                    .Select(rule => rule.Validate(control.MainText, CultureInfo.CurrentCulture))
+                    .FirstOrDefault(result => !result.IsValid);
+                if (warningResult != null)
+                {
+                    control.HasWarning = true;
+                    control.WarningToolTip = warningResult.ErrorContent == null ? string.Empty : warningResult.ErrorContent.ToString();
+                }
+            }
+
+            if (control.ErrorValidationRules != null)
+            {
+                ValidationResult errorResult = control.ErrorValidationRules
+                    .Select(rule => rule.Validate(control.MainText, CultureInfo.CurrentCulture))
+                    .FirstOrDefault(result => !result.IsValid);
+                if (errorResult != null)
+                {
+                    control.HasError = true;
+                    control.ErrorToolTip = errorResult.ErrorContent == null ? string.Empty : errorResult.ErrorContent.ToString();
+                }
+            }
+        }
+
+        #endregion
+
+        #region Event Handlers
+
+        private void CustomValidationControlLostFocus(object sender, RoutedEventArgs e)
+        {
+            if (this.DisallowInvalidValue && this.HasError)
+            {
+                this.MainText = this.oldValue;
+            }
+        }
+
+        /// <summary>
+        /// Keyboard focus events bubble, so this also runs when focus moves inside the control.
+        /// </summary>
+        private void CustomValidationControlGotFocus(object sender, RoutedEventArgs e)
+        {
+            this.oldValue = this.MainText;
+        }
+
+        /// <summary>
+        /// When focus leaves the whole control, an outer MainText binding that updates on lost
+        /// focus is pushed to its source, after an invalid text was put back if it must be.
+        /// </summary>
+        private void CustomValidationControlOnIsKeyboardFocusWithinChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if ((bool)e.NewValue)
+            {
+                return;
+            }
+
+            BindingExpression expression = this.GetBindingExpression(MainTextProperty);
+            if (expression != null && expression.ParentBinding.UpdateSourceTrigger == UpdateSourceTrigger.LostFocus)
+            {
+                if (this.DisallowInvalidValue && this.HasError)
+                {
+                    this.MainText = this.oldValue;
+                }
+
+                expression.UpdateSource();
+            }
+        }
+
+        #endregion
+    }
+}
