@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Tordadex.MsiEditor.Wpf.Helpers
+namespace Tordadex.MsiEditor.Extensions
 {
     /// <summary>
     /// Extension methods for sequences.
