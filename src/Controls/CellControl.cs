@@ -17,7 +17,6 @@ using Tordadex.MsiEditor.SoftValidation;
 using Tordadex.MsiEditor.Wpf.Converters;
 using Tordadex.MsiEditor.Wpf.ViewModels;
 using Tordadex.MsiEditor.Wpf.Views;
-using Tordadex.Common.Localization;
 using TranslationByMarkupExtension;
 
 namespace Tordadex.MsiEditor.Wpf.Controls

@@ -3,7 +3,6 @@ namespace Tordadex.MsiEditor.Wpf.Controls
     using System;
     using System.Linq;
 
-    using Ice.Wrapper;
 
     using MsiIceValidationResult = Tordadex.MsiEditor.Model.MsiIceValidationResult;
 

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using Tordadex.MsiEditor.Wpf.Converters;
-using Tordadex.MsiEditor.Schema.TableBase;
+using static Tordadex.MsiEditor.Schema.TableBase;
 using Tordadex.MsiEditor.Lookup;
 
 namespace Tordadex.MsiEditor.Wpf.Controls

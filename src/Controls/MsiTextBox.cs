@@ -11,7 +11,6 @@ namespace Tordadex.MsiEditor.Wpf.Controls
 
     using Tordadex.MsiEditor.SoftValidation;
     using Tordadex.MsiEditor.Wpf.Configuration;
-    using Tordadex.MsiEditor.Wpf.Logging;
     using Tordadex.MsiEditor.Wpf.ViewModels;
 
     /// <summary>

@@ -6,7 +6,6 @@ using System.Windows.Data;
 using Tordadex.MsiEditor.Validation;
 using System.Windows.Media.Animation;
 using System.Windows.Media;
-using Tordadex.MsiEditor.Wpf.Injections;
 using Tordadex.MsiEditor.Wpf.Helpers;
 
 namespace Tordadex.MsiEditor.Wpf.Converters

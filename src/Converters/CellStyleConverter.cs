@@ -8,7 +8,6 @@ using System.Windows.Data;
 using Tordadex.MsiEditor.Validation;
 using System.Text.RegularExpressions;
 using System.Windows.Media.Animation;
-using Tordadex.MsiEditor.Wpf.Injections;
 using Tordadex.MsiEditor.Wpf.Configuration;
 using Tordadex.MsiEditor.Wpf.Helpers;
 using Tordadex.MsiEditor.Wpf.Controls;

@@ -14,7 +14,6 @@ using Tordadex.MsiEditor.Lookup;
 using Tordadex.MsiEditor.Lookup.LookupMaps;
 using Tordadex.MsiEditor.UndoRedo;
 using Tordadex.MsiEditor.Wpf.Commands;
-using Tordadex.MsiEditor.Wpf.IconLibrary.Helper;
 using Tordadex.MsiEditor.Wpf.Licensing;
 using Tordadex.MsiEditor.Wpf.Notifications;
 using Microsoft.Win32;

@@ -13,7 +13,6 @@ using Tordadex.MsiEditor.Wpf.Commands;
 using Tordadex.MsiEditor.Wpf.Configuration;
 using Tordadex.MsiEditor.Wpf.Controls;
 using Tordadex.MsiEditor.Wpf.Controls.ValidationRules;
-using Tordadex.MsiEditor.Wpf.Extensions;
 using Tordadex.MsiEditor.Wpf.Notifications;
 
 namespace Tordadex.MsiEditor.Wpf.ViewModels

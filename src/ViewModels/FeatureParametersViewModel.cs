@@ -8,12 +8,9 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
     using Helpers;
     using Lookup.LookupMaps;
     using Lookup.MsiStandartTables;
-    using RightsManagementTypes;
     using TranslationByMarkupExtension;
     using UndoRedo;
     using System.Collections.ObjectModel;
-    using Tordadex.MsiEditor.Wpf.Operations;
-    using Tordadex.MsiEditor.Lookup.ViewsBuilders;
 
     /// <summary>
     /// Backs the properties panel for one feature. UpdateViewModel loads the feature. The

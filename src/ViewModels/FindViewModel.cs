@@ -1,5 +1,4 @@
 using System;
-using Tordadex.Common.Localization;
 using Tordadex.MsiEditor.Wpf.Configuration;
 using Tordadex.MsiEditor.Wpf.Helpers;
 using Tordadex.MsiEditor.Wpf.Notifications;
@@ -10,7 +9,6 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Input;
 using Tordadex.Common.Logging;
-using Tordadex.MsiEditor.Utils;
 using Tordadex.MsiEditor.UndoRedo;
 using Tordadex.MsiEditor.Wpf.Commands;
 

@@ -16,7 +16,6 @@ using Tordadex.MsiEditor.Lookup;
 using Tordadex.MsiEditor.Lookup.LookupMaps;
 using Tordadex.MsiEditor.Lookup.LookupMaps.Interfaces;
 using Tordadex.MsiEditor.Lookup.MsiStandartTables;
-using Tordadex.MsiEditor.LookUp;
 using Tordadex.MsiEditor.Wpf.Converters;
 using Tordadex.MsiEditor.Wpf.Helpers;
 using Tordadex.MsiEditor.Wpf.PluginHost;
@@ -41,7 +40,6 @@ using Helper = Tordadex.MsiEditor.Wpf.Helpers.Helper;
 
 using Command = Tordadex.MsiEditor.Wpf.Commands.Command;
 using MsiIceValidationResultExt = Tordadex.MsiEditor.Wpf.Controls.MsiIceValidationResultExt;
-using Tordadex.MsiEditor.Lookup.MsiStandardActions;
 using Tordadex.MsiEditor.Wpf.Notifications;
 using Tordadex.MsiEditor.Wpf.Properties;
 
@@ -1013,7 +1011,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
 			catch (MsiOriginalFileIOException)
 			{
 				IsChanged = true;
-                MessageBox.Show(GeneralConfig.MainWindow, Resources.ErrorOnSaveMsi, Resources.MessageTitleError, MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(GeneralConfig.MainWindow, Properties.Resources.ErrorOnSaveMsi, Properties.Resources.MessageTitleError, MessageBoxButton.OK, MessageBoxImage.Warning);
 			}
 		}
 

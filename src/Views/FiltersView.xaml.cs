@@ -4,7 +4,6 @@ namespace Tordadex.MsiEditor.Wpf.Views
     using System.Windows.Controls;
 
     using Tordadex.MsiEditor.Lookup;
-    using MsiEditor.Resources;
 
     /// <summary>
     /// Interaction logic for FiltersView.xaml

@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Linq;
 using System.Windows.Controls;
-using Tordadex.MsiEditor.Schema.TableBase;
+using static Tordadex.MsiEditor.Schema.TableBase;
 using TranslationByMarkupExtension;
 
 namespace Tordadex.MsiEditor.Wpf.Controls.ValidationRules
