@@ -2633,6 +2633,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 this.activeScriptingWindow = new ActiveScriptingWindow();
             }
 
+            this.operationHistoryViewModel = new OperationHistoryViewModel(msi.UndoRedoHistory, this.window);
             this.activeScriptingVieModel = new ActiveScriptingViewModel(this, this.activeScriptingWindow);
             this.activeScriptingWindow.DataContext = this.activeScriptingVieModel;
             
@@ -2997,12 +2998,11 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
 
                     viewModel.FileName = Path.GetFileName(saveFileDialog.FileName);
                 }
-            }
 
-            // Runs even when the dialog was cancelled, with an empty FileName.
-            if (this.recentFiles != null)
-            {
-                this.recentFiles.SaveRecentFile(saveFileDialog.FileName);
+                if (this.recentFiles != null)
+                {
+                    this.recentFiles.SaveRecentFile(saveFileDialog.FileName);
+                }
             }
         }
 
@@ -3265,12 +3265,11 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                         viewModel.FirstAppliedTransfrom = saveFileDialog.FileName;
                     }
                 }
-            }
 
-            // Runs even when the dialog was cancelled, with an empty FileName.
-            if (this.recentFiles != null)
-            {
-                this.recentFiles.SaveRecentFileMst(viewModel.Msi.OriginalMsiFileName, saveFileDialog.FileName);
+                if (this.recentFiles != null)
+                {
+                    this.recentFiles.SaveRecentFileMst(viewModel.Msi.OriginalMsiFileName, saveFileDialog.FileName);
+                }
             }
         }
         
@@ -3678,7 +3677,6 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             if (this.window.Visibility == Visibility.Collapsed)
             {
                 this.window.Visibility = Visibility.Visible;
-                // Throws if the history view model was never assigned.
                 this.operationHistoryViewModel.IsWindowShowing = true;
             }
         }
