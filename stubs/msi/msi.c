@@ -14,13 +14,17 @@
  * global mutex for its whole body (the exported wrapper locks, calls the
  * static do_* implementation, unlocks).
  *
- * Where libmsi has no counterpart the stub does the work itself:
+ * Where libmsi has no (working) counterpart the stub does the work itself:
  * MsiDatabaseGenerateTransformW compares the two databases through libmsi
  * queries and writes a Windows Installer transform (.mst: string pool plus
  * one stream per changed table, in the transform stream format) with libgsf;
- * MsiCreateTransformSummaryInfoW adds its summary information stream;
- * MsiGetFileVersionW reads a PE file's version resource; MsiGetFileHashW is
- * the MD5 that Windows Installer stores in MsiFileHash.
+ * MsiDatabaseApplyTransformW reads such a file with libgsf, checks it
+ * against the database under the error conditions and makes the changes
+ * with SQL (libmsi_database_apply_transform of libmsi 0.101 misreads the
+ * table stream names and changes nothing); MsiCreateTransformSummaryInfoW
+ * adds the transform's summary information stream; MsiGetFileVersionW reads
+ * a PE file's version resource; MsiGetFileHashW is the MD5 that Windows
+ * Installer stores in MsiFileHash.
  *
  * MsiOpenPackageW, MsiSetExternalUIW and MsiDoActionW are a plain stand-in
  * for the installer engine: a package handle is the package opened read
