@@ -21,10 +21,12 @@
  * MsiDatabaseApplyTransformW reads such a file with libgsf, checks it
  * against the database under the error conditions and makes the changes
  * with SQL (libmsi_database_apply_transform of libmsi 0.101 misreads the
- * table stream names and changes nothing); MsiCreateTransformSummaryInfoW
- * adds the transform's summary information stream; MsiGetFileVersionW reads
- * a PE file's version resource; MsiGetFileHashW is the MD5 that Windows
- * Installer stores in MsiFileHash.
+ * table stream names and changes nothing); MsiDatabaseMergeW merges through
+ * queries too (libmsi_database_merge crashes on conflicts when no error
+ * table is named); MsiCreateTransformSummaryInfoW adds the transform's
+ * summary information stream; MsiGetFileVersionW reads a PE file's version
+ * resource; MsiGetFileHashW is the MD5 that Windows Installer stores in
+ * MsiFileHash.
  *
  * MsiOpenPackageW, MsiSetExternalUIW and MsiDoActionW are a plain stand-in
  * for the installer engine: a package handle is the package opened read
@@ -1995,10 +1997,56 @@ static void record_cells(LibmsiRecord *rec, const TableDef *t, Cell *cells)
     }
 }
 
+/* Inserts one whole row. */
+static gboolean insert_row(LibmsiDatabase *db, const TableDef *t, const Cell *const *cells)
+{
+    GString *sql = g_string_new(NULL), *vals = g_string_new(NULL);
+    LibmsiRecord *params = libmsi_record_new(t->ncols);
+    gboolean ok;
+
+    g_string_printf(sql, "INSERT INTO `%s` (", t->name);
+    for (guint i = 0; i < t->ncols; i++) {
+        g_string_append_printf(sql, "%s`%s`", i ? ", " : "", t->cols[i]);
+        g_string_append(vals, i ? ", ?" : "?");
+        record_set_cell(params, i + 1, cells[i]);
+    }
+    g_string_append_printf(sql, ") VALUES (%s)", vals->str);
+    ok = run_sql(db, sql->str, params);
+    g_object_unref(params);
+    g_string_free(sql, TRUE);
+    g_string_free(vals, TRUE);
+    return ok;
+}
+
+/* Creates table t as its _Columns types define it. */
+static gboolean create_table(LibmsiDatabase *db, const TableDef *t)
+{
+    GString *sql = g_string_new(NULL);
+    gboolean ok = t->ncols > 0;
+    guint nkeys = 0;
+
+    g_string_printf(sql, "CREATE TABLE `%s` (", t->name);
+    for (guint i = 0; ok && i < t->ncols; i++) {
+        if (!(ok = t->cols[i] != NULL))
+            break;
+        if (i)
+            g_string_append(sql, ", ");
+        column_sql(sql, t->cols[i], t->types[i]);
+    }
+    g_string_append(sql, " PRIMARY KEY ");
+    for (guint i = 0; ok && i < t->ncols; i++)
+        if (t->types[i] & MSITYPE_KEY)
+            g_string_append_printf(sql, "%s`%s`", nkeys++ ? ", " : "", t->cols[i]);
+    g_string_append(sql, ")");
+    ok = ok && nkeys > 0 && run_sql(db, sql->str, NULL);
+    g_string_free(sql, TRUE);
+    return ok;
+}
+
 /* Applies one row record: delete, insert, update, or (full rows, binary cells cleared) replace. */
 static gboolean apply_row(LibmsiDatabase *db, const TableDef *t, const Op *op)
 {
-    GString *where = g_string_new(NULL), *sql = g_string_new(NULL), *vals = g_string_new(NULL);
+    GString *where = g_string_new(NULL), *sql = g_string_new(NULL);
     const Cell *use[MAX_COLUMNS];
     Cell cur[MAX_COLUMNS] = { { 0 } };
     LibmsiRecord *params, *rec;
@@ -2070,18 +2118,7 @@ static gboolean apply_row(LibmsiDatabase *db, const TableDef *t, const Op *op)
     } else if (!(op->mask & 1)) {
         goto done;              /* updating a missing row, suppressed */
     }
-    /* insert the whole row */
-    g_string_printf(sql, "INSERT INTO `%s` (", t->name);
-    for (guint i = 0; i < t->ncols; i++) {
-        g_string_append_printf(sql, "%s`%s`", i ? ", " : "", t->cols[i]);
-        g_string_append(vals, i ? ", ?" : "?");
-    }
-    g_string_append_printf(sql, ") VALUES (%s)", vals->str);
-    params = libmsi_record_new(t->ncols);
-    for (guint i = 0; i < t->ncols; i++)
-        record_set_cell(params, i + 1, use[i]);
-    ok = run_sql(db, sql->str, params);
-    g_object_unref(params);
+    ok = insert_row(db, t, use);
 done:
     for (guint i = 0; i < MAX_COLUMNS; i++) {
         g_free(cur[i].s);
@@ -2090,7 +2127,6 @@ done:
     }
     g_string_free(where, TRUE);
     g_string_free(sql, TRUE);
-    g_string_free(vals, TRUE);
     return ok;
 }
 
@@ -2099,7 +2135,6 @@ static gboolean apply_op(LibmsiDatabase *db, GHashTable *tables, const Op *op)
     XTable *xt = g_hash_table_lookup(tables, op->table);
     GString *sql = g_string_new(NULL);
     gboolean ok = TRUE;
-    guint nkeys = 0;
 
     switch (op->kind) {
     case OP_DROP:
@@ -2107,21 +2142,7 @@ static gboolean apply_op(LibmsiDatabase *db, GHashTable *tables, const Op *op)
         ok = run_sql(db, sql->str, NULL);
         break;
     case OP_CREATE:
-        ok = xt && xt->def->ncols > 0;
-        g_string_printf(sql, "CREATE TABLE `%s` (", op->table);
-        for (guint i = 0; ok && i < xt->def->ncols; i++) {
-            if (!(ok = xt->def->cols[i] != NULL))
-                break;
-            if (i)
-                g_string_append(sql, ", ");
-            column_sql(sql, xt->def->cols[i], xt->def->types[i]);
-        }
-        g_string_append(sql, " PRIMARY KEY ");
-        for (guint i = 0; ok && i < xt->def->ncols; i++)
-            if (xt->def->types[i] & MSITYPE_KEY)
-                g_string_append_printf(sql, "%s`%s`", nkeys++ ? ", " : "", xt->def->cols[i]);
-        g_string_append(sql, ")");
-        ok = ok && nkeys > 0 && run_sql(db, sql->str, NULL);
+        ok = xt && create_table(db, xt->def);
         break;
     case OP_ADD_COLUMN:
         g_string_printf(sql, "ALTER TABLE `%s` ADD ", op->table);
@@ -2455,23 +2476,95 @@ done:
 /* ------------------------------------------------------------------ */
 /* Merge                                                               */
 
+/*
+ * Merges the rows (and tables) of merge into db.  Both must define their
+ * common tables alike (else ERROR_DATATYPE_MISMATCH and nothing changes);
+ * a row whose key exists with other data is a conflict: it is counted per
+ * table in szTableName (when given) and the merge answers
+ * ERROR_FUNCTION_FAILED.  Streams outside tables are not copied.
+ * (libmsi_database_merge of libmsi 0.101 crashes on conflicts without a
+ * table name.)
+ */
 static UINT do_DatabaseMerge(MSIHANDLE hDatabase, MSIHANDLE hDatabaseMerge, LPCWSTR szTableName)
 {
     Handle *h = handle_get(hDatabase, H_DATABASE), *m = handle_get(hDatabaseMerge, H_DATABASE);
-    GError *err = NULL;
-    char *table = NULL;
-    gboolean ok;
+    GPtrArray *order = NULL, *merge_order = NULL;
+    GHashTable *schema, *merge_schema;
+    char *error_table = NULL;
+    guint conflicts = 0;        /* tables with conflicts */
+    UINT r = ERROR_SUCCESS;
 
     if (!h || !m)
         return ERROR_INVALID_HANDLE;
-    if (szTableName && !(table = to_utf8(szTableName)))
+    if (szTableName && !(error_table = to_utf8(szTableName)))
         return ERROR_INVALID_PARAMETER;
-    /* conflicting rows: libmsi lists them in szTableName and fails, as Windows does */
-    ok = libmsi_database_merge(h->obj, m->obj, table, &err);
-    g_free(table);
-    if (!ok || err)
-        return map_error(err, ERROR_FUNCTION_FAILED);
-    return ERROR_SUCCESS;
+    schema = read_schema(h->obj, &order);
+    merge_schema = read_schema(m->obj, &merge_order);
+    if (!schema || !merge_schema)
+        r = ERROR_FUNCTION_FAILED;
+    for (guint i = 0; r == ERROR_SUCCESS && i < merge_order->len; i++) {
+        TableDef *mt = g_hash_table_lookup(merge_schema, g_ptr_array_index(merge_order, i));
+        TableDef *t = g_hash_table_lookup(schema, mt->name);
+        if (t && (t->ncols != mt->ncols || !columns_extend(t, mt)))
+            r = ERROR_DATATYPE_MISMATCH;
+    }
+    for (guint i = 0; r == ERROR_SUCCESS && i < merge_order->len; i++) {
+        TableDef *mt = g_hash_table_lookup(merge_schema, g_ptr_array_index(merge_order, i));
+        TableDef *t = g_hash_table_lookup(schema, mt->name);
+        GPtrArray *rows = read_rows(m->obj, mt), *have = t ? read_rows(h->obj, t) : NULL;
+        GHashTable *by_key = g_hash_table_new(g_str_hash, g_str_equal);
+        int count = 0;
+
+        if (!rows || (t && !have) || (!t && !create_table(h->obj, mt)))
+            r = ERROR_FUNCTION_FAILED;
+        for (guint k = 0; have && k < have->len; k++) {
+            Row *row = g_ptr_array_index(have, k);
+            g_hash_table_insert(by_key, row->key, row);
+        }
+        for (guint k = 0; r == ERROR_SUCCESS && k < rows->len; k++) {
+            Row *row = g_ptr_array_index(rows, k), *old = g_hash_table_lookup(by_key, row->key);
+            const Cell *cells[MAX_COLUMNS];
+            gboolean same = TRUE;
+            for (guint c = 0; c < mt->ncols; c++) {
+                cells[c] = &row->cells[c];
+                if (old && !cell_equal(&row->cells[c], &old->cells[c]))
+                    same = FALSE;
+            }
+            if (!old && !insert_row(h->obj, mt, cells))
+                r = ERROR_FUNCTION_FAILED;
+            else if (!same)
+                count++;
+        }
+        if (r == ERROR_SUCCESS && count && error_table) {
+            /* the error table: Table (key), NumRowMergeConflicts */
+            TableDef errors = { error_table, 2, { "Table", "NumRowMergeConflicts" },
+                { MSITYPE_VALID | MSITYPE_STRING | MSITYPE_KEY | 0x0400 | 255, MSITYPE_VALID | 0x0400 | 2 } };
+            Cell cells[2] = { { F_STRING, 0, mt->name, NULL }, { F_INT, count, NULL, NULL } };
+            const Cell *use[2] = { &cells[0], &cells[1] };
+            if ((!conflicts && !g_hash_table_contains(schema, error_table) && !create_table(h->obj, &errors)) ||
+                !insert_row(h->obj, &errors, use))
+                r = ERROR_FUNCTION_FAILED;
+        }
+        if (count)
+            conflicts++;
+        g_hash_table_destroy(by_key);
+        if (rows)
+            g_ptr_array_free(rows, TRUE);
+        if (have)
+            g_ptr_array_free(have, TRUE);
+    }
+    if (r == ERROR_SUCCESS && conflicts)
+        r = ERROR_FUNCTION_FAILED;
+    if (schema) {
+        g_hash_table_destroy(schema);
+        g_ptr_array_free(order, TRUE);
+    }
+    if (merge_schema) {
+        g_hash_table_destroy(merge_schema);
+        g_ptr_array_free(merge_order, TRUE);
+    }
+    g_free(error_table);
+    return r;
 }
 
 /* ------------------------------------------------------------------ */
