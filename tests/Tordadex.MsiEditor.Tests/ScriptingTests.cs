@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Tordadex.MsiEditor.ActiveScripting;
+using Tordadex.MsiEditor.UndoRedo;
 using Xunit;
 
 namespace Tordadex.MsiEditor.Tests
@@ -81,26 +82,40 @@ namespace Tordadex.MsiEditor.Tests
         }
 
         [Fact]
-        public void RunsTheSelectedScriptletWithTheScriptHost()
+        public void RunsTheSelectedScriptletOnThePackageThroughTheScriptHost()
         {
-            string package = TestPackage.Copy();
+            Msi msi = TestPackage.Open(TestPackage.Copy());
             var handler = new ScriptsHandler(TestPackage.NewFolder(), Xsd);
             handler.SelectedScript = new ScriptInfo { Name = "Fix", SubName = "Fix", Body = "Sub Fix\r\nEnd Sub" };
+            int done = 0;
+            msi.ActiveScriptingDone += () => done++;
+            string folder = TestPackage.NewFolder();
+            File.WriteAllText(Path.Combine(folder, "host"), "#!/bin/sh\nmsibuild \"$3\" -q \"UPDATE Property SET Value = 'Scripted' WHERE Property = 'SAMPLEPROPERTY'\"\n");
+            TestPackage.Run("chmod", "+x host", folder);
             try
             {
+                // The stand-in host runs nothing, so nothing changes.
                 ScriptsHandler.Messages.Clear();
                 ScriptsHandler.ScriptHostPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scripthost", "cscript");
-                Assert.True(handler.Run(package));
+                Assert.False(msi.Scripts(handler));
                 Assert.False(ScriptsHandler.HasScriptErrors);
                 Assert.Contains("ran nothing", Assert.Single(ScriptsHandler.Messages).Text);
 
+                // A host that changes the package copy: the change comes back as a transform.
+                ScriptsHandler.ScriptHostPath = Path.Combine(folder, "host");
+                Assert.True(msi.Scripts(handler));
+                Assert.Equal("Scripted", msi.Tables["Property"].Rows.GetByKeys("SAMPLEPROPERTY")["Value"]);
+                Assert.True(Assert.IsType<TransformOperation>(msi.UndoRedoHistory.Operations.Single()).IsASOperation);
+                msi.UndoRedoHistory.Undo();
+                Assert.Equal("Sample value", msi.Tables["Property"].Rows.GetByKeys("SAMPLEPROPERTY")["Value"]);
+
                 // A host that fails is a script error; one that cannot start is a critical error.
                 ScriptsHandler.ScriptHostPath = "false";
-                Assert.False(handler.Run(package));
+                Assert.False(msi.Scripts(handler));
                 Assert.True(ScriptsHandler.HasScriptErrors);
-
                 ScriptsHandler.ScriptHostPath = Path.Combine(TestPackage.NewFolder(), "cscript");
-                Assert.Null(handler.Run(package));
+                Assert.Null(msi.Scripts(handler));
+                Assert.Equal(4, done);
             }
             finally
             {
