@@ -7,7 +7,7 @@ namespace Tordadex.MsiEditor.Wpf.Helpers
     /// <summary>
     /// Helpers for the views: searches of the visual tree and style copies.
     /// </summary>
-    public static class Helper
+    public static partial class Helper
     {
         /// <summary>
         /// Returns the nearest descendant of type T in the visual tree, searching level by level,
