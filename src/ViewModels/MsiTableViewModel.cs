@@ -16,6 +16,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
     using Tordadex.MsiEditor.Lookup;
     using Tordadex.MsiEditor.Lookup.ConfigurationXmlStructure;
     using Tordadex.MsiEditor.UndoRedo;
+    using Tordadex.MsiEditor.Validation;
     using Tordadex.MsiEditor.Wpf.Commands;
     using Tordadex.MsiEditor.Wpf.Configuration;
     using Tordadex.MsiEditor.Wpf.Controls;
@@ -170,7 +171,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         /// </summary>
         public void BuildNewRow()
         {
-            if (this.Table == null)
+            if (!this.CanAddRow())
             {
                 return;
             }
@@ -224,7 +225,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             }
 
             var operation = new DeleteRowOperation(rows);
-            this.Table.UndoRedoHistory.Do(operation);
+            rows[0].Table.UndoRedoHistory.Do(operation);
             operation.Do();
             if (this.Table.DefaultView.Count == 0 && this.HideTableCommand != null)
             {
@@ -244,7 +245,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             }
 
             MsiRow row = this.SelectedRowView.Row;
-            return row.RowState == MsiRowState.Modified && this.SelectedRowView[column.IndexOf].CellState(Validation.StateFlags.Modified);
+            return row.RowState == MsiRowState.Modified && this.SelectedRowView[column.IndexOf].CellState(StateFlags.Modified);
         }
 
         /// <summary>
@@ -397,7 +398,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 return;
             }
 
-            int start = Math.Max(grid.SelectedIndex, 0) + (this.searchPattern.Length == 1 ? 1 : 0);
+            int current = grid.SelectedIndex;
+            int start = current < 0 ? 0 : current + (this.searchPattern.Length == 1 ? 1 : 0);
             for (int offset = 0; offset < count; offset++)
             {
                 var rowView = grid.Items[(start + offset) % count] as MsiRowView;
