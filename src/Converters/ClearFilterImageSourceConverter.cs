@@ -23,7 +23,7 @@ namespace Tordadex.MsiEditor.Wpf.Converters
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // Returns an Image for the clear-filter button; the selected-filter branch and the
-            // default branch both point at FILTEROFF.gif, through different URIs.
+            // default branch both show FILTEROFF.gif.
             var filterItemList = value as FilterItemsList;
             if (filterItemList != null && filterItemList.ItemsSource != null)
             {
@@ -33,13 +33,13 @@ namespace Tordadex.MsiEditor.Wpf.Converters
                 {
                     return new System.Windows.Controls.Image
                     {
-                        Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(Path.Combine(@"", @"Reources/Filters/FILTEROFF.gif")))
+                        Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(@"pack://application:,,,/MSIEditor;component/Resources/Filters/FILTEROFF.gif"))
                     };
                 }
             }
             return new System.Windows.Controls.Image
                        {
-                           Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(@"pack://application:,,,/ApplicationName;Resources/Filters/FILTEROFF.gif"))
+                           Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(@"pack://application:,,,/MSIEditor;component/Resources/Filters/FILTEROFF.gif"))
                        };
         }
 
