@@ -323,6 +323,7 @@ namespace Tordadex.MsiEditor
                     Logger.Log(LogLevel.Error, ex, "Unable to load the tables of '{0}'", this.OriginalMsiFilePath);
                 }
 
+                this.BuildLookups(dispatcher);
                 dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)this.OnLoadedToEnd);
             });
             thread.IsBackground = true;

@@ -1,4 +1,5 @@
 using System;
+using Tordadex.MsiEditor.Lookup.ConfigurationXmlStructure;
 
 namespace Tordadex.MsiEditor
 {
@@ -40,6 +41,20 @@ namespace Tordadex.MsiEditor
         /// Gets the table of the column.
         /// </summary>
         public MsiTable Table { get; internal set; }
+
+        /// <summary>
+        /// Gets the kind of the column in the package's lookup configuration, None when it has
+        /// none.
+        /// </summary>
+        public MsiXmlColumnType LookupType
+        {
+            get
+            {
+                LookupConfig config = this.Table == null ? null : this.Table.Msi.LookupConfig;
+                MsiXmlColumn column = config == null ? null : config[this.Table.TableName, this.ColumnName];
+                return column == null ? MsiXmlColumnType.None : column.ColumnType;
+            }
+        }
 
         /// <summary>
         /// Gets or sets whether the grid shows no editor for this column.

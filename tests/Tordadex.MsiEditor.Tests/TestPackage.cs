@@ -48,11 +48,12 @@ namespace Tordadex.MsiEditor.Tests
         }
 
         /// <summary>
-        /// Opens the package at <paramref name="path"/> as the program does.
+        /// Opens the package at <paramref name="path"/> as the program does, with the program's
+        /// lookup configuration.
         /// </summary>
         public static Msi Open(string path)
         {
-            var msi = new Msi(new UndoRedoHistory(), new LookupConfig());
+            var msi = new Msi(new UndoRedoHistory(), LookupConfig.Deserialize(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LookupConfig.xml")));
             msi.Load(path);
             return msi;
         }

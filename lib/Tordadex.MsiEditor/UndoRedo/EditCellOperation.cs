@@ -16,6 +16,7 @@ namespace Tordadex.MsiEditor.UndoRedo
         public EditCellOperation()
         {
             this.Type = OperationType.UpdateCell;
+            this.NeedToUpdateLookupStorage = true;
         }
 
         public EditCellOperation(MsiRow row, MsiColumn column, object oldValue, object newValue)
@@ -28,7 +29,6 @@ namespace Tordadex.MsiEditor.UndoRedo
             this.OldValue = oldValue;
             this.NewValue = newValue;
             this.Keys = ToText(row.Keys);
-            this.NeedToUpdateLookupStorage = true;
             this.Description = string.Format("{0} [{1}]: '{2}' -> '{3}'", this.TableName, this.ColumnName, oldValue, newValue);
         }
 
@@ -69,7 +69,7 @@ namespace Tordadex.MsiEditor.UndoRedo
             MsiRow target = this.Row(this.Keys);
             this.valuesBefore = (object[])target.Values.Clone();
             this.stateBefore = target.RowState;
-            target.SetValue(target.Table.Columns[this.ColumnName], this.NewValue);
+            this.WithLookupUpdates(() => target.SetValue(target.Table.Columns[this.ColumnName], this.NewValue));
         }
 
         public override void Undo()
@@ -77,12 +77,12 @@ namespace Tordadex.MsiEditor.UndoRedo
             MsiRow target = this.Row(this.KeysAfter());
             if (this.valuesBefore != null)
             {
-                target.SetValues(this.valuesBefore, this.stateBefore);
+                this.WithLookupUpdates(() => target.SetValues(this.valuesBefore, this.stateBefore));
                 this.valuesBefore = null;
             }
             else
             {
-                target.SetValue(target.Table.Columns[this.ColumnName], this.OldValue);
+                this.WithLookupUpdates(() => target.SetValue(target.Table.Columns[this.ColumnName], this.OldValue));
             }
         }
 
@@ -98,6 +98,29 @@ namespace Tordadex.MsiEditor.UndoRedo
             if (target != null)
             {
                 target.UpdateCellState(this.ColumnName, true);
+            }
+        }
+
+        /// <summary>
+        /// Runs the change; without <see cref="NeedToUpdateLookupStorage"/> the lookups keep it
+        /// for a later update.
+        /// </summary>
+        private void WithLookupUpdates(Action change)
+        {
+            if (this.NeedToUpdateLookupStorage)
+            {
+                change();
+                return;
+            }
+
+            this.Msi.SuspendLookupUpdates();
+            try
+            {
+                change();
+            }
+            finally
+            {
+                this.Msi.ResumeLookupUpdates(false);
             }
         }
 

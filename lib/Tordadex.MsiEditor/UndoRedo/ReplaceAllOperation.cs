@@ -17,11 +17,24 @@ namespace Tordadex.MsiEditor.UndoRedo
         {
         }
 
+        public override void Do()
+        {
+            base.Do();
+            this.UpdateLookups();
+        }
+
+        public override void Undo()
+        {
+            base.Undo();
+            this.UpdateLookups();
+        }
+
         /// <summary>
         /// Brings the lookups up to date after the edits, which did not update them one by one.
         /// </summary>
         public void UpdateLookups()
         {
+            this.Msi.FlushLookupUpdates();
             foreach (MsiTable table in this.Operations.Select(operation => this.Msi.Tables[operation.TableName]).Where(table => table != null).Distinct())
             {
                 table.UpdateLayout();

@@ -1,0 +1,36 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace Tordadex.MsiEditor.Lookup.LookupMaps
+{
+    /// <summary>
+    /// The features by key, and the feature tree (features, their components, and under each
+    /// component the tables whose rows belong to it).
+    /// </summary>
+    public class FeatureMap : Dictionary<string, FeatureMapItem>
+    {
+        public ObservableCollection<FeatureTreeItem> FeatureTree { get; internal set; }
+
+        /// <summary>
+        /// Gets the component items whose children changed in place at the last update.
+        /// </summary>
+        public IEnumerable<ComponentTreeItem> UpdatedComponentTreeItems { get; internal set; }
+
+        /// <summary>
+        /// Gets the feature with this key, or null.
+        /// </summary>
+        public new FeatureMapItem this[string key]
+        {
+            get
+            {
+                FeatureMapItem value;
+                return key != null && this.TryGetValue(key, out value) ? value : null;
+            }
+
+            internal set
+            {
+                base[key] = value;
+            }
+        }
+    }
+}
