@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Windows.Threading;
@@ -156,7 +157,7 @@ namespace Tordadex.MsiEditor.Tests
             LookupHelper helper = msi.LookupHelper;
             var updated = new List<string>();
             helper.LookupStorage.OnLookupsUpdate += (sender, e) => updated.Add(e.TableName);
-            System.Collections.ObjectModel.ObservableCollection<string> components = helper.LookupStorage["File", "Component_"];
+            ObservableCollection<string> components = helper.LookupStorage["File", "Component_"];
 
             Assert.Equal(new[] { "MainComponent" }, components);
             Assert.Equal(new[] { "MainFeature" }, helper.LookupStorage[LookupCollectionType.Feature]);
