@@ -49,6 +49,14 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
             LinkedRowsOperations.Run(this.LookupMaps, operations, string.Format("Delete directory '{0}'. Suboperations:", this.FullPathInTree), "Directory", null, TreeItemType.Directory);
         }
 
+        /// <summary>
+        /// Gets the directories of the folder.
+        /// </summary>
+        internal IList<ExpandedDirId> Directories
+        {
+            get { return this.ids; }
+        }
+
         internal void AddDirectory(DirectoryPath directory)
         {
             this.ids.Add(new ExpandedDirId(directory));

@@ -67,11 +67,12 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
         public static List<BaseUndoRedo> DeleteRows(LookupMaps maps, IEnumerable<MsiRow> rows)
         {
             var deleted = new List<MsiRow>();
+            var seen = new HashSet<MsiRow>();
             var queue = new Queue<MsiRow>(rows);
             while (queue.Count > 0)
             {
                 MsiRow row = queue.Dequeue();
-                if (deleted.Contains(row))
+                if (!seen.Add(row))
                 {
                     continue;
                 }

@@ -315,7 +315,7 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
                 .Select(directory => new DirectoryTreeItem(this, directory.MapItemId, null, directory, true)).ToList();
             foreach (DirectoryTreeItem root in roots)
             {
-                placed.Add(root.IdList.Cast<ExpandedDirId>().Single().DirectoryPath);
+                placed.Add(root.Directories[0].DirectoryPath);
                 this.FillDirectoryItem(root, children, placed);
             }
 
@@ -329,9 +329,9 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
         private void FillDirectoryItem(DirectoryTreeItem item, ILookup<string, DirectoryPath> children, HashSet<DirectoryPath> placed)
         {
             var subItems = new List<DirectoryTreeItem>();
-            for (int index = 0; index < item.IdList.Count(); index++)
+            for (int index = 0; index < item.Directories.Count; index++)
             {
-                DirectoryPath directory = ((ExpandedDirId)item.IdList.ElementAt(index)).DirectoryPath;
+                DirectoryPath directory = item.Directories[index].DirectoryPath;
                 directory.FullTreePath = item.FullPathInTree;
                 foreach (DirectoryPath child in children[directory.MapItemId].OrderBy(child => child.MapItemId, StringComparer.OrdinalIgnoreCase))
                 {
