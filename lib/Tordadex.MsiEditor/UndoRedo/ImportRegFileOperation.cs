@@ -183,11 +183,6 @@ namespace Tordadex.MsiEditor.UndoRedo
                 });
                 this.Operations.Clear();
             }
-
-            // LOOKUP-MAPS (left to the lookup maps' work): when not cancelled, Msi.LookupMaps must
-            // take in the added rows here: the Registry rows (RegistryMap, the registry tree), the
-            // new Component rows (ComponentMap) and their FeatureComponents rows (FeatureMap), and
-            // a new Feature row (FeatureMap).
         }
 
         public override void Undo()
@@ -196,9 +191,6 @@ namespace Tordadex.MsiEditor.UndoRedo
             {
                 operation.Undo();
             }
-
-            // LOOKUP-MAPS (left to the lookup maps' work): Msi.LookupMaps must drop the rows taken
-            // out here (RegistryMap, ComponentMap, FeatureMap), as after Do.
         }
 
         internal override void Bind(Msi msi)

@@ -117,10 +117,11 @@ namespace Tordadex.MsiEditor.UndoRedo
         }
 
         /// <summary>
-        /// Brings the lookups of a table the transform changed up to date.
+        /// Brings the lookups and views of a table the transform changed up to date.
         /// </summary>
         public void UpdateLookup(MsiTable table)
         {
+            this.Msi.OnMsiChanged(table, null, null, MsiChangeType.Change);
             table.UpdateLayout();
         }
 
