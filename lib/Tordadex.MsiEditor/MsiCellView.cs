@@ -30,8 +30,16 @@ namespace Tordadex.MsiEditor
             get { return this.RowView.Row[this.Column.IndexOf]; }
             set
             {
-                // An edit of the grid is an operation of the package's history.
+                // An edit of the grid is an operation of the package's history; in a custom table it
+                // is an edit of the real row.
                 MsiRow row = this.RowView.Row;
+                var customTable = row.Table as MsiCustomTable;
+                if (customTable != null)
+                {
+                    customTable.Edit(row, this.Column, value);
+                    return;
+                }
+
                 object newValue = MsiRow.Convert(this.Column, value);
                 if (!Equals(row[this.Column.IndexOf], newValue))
                 {

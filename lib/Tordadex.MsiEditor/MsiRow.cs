@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
+using Tordadex.MsiEditor.Lookup.ConfigurationXmlStructure;
 using Tordadex.MsiEditor.Validation;
 
 namespace Tordadex.MsiEditor
@@ -12,6 +14,7 @@ namespace Tordadex.MsiEditor
     /// </summary>
     public class MsiRow
     {
+        private static readonly Regex FormattedReference = new Regex(@"\[([#!$]?)([A-Za-z_][A-Za-z0-9_.]*)\]");
         private readonly Dictionary<int, StateFlags> cellStates = new Dictionary<int, StateFlags>();
         private readonly Dictionary<int, string> iceMessages = new Dictionary<int, string>();
         private object[] values;
@@ -106,6 +109,110 @@ namespace Tordadex.MsiEditor
         public string GetDictionaryKey()
         {
             return GetDictionaryKey(this.Keys);
+        }
+
+        /// <summary>
+        /// The rows this row refers to: through its foreign-key columns (from the lookup
+        /// configuration) and, with <paramref name="withFormatted"/>, through the references in
+        /// its formatted text ("[#file]", "[!file]", "[$component]", "[PROPERTY]", "[DIRECTORY]").
+        /// </summary>
+        public IEnumerable<MsiRowLink> GetLinkedRows(bool withFormatted)
+        {
+            var links = new List<MsiRowLink>();
+            LookupConfig config = this.Table.Msi.LookupConfig;
+            if (config == null)
+            {
+                return links;
+            }
+
+            foreach (MsiColumn column in this.Table.Columns)
+            {
+                MsiXmlColumn configured = config[this.Table.TableName, column.ColumnName];
+                string value = this.values[column.IndexOf] is DBNull ? null : this.values[column.IndexOf].ToString();
+                if (configured == null || value == null)
+                {
+                    continue;
+                }
+
+                foreach (MsiXmlReference reference in configured.References ?? new List<MsiXmlReference>())
+                {
+                    MsiRow target = this.Table.Msi.LiveRow(reference.Table, value);
+                    if (target != null && target != this)
+                    {
+                        links.Add(new MsiRowLink(target, column.ColumnName, target.Table.KeyColumns[0].ColumnName, false));
+                    }
+                }
+
+                if (withFormatted && configured.ColumnType == MsiXmlColumnType.Formatted)
+                {
+                    foreach (Match reference in FormattedReference.Matches(value))
+                    {
+                        foreach (string tableName in ReferencedTables(reference.Groups[1].Value))
+                        {
+                            MsiRow target = this.Table.Msi.LiveRow(tableName, reference.Groups[2].Value);
+                            if (target != null)
+                            {
+                                links.Add(new MsiRowLink(target, column.ColumnName + ": " + reference.Value, target.Table.KeyColumns[0].ColumnName, true));
+                            }
+                        }
+                    }
+                }
+            }
+
+            return links;
+        }
+
+        /// <summary>
+        /// The rows that refer to this row: through their foreign-key columns and, with
+        /// <paramref name="withFormatted"/>, through references in their formatted text.
+        /// </summary>
+        public IEnumerable<MsiRowLink> GetReverseLinkedRows(bool withFormatted)
+        {
+            var links = new List<MsiRowLink>();
+            LookupConfig config = this.Table.Msi.LookupConfig;
+            if (config == null || this.Table.KeyColumns.Count == 0)
+            {
+                return links;
+            }
+
+            string key = this.values[this.Table.KeyColumns[0].IndexOf].ToString();
+            string keyColumn = this.Table.KeyColumns[0].ColumnName;
+            foreach (MsiXmlColumn configured in config.ColumnsReferring(this.Table.TableName))
+            {
+                MsiTable table = this.Table.Msi.Tables[configured.Table];
+                MsiColumn column = table == null ? null : table.Columns[configured.Name];
+                if (column != null)
+                {
+                    links.AddRange(table.Rows.Where(row => row != this && row.RowState != MsiRowState.Deleted && row[column.IndexOf].ToString() == key)
+                        .Select(row => new MsiRowLink(row, keyColumn, column.ColumnName, false)));
+                }
+            }
+
+            if (withFormatted)
+            {
+                string[] forms = ReferenceForms(this.Table.TableName, key);
+                foreach (MsiXmlColumn configured in forms.Length == 0 ? Enumerable.Empty<MsiXmlColumn>() : config.Columns.Where(candidate => candidate.ColumnType == MsiXmlColumnType.Formatted))
+                {
+                    MsiTable table = this.Table.Msi.Tables[configured.Table];
+                    MsiColumn column = table == null ? null : table.Columns[configured.Name];
+                    if (column == null)
+                    {
+                        continue;
+                    }
+
+                    foreach (MsiRow row in table.Rows.Where(row => row.RowState != MsiRowState.Deleted))
+                    {
+                        string text = row[column.IndexOf] as string;
+                        string form = text == null ? null : forms.FirstOrDefault(text.Contains);
+                        if (form != null)
+                        {
+                            links.Add(new MsiRowLink(row, form, column.ColumnName, true));
+                        }
+                    }
+                }
+            }
+
+            return links;
         }
 
         public void SetDataValidationError(string columnName, bool isError)
@@ -284,6 +391,30 @@ namespace Tordadex.MsiEditor
         internal object[] KeyValues(object[] rowValues)
         {
             return this.Table.KeyColumns.Select(column => rowValues[column.IndexOf]).ToArray();
+        }
+
+        /// <summary>
+        /// The tables a formatted reference with this prefix can name.
+        /// </summary>
+        private static string[] ReferencedTables(string prefix)
+        {
+            return prefix == "#" || prefix == "!" ? new[] { "File" } : prefix == "$" ? new[] { "Component" } : new[] { "Property", "Directory" };
+        }
+
+        /// <summary>
+        /// How formatted text names a row of <paramref name="tableName"/> with key
+        /// <paramref name="key"/>.
+        /// </summary>
+        private static string[] ReferenceForms(string tableName, string key)
+        {
+            switch (tableName)
+            {
+                case "File": return new[] { "[#" + key + "]", "[!" + key + "]" };
+                case "Component": return new[] { "[$" + key + "]" };
+                case "Property":
+                case "Directory": return new[] { "[" + key + "]" };
+                default: return new string[0];
+            }
         }
 
         internal static object Convert(MsiColumn column, object value)

@@ -24,7 +24,7 @@ namespace Tordadex.MsiEditor.Tests
             msi.RegistryMapsUpdated += (sender, e) => raised.Add("Registry");
             msi.ShortcutUpdated += (sender, e) => raised.Add("Shortcut");
             msi.PropertyMapsUpdated += (sender, e) => raised.Add("Property");
-            Load(msi);
+            TestPackage.LoadToEnd(msi);
             LookupMaps maps = msi.LookupMaps;
 
             Assert.True(maps.IsLoaded && msi.LookupHelper.IsLoaded);
@@ -301,20 +301,7 @@ namespace Tordadex.MsiEditor.Tests
 
         private static Msi OpenLoaded()
         {
-            Msi msi = TestPackage.Open(TestPackage.Copy());
-            Load(msi);
-            return msi;
-        }
-
-        /// <summary>
-        /// Reads the rest of the package and builds its lookups, as the program does on open.
-        /// </summary>
-        private static void Load(Msi msi)
-        {
-            var frame = new DispatcherFrame();
-            msi.OnCompletelyLoaded += (sender, e) => frame.Continue = false;
-            msi.LoadToEnd(Dispatcher.CurrentDispatcher);
-            Dispatcher.PushFrame(frame);
+            return TestPackage.OpenLoaded(TestPackage.Copy());
         }
 
         /// <summary>

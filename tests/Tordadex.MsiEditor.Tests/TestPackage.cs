@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Windows.Threading;
 using Tordadex.MsiEditor.Lookup.ConfigurationXmlStructure;
 using Tordadex.MsiEditor.UndoRedo;
 
@@ -55,6 +56,26 @@ namespace Tordadex.MsiEditor.Tests
         {
             var msi = new Msi(new UndoRedoHistory(), LookupConfig.Deserialize(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LookupConfig.xml")));
             msi.Load(path);
+            return msi;
+        }
+
+        /// <summary>
+        /// Opens the package and reads the rest of it and its lookups, as the program does on open.
+        /// </summary>
+        public static Msi OpenLoaded(string path)
+        {
+            return LoadToEnd(Open(path));
+        }
+
+        /// <summary>
+        /// Reads the rest of an open package and its lookups, pumping the dispatcher.
+        /// </summary>
+        public static Msi LoadToEnd(Msi msi)
+        {
+            var frame = new DispatcherFrame();
+            msi.OnCompletelyLoaded += (sender, e) => frame.Continue = false;
+            msi.LoadToEnd(Dispatcher.CurrentDispatcher);
+            Dispatcher.PushFrame(frame);
             return msi;
         }
 
