@@ -46,6 +46,11 @@ namespace Tordadex.MsiEditor
         public event Action<MsiTable, bool> IceValidationErrorChanged;
 
         /// <summary>
+        /// Raised when the rows of the table have been read: the number of rows read.
+        /// </summary>
+        public event Action<MsiTable, int> PriorityStatusChanged;
+
+        /// <summary>
         /// Raised when the grid showing the table must show its rows again.
         /// </summary>
         public event EventHandler Update;
@@ -161,6 +166,11 @@ namespace Tordadex.MsiEditor
             if (this.LoadStatusChanged != null)
             {
                 this.LoadStatusChanged(this, false);
+            }
+
+            if (this.PriorityStatusChanged != null)
+            {
+                this.PriorityStatusChanged(this, this.Rows.Count);
             }
         }
 
