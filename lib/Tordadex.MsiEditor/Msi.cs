@@ -627,6 +627,7 @@ namespace Tordadex.MsiEditor
         private void AcceptChanges()
         {
             this.removedTables.Clear();
+            this.AcceptStreams();
             this.SummaryInformation.AcceptChanges();
             foreach (MsiTable table in this.Tables.Where(table => !table.IsTableloading))
             {

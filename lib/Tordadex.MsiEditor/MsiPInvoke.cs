@@ -22,6 +22,7 @@ namespace Tordadex.MsiEditor
         internal const uint ErrorNoMoreItems = 259;
         internal const uint ErrorNoData = 232;
         internal const uint ErrorFunctionFailed = 1627;
+        internal const uint ErrorFileInvalid = 1006;
         internal const int MsiNullInteger = unchecked((int)0x80000000);
 
         internal static readonly IntPtr MsiDbOpenReadOnly = IntPtr.Zero;
@@ -121,6 +122,19 @@ namespace Tordadex.MsiEditor
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         internal static extern uint MsiDatabaseMergeW(uint hDatabase, uint hDatabaseMerge, string szTableName);
 
+        /// <summary>
+        /// The version and language of a file's version resource; ERROR_FILE_INVALID for a file
+        /// without one.
+        /// </summary>
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiGetFileVersionW(string szFilePath, StringBuilder lpVersionBuf, ref uint pcchVersionBuf, StringBuilder lpLangBuf, ref uint pcchLangBuf);
+
+        /// <summary>
+        /// The 128-bit hash of a file that the MsiFileHash table keeps.
+        /// </summary>
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        internal static extern uint MsiGetFileHashW(string szFilePath, uint dwOptions, ref MsiFileHashInfo pHash);
+
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         internal static extern uint MsiOpenPackageW(string szPackagePath, out uint hProduct);
 
@@ -129,6 +143,19 @@ namespace Tordadex.MsiEditor
 
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         internal static extern uint MsiDoActionW(uint hInstall, string szAction);
+
+        /// <summary>
+        /// MSIFILEHASHINFO: its own size (20) and the four parts of the hash.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
+        internal struct MsiFileHashInfo
+        {
+            public uint dwFileHashInfoSize;
+            public int dwData0;
+            public int dwData1;
+            public int dwData2;
+            public int dwData3;
+        }
 
         /// <summary>
         /// Throws an <see cref="MsiException"/> naming the call when msi.dll answers an error.

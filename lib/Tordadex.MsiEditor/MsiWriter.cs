@@ -44,6 +44,8 @@ namespace Tordadex.MsiEditor
 
                 this.WriteRows(table);
             }
+
+            this.msi.WriteStreams();
         }
 
         private static string ColumnSql(string definition)

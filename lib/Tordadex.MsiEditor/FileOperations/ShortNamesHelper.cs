@@ -17,11 +17,13 @@ namespace Tordadex.MsiEditor.FileOperations
         private static readonly HashSet<string> HandedOut = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Forgets the short names handed out so far (done when an add-files session ends).
+        /// Forgets the short names and the file keys handed out so far (done when an add-files
+        /// session ends).
         /// </summary>
         public static void ResetShortFileNamesCounter()
         {
             HandedOut.Clear();
+            FileInfoContainer.ForgetKeys();
         }
 
         /// <summary>

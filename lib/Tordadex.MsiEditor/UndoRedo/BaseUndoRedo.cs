@@ -20,6 +20,7 @@ namespace Tordadex.MsiEditor.UndoRedo
     [XmlInclude(typeof(PasteTableOperation))]
     [XmlInclude(typeof(TransformOperation))]
     [XmlInclude(typeof(ImportRegFileOperation))]
+    [XmlInclude(typeof(AddFilesOperation))]
     public class BaseUndoRedo
     {
         /// <summary>
