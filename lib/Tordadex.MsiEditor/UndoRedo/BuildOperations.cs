@@ -307,8 +307,8 @@ namespace Tordadex.MsiEditor.UndoRedo
 
         /// <summary>
         /// The medium of the files up to <paramref name="lastSequence"/>: a new one with a new
-        /// embedded cabinet of <paramref name="cabinetFiles"/>, or the chosen one (the first one
-        /// when the package has none) reaching that far.
+        /// embedded cabinet of <paramref name="cabinetFiles"/>, or the chosen one (else the last
+        /// one) reaching that far, or a first one for a package without media.
         /// </summary>
         private void AddMedium(int lastSequence, List<KeyValuePair<string, string>> cabinetFiles)
         {
@@ -327,12 +327,13 @@ namespace Tordadex.MsiEditor.UndoRedo
                 return;
             }
 
-            MsiRow medium = media.FirstOrDefault(row => Convert.ToString(row["DiskId"]) == this.info.SelectedDiskId);
+            MsiRow medium = media.FirstOrDefault(row => Convert.ToString(row["DiskId"]) == this.info.SelectedDiskId)
+                ?? media.OrderByDescending(row => Convert.ToInt32(row["LastSequence"])).FirstOrDefault();
             if (medium != null)
             {
                 this.Edit(medium, "LastSequence", lastSequence);
             }
-            else if (media.Count == 0)
+            else
             {
                 this.NewRow("Media", 1, lastSequence);
             }
