@@ -56,8 +56,9 @@ namespace Tordadex.MsiEditor.FileOperations
         public bool IsCompressed { get; set; }
 
         /// <summary>
-        /// Gets or sets whether the files go into a new cabinet embedded in the package; else a
-        /// compressed file goes into the cabinet of <see cref="SelectedDiskId"/>.
+        /// Gets or sets whether the files go into a new cabinet embedded in the package; else the
+        /// medium of <see cref="SelectedDiskId"/> is made to reach them (its LastSequence; a cabinet
+        /// file outside the package is not rewritten).
         /// </summary>
         public bool IsNewCabRequired { get; set; }
 

@@ -277,7 +277,7 @@ namespace Tordadex.MsiEditor.UndoRedo
                 {
                     MsiRow row = file.ExistingRow;
                     hashRow = this.Rows("MsiFileHash").FirstOrDefault(hash => (string)hash["File_"] == file.KeyName);
-                    object attributes = row["Attributes"] is DBNull ? 0 : (Convert.ToInt32(row["Attributes"]) & ~(FileCompressed | FileNoncompressed)) | compression;
+                    int attributes = (row["Attributes"] is DBNull ? 0 : Convert.ToInt32(row["Attributes"]) & ~(FileCompressed | FileNoncompressed)) | compression;
                     foreach (KeyValuePair<string, object> value in new Dictionary<string, object> { { "Component_", component }, { "FileSize", size }, { "Version", version }, { "Language", language }, { "Attributes", attributes }, { "Sequence", sequence } })
                     {
                         this.Edit(row, value.Key, value.Value);
