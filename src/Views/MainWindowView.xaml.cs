@@ -12,6 +12,11 @@ namespace Tordadex.MsiEditor.Wpf.Views
         public MainWindowView()
         {
             InitializeComponent();
+
+            // The view model's commands take the event arguments: the close can be cancelled, the
+            // drop carries the file names.
+            this.Closing += (sender, e) => (this.DataContext as MainWindowViewModel)?.CloseWindowCommand.Execute(e);
+            this.Drop += (sender, e) => (this.DataContext as MainWindowViewModel)?.DropFileCommand.Execute(e);
         }
 
         private void WindowLoaded(object sender, RoutedEventArgs e)

@@ -1,9 +1,11 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Tordadex.MsiEditor.UndoRedo;
 using Tordadex.MsiEditor.Wpf.Configuration;
+using Tordadex.MsiEditor.Wpf.Controls;
 using Tordadex.MsiEditor.Wpf.ViewModels;
 
 namespace Tordadex.MsiEditor.Wpf.Views
@@ -33,6 +35,23 @@ namespace Tordadex.MsiEditor.Wpf.Views
         public MsiView()
         {
             InitializeComponent();
+
+            // IceValidationResults returns the same list each time, so the results grid re-reads
+            // its items whenever the view model announces that list as changed.
+            this.DataContextChanged += (sender, e) =>
+            {
+                var context = e.NewValue as MsiViewModel;
+                if (context != null)
+                {
+                    context.PropertyChanged += (s, args) =>
+                    {
+                        if (args.PropertyName == "IceValidationResults")
+                        {
+                            this.IceResults.Items.Refresh();
+                        }
+                    };
+                }
+            };
         }
 
         private void ListViewMouseLeftButtonUpOp(object sender, MouseButtonEventArgs e)
@@ -102,6 +121,26 @@ namespace Tordadex.MsiEditor.Wpf.Views
             if (OperationList.SelectedIndex >= 0)
             {
                 OperationList.ScrollIntoView(OperationList.Items[OperationList.SelectedIndex]);
+            }
+        }
+
+        private void IceValidation_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var context = DataContext as MsiViewModel;
+            if (context != null)
+            {
+                // Copying takes the selected results; the view model cannot bind to SelectedItems.
+                context.SelectedResultItems = this.IceResults.SelectedItems.Cast<MsiIceValidationResultExt>().ToList();
+            }
+        }
+
+        private void IceValidation_RowClick(object sender, MouseButtonEventArgs e)
+        {
+            var context = DataContext as MsiViewModel;
+            if (context != null)
+            {
+                // A click on a result shows its table, row and column.
+                context.SelectValidationResultSourceCommand.Execute(((DataGridRow)sender).Item);
             }
         }
 
