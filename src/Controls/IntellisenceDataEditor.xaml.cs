@@ -37,6 +37,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             InitializeComponent();
             this.IntelliSenceText.ApplyTemplate();
             this.IntelliSenseList = this.IntelliSenceText.Template.FindName("IntelliSenseList", this.IntelliSenceText) as IntelliSenseListBox;
+            this.IntelliSenseList.SelectionChanged += this.IntelliSenceListSelectionChanged;
         }
 
         public Thickness CustomMargin
