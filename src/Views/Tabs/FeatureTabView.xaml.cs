@@ -63,5 +63,19 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs
                 item.OnPropertyChanged("Name");
             }
         }
+
+        /// <summary>
+        /// The edit box appears when an item enters rename mode; its text box takes the focus so
+        /// the name can be typed at once.
+        /// </summary>
+        private void EditBox_Loaded(object sender, RoutedEventArgs e)
+        {
+            var textBox = Helper.FindFirstChild<TextBox>((DependencyObject)sender);
+            if (textBox != null)
+            {
+                textBox.Focus();
+                textBox.SelectAll();
+            }
+        }
     }
 }

@@ -1,5 +1,6 @@
 namespace Tordadex.MsiEditor.Wpf.Views.Tabs
 {
+    using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
 
@@ -45,6 +46,20 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs
                 }
                 // Refreshes the shown name whether or not the edit was accepted.
                 item.OnPropertyChanged("Name");
+            }
+        }
+
+        /// <summary>
+        /// The edit box appears when an item enters rename mode; its text box takes the focus so
+        /// the name can be typed at once.
+        /// </summary>
+        private void EditBox_Loaded(object sender, RoutedEventArgs e)
+        {
+            var textBox = Helper.FindFirstChild<TextBox>((DependencyObject)sender);
+            if (textBox != null)
+            {
+                textBox.Focus();
+                textBox.SelectAll();
             }
         }
     }
