@@ -1,7 +1,7 @@
 namespace Tordadex.MsiEditor.Wpf.Views.Tabs
 {
     /// <summary>
-    /// Placeholder so that MainWindowTabControl compiles; the tabs helper's view replaces it.
+    /// The Properties tab: the Property table of the package with its public/private filter.
     /// </summary>
     public partial class PropertiesTabView
     {
