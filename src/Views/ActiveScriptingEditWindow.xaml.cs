@@ -147,6 +147,9 @@ namespace Tordadex.MsiEditor.Wpf.Views
             if (result == true)
             {
                 context.ChangeSelectedScriptletFilePath(saveFileDialog.FileName);
+
+                // ScriptInfo raises no change notification, so the path box is refreshed here.
+                tbPath.GetBindingExpression(TextBox.TextProperty).UpdateTarget();
             }
         }
 

@@ -33,6 +33,12 @@ namespace Tordadex.MsiEditor.Wpf.Views {
             var vm = (Wpf.ViewModels.AddFilesViewModel)this.DataContext;
             // Lets the view model close this window without holding a reference to it.
             vm.WindowClose += (s, e) => this.Close();
+            // The grid's selection goes to SelectionChangedCommand; the component combo boxes in
+            // the rows raise the same routed event, so only the grid's own changes count.
+            this.lvFiles.SelectionChanged += (s, e) => {
+                if (e.OriginalSource == this.lvFiles)
+                    vm.SelectionChangedCommand.Execute(this.lvFiles.SelectedItems);
+            };
         }
 
         protected void SaveStateWindowSizeChanged(object sender, SizeChangedEventArgs e) {

@@ -32,6 +32,15 @@ namespace Tordadex.MsiEditor.Wpf.Views
             Width = 800;
             var vm = (ImportRegFileViewModel)DataContext;
             vm.WindowClose += (s,e) => Close();
+            // The grid's selection goes to GrdSelectionChangedCommand; the component combo boxes
+            // in the rows raise the same routed event, so only the grid's own changes count.
+            dgTable.SelectionChanged += (s, e) =>
+            {
+                if (e.OriginalSource == dgTable)
+                {
+                    vm.GrdSelectionChangedCommand.Execute(dgTable.SelectedItems);
+                }
+            };
             vm.GetWindowSize();
         }
 

@@ -2,6 +2,7 @@ namespace Tordadex.MsiEditor.Wpf.Notifications.NViews
 {
     using System;
     using System.Windows;
+    using System.Windows.Controls;
     using System.Windows.Media;
     using System.Windows.Threading;
 
@@ -74,6 +75,11 @@ namespace Tordadex.MsiEditor.Wpf.Notifications.NViews
 
         private void WindowLoaded(object sender, RoutedEventArgs e)
         {
+            // MessageType and IsLinkShow raise no change notification and are set after the
+            // DataContext, so their bindings are read again now that the model is complete.
+            this.imgIcon.GetBindingExpression(Image.SourceProperty).UpdateTarget();
+            this.tbLink.GetBindingExpression(UIElement.VisibilityProperty).UpdateTarget();
+            this.UpdateLayout();
             this.Place();
             var model = this.DataContext as CommonMessagingModel;
             if (model != null)
