@@ -55,8 +55,9 @@ namespace Tordadex.MsiEditor.Wpf.Views
         private void WindowClosing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // Closing only hides the window and cancels the close, so one instance is reused and
-            // its view model keeps its state.
-            this.Visibility = Visibility.Hidden;
+            // its view model keeps its state. Collapsed is the state the Tools menu command
+            // (MainWindowViewModel.ActiveScriptingForm) looks for to show the window again.
+            this.Visibility = Visibility.Collapsed;
             var context = this.DataContext as ActiveScriptingViewModel;
             if (context != null)
             {
