@@ -130,6 +130,30 @@ namespace Tordadex.MsiEditor
             this.Invalidate();
         }
 
+        /// <summary>
+        /// The filter of a column: an item for each text the column holds, selected where the
+        /// filter selects it. Selecting or clearing items and showing the rows again filters them.
+        /// </summary>
+        public IList<FilterItem> GetFilterItems(string columnName)
+        {
+            MsiColumn column = this.Table.Columns[columnName];
+            List<FilterItem> items;
+            if (!this.filters.TryGetValue(columnName, out items))
+            {
+                this.filters[columnName] = items = new List<FilterItem>();
+            }
+
+            if (column != null)
+            {
+                items.AddRange(this.Table.Rows.ToList().Select(row => row[column.IndexOf].ToString()).Distinct()
+                    .Where(text => items.All(item => item.Text != text)).Select(text => new FilterItem(text, FilterItemType.TextItem)).ToList());
+                items.Sort((left, right) => string.Compare(left.Text, right.Text, StringComparison.CurrentCultureIgnoreCase));
+            }
+
+            this.Invalidate();
+            return items;
+        }
+
         public void RemoveFilters()
         {
             this.filters = new Dictionary<string, List<FilterItem>>();

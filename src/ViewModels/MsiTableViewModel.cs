@@ -599,6 +599,52 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             view.CustomSort = Comparer<object>.Create((x, y) => sign * string.Compare(targetPath(x), targetPath(y), StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>
+        /// Sorts the grid by a column (the column header menu).
+        /// </summary>
+        public void SortColumn(DataGridColumn column, ListSortDirection direction)
+        {
+            var view = CollectionViewSource.GetDefaultView(this.Table.DefaultView) as ListCollectionView;
+            if (view == null || column == null || string.IsNullOrEmpty(column.SortMemberPath))
+            {
+                return;
+            }
+
+            view.CustomSort = null;
+            view.SortDescriptions.Clear();
+            view.SortDescriptions.Add(new SortDescription(column.SortMemberPath, direction));
+            column.SortDirection = direction;
+        }
+
+        /// <summary>
+        /// Shows a column's numbers in hexadecimal or decimal (the column header menu).
+        /// </summary>
+        public void ShowHex(DataGridColumn column, bool showHex)
+        {
+            MsiColumn msiColumn = column == null ? null : this.Table.Columns[column.Header.ToString()];
+            if (msiColumn != null)
+            {
+                msiColumn.ShowHex = showHex;
+                this.Table.UpdateLayout();
+            }
+        }
+
+        /// <summary>
+        /// Takes a column's filter off (the column header menu).
+        /// </summary>
+        public void ClearFilter(DataGridColumn column)
+        {
+            if (column != null)
+            {
+                foreach (FilterItem item in this.Table.DefaultView.GetFilterItems(column.Header.ToString()))
+                {
+                    item.IsSelected = false;
+                }
+
+                this.Table.UpdateLayout();
+            }
+        }
+
         private void OnRefresh()
         {
             if (this.Refresh != null)

@@ -614,6 +614,35 @@ namespace Tordadex.MsiEditor.Wpf.Views
         private void FiltersViewClick(object sender, RoutedEventArgs e)
         {
             var c = sender as FiltersView;
+            var item = e.OriginalSource as MenuItem;
+            var viewModel = this.DataContext as MsiTableViewModel;
+            if (c != null && item != null && viewModel != null)
+            {
+                // The entry clicked tells the action: a filter value is selected or cleared, the
+                // fixed entries act on the column.
+                var column = c.DataContext as DataGridColumn;
+                var filter = item.DataContext as FilterItem;
+                if (filter != null)
+                {
+                    filter.IsSelected = !filter.IsSelected;
+                    viewModel.Table.UpdateLayout();
+                    c.FiltersList.Items.Refresh();
+                }
+                else if (item.Name == "SortAscending" || item.Name == "SortDescending")
+                {
+                    viewModel.SortColumn(column, item.Name == "SortAscending" ? ListSortDirection.Ascending : ListSortDirection.Descending);
+                }
+                else if (item.Name == "ShowDec" || item.Name == "ShowHex")
+                {
+                    viewModel.ShowHex(column, item.Name == "ShowHex");
+                }
+                else if (item.Name == "ClearFilter")
+                {
+                    viewModel.ClearFilter(column);
+                    c.FiltersList.Items.Refresh();
+                }
+            }
+
             if (c != null)
             {
                 var popup = GetParent<Popup>(c) as Popup;
@@ -623,6 +652,20 @@ namespace Tordadex.MsiEditor.Wpf.Views
                 {
                     popup.IsOpen = false;
                 }
+            }
+        }
+
+        /// <summary>
+        /// Fills the column's menu with the column's filter values when it opens.
+        /// </summary>
+        private void PopupOpened(object sender, EventArgs e)
+        {
+            var filters = ((Popup)sender).Child as FiltersView;
+            var column = filters == null ? null : filters.DataContext as DataGridColumn;
+            var viewModel = this.DataContext as MsiTableViewModel;
+            if (column != null && viewModel != null && viewModel.Table != null)
+            {
+                filters.FiltersList.ItemsSource = viewModel.Table.DefaultView.GetFilterItems(column.Header.ToString());
             }
         }
 

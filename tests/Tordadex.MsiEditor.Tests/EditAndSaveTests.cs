@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Tordadex.MsiEditor.Exceptions;
@@ -140,6 +141,16 @@ namespace Tordadex.MsiEditor.Tests
             Assert.False(property.IsFiltered);
             view.ApplyFiltersCheckedByUser();
             Assert.Equal(1, view.Count);
+            view.RemoveFilters();
+
+            // The column header menu lists each value of a column; selecting one filters by it.
+            IList<FilterItem> values = view.GetFilterItems("Property");
+            Assert.Equal(all, values.Count);
+            values.Single(item => item.Text == "Manufacturer").IsSelected = true;
+            property.UpdateLayout();
+            Assert.Equal("Manufacturer", ((MsiRowView)view[0]).Row["Property"]);
+            Assert.Equal(1, view.Count);
+            Assert.Same(values, view.GetFilterItems("Property"));
             view.RemoveFilters();
 
             MsiRowView last = (MsiRowView)view[all - 1];

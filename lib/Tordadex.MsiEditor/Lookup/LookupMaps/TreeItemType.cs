@@ -2,8 +2,9 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
 {
     /// <summary>
     /// The kinds of items in the editor's trees. The trees built from a package use Directory,
-    /// Feature, Component, ComponentChild and Registry; the views also know a component group and
-    /// a root item.
+    /// Feature, Component, ComponentChild and Registry; the views also know a root item. A
+    /// component's child (the rows of one table linked to the component) is also called a
+    /// component group.
     /// </summary>
     public enum TreeItemType
     {
@@ -11,7 +12,7 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
         Feature,
         Component,
         ComponentChild,
-        ComponentGroup,
+        ComponentGroup = ComponentChild,
         Registry,
         IROOT
     }
