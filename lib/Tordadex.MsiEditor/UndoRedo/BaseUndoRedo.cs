@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
 
@@ -75,6 +76,28 @@ namespace Tordadex.MsiEditor.UndoRedo
         /// </summary>
         internal virtual void Mark()
         {
+        }
+
+        /// <summary>
+        /// Binds the sub-operations of an operation made of several.
+        /// </summary>
+        protected static void BindAll(IEnumerable<BaseUndoRedo> operations, Msi msi)
+        {
+            foreach (BaseUndoRedo operation in operations)
+            {
+                operation.Bind(msi);
+            }
+        }
+
+        /// <summary>
+        /// Marks the cells the sub-operations of an operation made of several changed.
+        /// </summary>
+        protected static void MarkAll(IEnumerable<BaseUndoRedo> operations)
+        {
+            foreach (BaseUndoRedo operation in operations)
+            {
+                operation.Mark();
+            }
         }
 
         /// <summary>

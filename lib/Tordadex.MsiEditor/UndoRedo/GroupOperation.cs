@@ -94,18 +94,12 @@ namespace Tordadex.MsiEditor.UndoRedo
         internal override void Bind(Msi msi)
         {
             base.Bind(msi);
-            foreach (BaseUndoRedo operation in this.Operations)
-            {
-                operation.Bind(msi);
-            }
+            BindAll(this.Operations, msi);
         }
 
         internal override void Mark()
         {
-            foreach (BaseUndoRedo operation in this.Operations)
-            {
-                operation.Mark();
-            }
+            MarkAll(this.Operations);
         }
 
         /// <summary>
