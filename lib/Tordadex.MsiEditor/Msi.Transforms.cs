@@ -96,10 +96,13 @@ namespace Tordadex.MsiEditor
         /// </summary>
         public void NeedReloadMsi()
         {
-            if (this.NeedReopenMsi != null)
+            this.OnDispatcher(() =>
             {
-                this.NeedReopenMsi(this);
-            }
+                if (this.NeedReopenMsi != null)
+                {
+                    this.NeedReopenMsi(this);
+                }
+            });
         }
 
         /// <summary>
@@ -112,6 +115,11 @@ namespace Tordadex.MsiEditor
             this.SetCurrentTransform(null);
             this.IsAlredyComparedMsi = false;
             this.Load(this.OriginalMsiFilePath);
+            foreach (BaseUndoRedo operation in this.UndoRedoHistory.Operations)
+            {
+                operation.Bind(this);
+            }
+
             if (this.dispatcher != null)
             {
                 this.LoadToEnd(this.dispatcher);
@@ -180,10 +188,20 @@ namespace Tordadex.MsiEditor
 
             this.IsEmptyComparation = operations.Count == 0;
             this.OnMsiChanged(null, null, null, MsiChangeType.TransformApplied);
-            if (this.ComparingFinished != null)
+
+            // The views wait for the end of a comparison as for the end of an opening.
+            this.OnDispatcher(() =>
             {
-                this.ComparingFinished(true);
-            }
+                if (this.ComparingFinished != null)
+                {
+                    this.ComparingFinished(true);
+                }
+
+                if (this.ResetCursorEvent != null)
+                {
+                    this.ResetCursorEvent();
+                }
+            });
         }
 
         /// <summary>
@@ -199,10 +217,13 @@ namespace Tordadex.MsiEditor
 
         internal void OnNeedReopenMsiMst()
         {
-            if (this.NeedReopenMsiMst != null)
+            this.OnDispatcher(() =>
             {
-                this.NeedReopenMsiMst(this);
-            }
+                if (this.NeedReopenMsiMst != null)
+                {
+                    this.NeedReopenMsiMst(this);
+                }
+            });
         }
 
         /// <summary>
@@ -266,7 +287,15 @@ namespace Tordadex.MsiEditor
         internal Msi OpenTransformed(string transformPath)
         {
             string copy = this.NewTempFile(".msi");
-            this.WriteCopy(copy);
+            try
+            {
+                this.WriteCopy(copy);
+            }
+            catch (MsiException ex)
+            {
+                throw new MsiApplyTransformException(string.Format("The package could not be copied to apply '{0}'.", transformPath), ex);
+            }
+
             lock (this.SyncRoot)
             {
                 uint handle;

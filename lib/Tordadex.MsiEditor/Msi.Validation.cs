@@ -39,6 +39,12 @@ namespace Tordadex.MsiEditor
         public void Validate(string cubPath)
         {
             this.IsValidating = true;
+            this.UnsetValidationResults();
+            lock (this.iceValidationResults)
+            {
+                this.iceValidationResults.Clear();
+            }
+
             var thread = new Thread(() =>
             {
                 try

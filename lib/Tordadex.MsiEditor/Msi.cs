@@ -217,6 +217,8 @@ namespace Tordadex.MsiEditor
             {
                 table.Load();
             }
+
+            this.KeepSelectedTable();
         }
 
         /// <summary>
@@ -234,7 +236,13 @@ namespace Tordadex.MsiEditor
                 {
                     if (this.IsReadOnlyMode)
                     {
-                        throw new MsiOriginalFileIOException(string.Format("The package '{0}' was opened read-only.", target));
+                        if (path == null)
+                        {
+                            throw new MsiOriginalFileIOException(string.Format("The package '{0}' was opened read-only.", target));
+                        }
+
+                        // The file named to write was opened read-only: it is overwritten anyway.
+                        this.OpenForWriting(target);
                     }
                 }
                 else
@@ -242,15 +250,22 @@ namespace Tordadex.MsiEditor
                     this.SwitchTo(target);
                 }
 
-                new MsiWriter(this).Write(this.removedTables);
-                this.SummaryInformation.Write(this.database);
-                uint result = MsiPInvoke.MsiDatabaseCommit(this.database);
-                if (result != MsiPInvoke.ErrorSuccess)
+                try
                 {
-                    throw new MsiOriginalFileIOException(string.Format("The package '{0}' could not be written (error {1}).", target, result));
+                    new MsiWriter(this).Write(this.removedTables);
+                    this.SummaryInformation.Write(this.database);
+                    MsiPInvoke.Check(MsiPInvoke.MsiDatabaseCommit(this.database), "MsiDatabaseCommit");
+                }
+                catch (MsiException ex)
+                {
+                    // What was written is dropped with the handle; the changes stay in memory.
+                    this.OpenForWriting(this.OriginalMsiFilePath);
+                    throw new MsiOriginalFileIOException(string.Format("The package '{0}' could not be written.", target), ex);
                 }
 
                 this.AcceptChanges();
+                this.UndoRedoHistory.ReloadZeroIndex();
+                this.UndoRedoHistory.PackageCode = this.PackageCode;
             }
         }
 
@@ -370,6 +385,22 @@ namespace Tordadex.MsiEditor
             }
         }
 
+        /// <summary>
+        /// Runs <paramref name="action"/> on the thread of the dispatcher the package loads with,
+        /// or here when it has none.
+        /// </summary>
+        internal void OnDispatcher(Action action)
+        {
+            if (this.dispatcher == null || this.dispatcher.CheckAccess())
+            {
+                action();
+            }
+            else
+            {
+                this.dispatcher.BeginInvoke(DispatcherPriority.Normal, action);
+            }
+        }
+
         public void OnTableListChanged(TableListChangedEventArgs e)
         {
             if (this.TableListChanged != null)
@@ -395,6 +426,7 @@ namespace Tordadex.MsiEditor
             this.Tables.Add(table);
             table.TableState = table.IsInDatabase ? MsiTableState.NotChanged : MsiTableState.New;
             this.OnTableStateChanged(table, MsiTableState.New);
+            this.OnDispatcher(() => this.OnTableListChanged(new TableListChangedEventArgs(table, null, null, TableListChangeType.Add)));
             this.OnMsiChanged(table, null, null, MsiChangeType.Change);
         }
 
@@ -409,8 +441,20 @@ namespace Tordadex.MsiEditor
                 this.removedTables.Add(table);
             }
 
+            this.KeepSelectedTable();
             this.OnTableStateChanged(table, MsiTableState.Removed);
             this.OnMsiChanged(table, null, null, MsiChangeType.TableDelete);
+        }
+
+        /// <summary>
+        /// A table of the package stays selected: the first by name when the selected one is gone.
+        /// </summary>
+        private void KeepSelectedTable()
+        {
+            if (this.Tables[this.SelectedTable] == null)
+            {
+                this.SelectedTable = this.Tables.Select(table => table.TableName).OrderBy(name => name, StringComparer.CurrentCulture).FirstOrDefault();
+            }
         }
 
         /// <summary>
@@ -597,15 +641,31 @@ namespace Tordadex.MsiEditor
         /// </summary>
         private void SwitchTo(string target)
         {
-            uint handle;
             try
             {
                 File.Copy(this.OriginalMsiFilePath, target, true);
-                File.SetAttributes(target, File.GetAttributes(target) & ~FileAttributes.ReadOnly);
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is NotSupportedException)
             {
                 throw new MsiOriginalFileIOException(string.Format("The package could not be written to '{0}'.", target), ex);
+            }
+
+            this.OpenForWriting(target);
+        }
+
+        /// <summary>
+        /// Opens <paramref name="target"/> (made writable) for writing in place of the present handle.
+        /// </summary>
+        private void OpenForWriting(string target)
+        {
+            uint handle;
+            try
+            {
+                File.SetAttributes(target, File.GetAttributes(target) & ~FileAttributes.ReadOnly);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                throw new MsiOriginalFileIOException(string.Format("The package '{0}' cannot be written.", target), ex);
             }
 
             uint result = MsiPInvoke.MsiOpenDatabaseW(target, MsiPInvoke.MsiDbOpenTransact, out handle);
@@ -700,6 +760,7 @@ namespace Tordadex.MsiEditor
         private void OnLoadedToEnd()
         {
             this.IsLoading = false;
+            this.OnRefreshTables();
             if (this.OnCompletelyLoaded != null)
             {
                 this.OnCompletelyLoaded(this, EventArgs.Empty);

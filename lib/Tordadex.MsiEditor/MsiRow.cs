@@ -324,6 +324,10 @@ namespace Tordadex.MsiEditor
             if (this.originalValues != null)
             {
                 this.SetCellState(index, StateFlags.Modified, !Equals(this.originalValues[index], value));
+                if (this.RowState == MsiRowState.Modified && this.values.SequenceEqual(this.originalValues))
+                {
+                    this.AcceptChanges();
+                }
             }
 
             if (this.IsAttached)
@@ -422,6 +426,11 @@ namespace Tordadex.MsiEditor
             if (value == null || value is DBNull || (value is string && (string)value == string.Empty))
             {
                 return DBNull.Value;
+            }
+
+            if (column.DataType == typeof(MsiBinary) && !(value is MsiBinary))
+            {
+                throw new FormatException(string.Format("The column {0} holds binary data, not text.", column.ColumnName));
             }
 
             if (column.DataType == typeof(short) && !(value is short))

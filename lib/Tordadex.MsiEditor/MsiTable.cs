@@ -172,6 +172,11 @@ namespace Tordadex.MsiEditor
             {
                 this.PriorityStatusChanged(this, this.Rows.Count);
             }
+
+            if (this.Update != null)
+            {
+                this.Update(this, EventArgs.Empty);
+            }
         }
 
         /// <summary>
@@ -287,7 +292,17 @@ namespace Tordadex.MsiEditor
                 this.Msi.OnTableStateChanged(this, MsiTableState.Changed);
             }
 
+            else if (this.TableState == MsiTableState.Changed && row.RowState == MsiRowState.NotChanged && this.Rows.All(other => other.RowState == MsiRowState.NotChanged))
+            {
+                this.TableState = MsiTableState.NotChanged;
+            }
+
             this.Msi.OnMsiChanged(this, row, column, changeType);
+            if (!(this is MsiCustomTable))
+            {
+                this.Msi.OnDispatcher(() => this.Msi.OnTableListChanged(new TableListChangedEventArgs(this, row, column == null ? null : column.ColumnName, TableListChangeType.Update)));
+            }
+
             if (this.Update != null)
             {
                 this.Update(this, EventArgs.Empty);

@@ -60,6 +60,10 @@ namespace Tordadex.MsiEditor
                     errorMessage = string.Format("The value is out of the range of {0}.", columnType == typeof(short) ? "a short integer" : "an integer");
                 }
             }
+            else if (columnType == typeof(MsiBinary) && text.Length > 0 && !(value is MsiBinary))
+            {
+                errorMessage = "The column holds binary data: load it from a file.";
+            }
             else if (columnType == typeof(string) && size > 0 && text.Length > size)
             {
                 errorMessage = string.Format("The value is longer than {0} characters.", size);

@@ -164,9 +164,12 @@ namespace Tordadex.MsiEditor.Tests
         [Fact]
         public void RefusesToSaveWhereTheFileCannotBeWritten()
         {
-            Msi msi = TestPackage.Open(TestPackage.Copy());
+            string path = TestPackage.Copy();
+            Msi msi = TestPackage.Open(path);
             msi.SummaryInformation.Title = "Changed";
             Assert.Throws<MsiOriginalFileIOException>(() => msi.Save(Path.Combine(TestPackage.NewFolder(), "missing", "copy.msi")));
+            msi.Save(null);
+            Assert.Equal("Changed", TestPackage.Open(path).SummaryInformation.Title);
 
             string readOnly = TestPackage.Copy();
             File.SetAttributes(readOnly, FileAttributes.ReadOnly);
@@ -195,6 +198,10 @@ namespace Tordadex.MsiEditor.Tests
             Assert.Null(msi.Tables["Registry"].Rows.GetByKeys("SampleRegistry"));
             Assert.Equal("Registry", changedBy.ColumnName);
             Assert.Throws<FormatException>(() => rowView["Root"].Value = "not a number");
+            rowView["Root"].Value = "2";
+            rowView["Registry"].Value = "SampleRegistry";
+            Assert.Equal(MsiRowState.NotChanged, rowView.RowState);
+            Assert.False(rowView["Root"].CellState(StateFlags.Modified));
 
             row.SetDataValidationError("Key", true);
             row.SetIceValidationWarning("Name", true);

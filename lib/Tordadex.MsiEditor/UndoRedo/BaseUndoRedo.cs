@@ -119,7 +119,13 @@ namespace Tordadex.MsiEditor.UndoRedo
         protected MsiRow FindRow(string tableName, string[] keys)
         {
             MsiTable table = this.Msi.Tables[tableName];
-            return table == null ? null : table.Rows.GetByKeys(MsiRow.GetDictionaryKey(keys.Select(key => (object)key ?? string.Empty).ToArray()));
+            if (table == null)
+            {
+                return null;
+            }
+
+            table.Load();
+            return table.Rows.GetByKeys(MsiRow.GetDictionaryKey(keys.Select(key => (object)key ?? string.Empty).ToArray()));
         }
     }
 }

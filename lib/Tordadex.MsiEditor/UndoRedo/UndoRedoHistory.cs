@@ -310,6 +310,11 @@ namespace Tordadex.MsiEditor.UndoRedo
 
         private void MoveTo(int target)
         {
+            if (this.CurrentIndex == target)
+            {
+                return;
+            }
+
             while (this.CurrentIndex > target)
             {
                 this.Operations[--this.CurrentIndex].Undo();
