@@ -97,30 +97,32 @@ namespace Tordadex.MsiEditor
         }
 
         /// <summary>
-        /// Changes from now on are kept until <see cref="ResumeLookupUpdates"/>.
+        /// Runs a change while the lookups keep what it changes; with <paramref name="update"/>
+        /// the changes kept are followed once the last suspension ends, else they wait for the
+        /// next update.
         /// </summary>
-        internal void SuspendLookupUpdates()
+        internal void SuspendLookupUpdatesDuring(Action change, bool update)
         {
             lock (this.pendingLookupTables)
             {
                 this.lookupSuspendCount++;
             }
-        }
 
-        /// <summary>
-        /// Ends a <see cref="SuspendLookupUpdates"/>; with <paramref name="update"/> the changes kept
-        /// are followed once the last suspension ends, else they wait for the next update.
-        /// </summary>
-        internal void ResumeLookupUpdates(bool update)
-        {
-            lock (this.pendingLookupTables)
+            try
             {
-                this.lookupSuspendCount--;
+                change();
             }
-
-            if (update)
+            finally
             {
-                this.FlushLookupUpdates();
+                lock (this.pendingLookupTables)
+                {
+                    this.lookupSuspendCount--;
+                }
+
+                if (update)
+                {
+                    this.FlushLookupUpdates();
+                }
             }
         }
 

@@ -1150,6 +1150,29 @@ static void row_free(gpointer p)
     g_free(row);
 }
 
+/* Cells of a fetched row (strings and streams owned). */
+static void record_cells(LibmsiRecord *rec, const TableDef *t, Cell *cells)
+{
+    for (guint i = 0; i < t->ncols; i++) {
+        Cell *c = &cells[i];
+        GInputStream *in;
+        if (libmsi_record_is_null(rec, i + 1))
+            continue;
+        if (COL_IS_BINARY(t->types[i])) {
+            if ((in = libmsi_record_get_stream(rec, i + 1)) && (c->b = read_all(in)))
+                c->kind = F_STREAM;
+            if (in)
+                g_object_unref(in);
+        } else if (t->types[i] & MSITYPE_STRING) {
+            c->kind = F_STRING;
+            c->s = libmsi_record_get_string(rec, i + 1);
+        } else {
+            c->kind = F_INT;
+            c->i = libmsi_record_get_int(rec, i + 1);
+        }
+    }
+}
+
 /* All rows of table t (MAX_COLUMNS cells each, unused ones null); NULL on failure. */
 static GPtrArray *read_rows(LibmsiDatabase *db, const TableDef *t)
 {
@@ -1165,24 +1188,7 @@ static GPtrArray *read_rows(LibmsiDatabase *db, const TableDef *t)
     while ((rec = query_next(q))) {
         Row *row = g_new0(Row, 1);
         row->cells = g_new0(Cell, MAX_COLUMNS);
-        for (guint i = 0; i < t->ncols; i++) {
-            Cell *c = &row->cells[i];
-            GInputStream *in;
-            if (libmsi_record_is_null(rec, i + 1))
-                continue;
-            if (COL_IS_BINARY(t->types[i])) {
-                if ((in = libmsi_record_get_stream(rec, i + 1)) && (c->b = read_all(in)))
-                    c->kind = F_STREAM;
-                if (in)
-                    g_object_unref(in);
-            } else if (t->types[i] & MSITYPE_STRING) {
-                c->kind = F_STRING;
-                c->s = libmsi_record_get_string(rec, i + 1);
-            } else {
-                c->kind = F_INT;
-                c->i = libmsi_record_get_int(rec, i + 1);
-            }
-        }
+        record_cells(rec, t, row->cells);
         row->key = row_key(t, row->cells);
         g_ptr_array_add(rows, row);
         g_object_unref(rec);
@@ -1971,29 +1977,6 @@ static void record_set_cell(LibmsiRecord *rec, guint field, const Cell *c)
         break;
     default:
         break;
-    }
-}
-
-/* Cells of a fetched row (strings and streams owned). */
-static void record_cells(LibmsiRecord *rec, const TableDef *t, Cell *cells)
-{
-    for (guint i = 0; i < t->ncols; i++) {
-        Cell *c = &cells[i];
-        GInputStream *in;
-        if (libmsi_record_is_null(rec, i + 1))
-            continue;
-        if (COL_IS_BINARY(t->types[i])) {
-            if ((in = libmsi_record_get_stream(rec, i + 1)) && (c->b = read_all(in)))
-                c->kind = F_STREAM;
-            if (in)
-                g_object_unref(in);
-        } else if (t->types[i] & MSITYPE_STRING) {
-            c->kind = F_STRING;
-            c->s = libmsi_record_get_string(rec, i + 1);
-        } else {
-            c->kind = F_INT;
-            c->i = libmsi_record_get_int(rec, i + 1);
-        }
     }
 }
 

@@ -71,7 +71,7 @@ namespace Tordadex.MsiEditor.UndoRedo
                 this.WriteCabinet();
             }
 
-            this.AsOneChange(() =>
+            this.Msi.SuspendLookupUpdatesDuring(() =>
             {
                 if (!this.isBuilt && this.newRows != null)
                 {
@@ -84,7 +84,7 @@ namespace Tordadex.MsiEditor.UndoRedo
                         operation.Do();
                     }
                 }
-            });
+            }, true);
 
             if (this.CabinetName != null && File.Exists(this.CabinetFile))
             {
@@ -94,13 +94,13 @@ namespace Tordadex.MsiEditor.UndoRedo
 
         public override void Undo()
         {
-            this.AsOneChange(() =>
+            this.Msi.SuspendLookupUpdatesDuring(() =>
             {
                 foreach (BaseUndoRedo operation in Enumerable.Reverse(this.Operations))
                 {
                     operation.Undo();
                 }
-            });
+            }, true);
 
             if (this.CabinetName != null)
             {
@@ -194,22 +194,6 @@ namespace Tordadex.MsiEditor.UndoRedo
             }
 
             this.isBuilt = true;
-        }
-
-        /// <summary>
-        /// Runs a change with the lookups following it once, at the end.
-        /// </summary>
-        private void AsOneChange(Action change)
-        {
-            this.Msi.SuspendLookupUpdates();
-            try
-            {
-                change();
-            }
-            finally
-            {
-                this.Msi.ResumeLookupUpdates(true);
-            }
         }
     }
 }

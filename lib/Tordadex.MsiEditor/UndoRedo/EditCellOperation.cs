@@ -113,15 +113,7 @@ namespace Tordadex.MsiEditor.UndoRedo
                 return;
             }
 
-            this.Msi.SuspendLookupUpdates();
-            try
-            {
-                change();
-            }
-            finally
-            {
-                this.Msi.ResumeLookupUpdates(false);
-            }
+            this.Msi.SuspendLookupUpdatesDuring(change, false);
         }
 
         private MsiRow Row(string[] keys)

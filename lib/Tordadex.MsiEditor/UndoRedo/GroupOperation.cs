@@ -113,15 +113,7 @@ namespace Tordadex.MsiEditor.UndoRedo
                 return;
             }
 
-            this.Msi.SuspendLookupUpdates();
-            try
-            {
-                change();
-            }
-            finally
-            {
-                this.Msi.ResumeLookupUpdates(true);
-            }
+            this.Msi.SuspendLookupUpdatesDuring(change, true);
         }
 
         private void SelectTreeItem()
