@@ -38,7 +38,6 @@ namespace Tordadex.MsiEditor.Wpf
             // window's "open log" command lists.
             Logger.Log(LogLevel.Info, "MSI Editor starts");
 
-            TranslationManager.Instance.TranslationProvider = new ResxTranslationProvider("Tordadex.MsiEditor.Wpf.Resources.Translations", typeof(App).Assembly);
             TranslationManager.Instance.CurrentLanguage = new CultureInfo(GeneralConfig.CurentUICulture);
 
             // The resources of App.xaml are loaded by now; the highlighting settings replace some.

@@ -206,42 +206,32 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             control.WarningToolTip = string.Empty;
             control.ErrorToolTip = string.Empty;
 
-            if (control.WarningValidationRules != null)
+            ValidationResult warningResult = FirstFailure(control.WarningValidationRules, control.MainText);
+            if (warningResult != null)
             {
-                ValidationResult warningResult = control.WarningValidationRules
-                    .Select(rule => rule.Validate(control.MainText, CultureInfo.CurrentCulture))
-                    .FirstOrDefault(result => !result.IsValid);
-                if (warningResult != null)
-                {
-                    control.HasWarning = true;
-                    control.WarningToolTip = warningResult.ErrorContent == null ? string.Empty : warningResult.ErrorContent.ToString();
-                }
+                control.HasWarning = true;
+                control.WarningToolTip = warningResult.ErrorContent == null ? string.Empty : warningResult.ErrorContent.ToString();
             }
 
-            if (control.ErrorValidationRules != null)
+            ValidationResult errorResult = FirstFailure(control.ErrorValidationRules, control.MainText);
+            if (errorResult != null)
             {
-                ValidationResult errorResult = control.ErrorValidationRules
-                    .Select(rule => rule.Validate(control.MainText, CultureInfo.CurrentCulture))
-                    .FirstOrDefault(result => !result.IsValid);
-                if (errorResult != null)
-                {
-                    control.HasError = true;
-                    control.ErrorToolTip = errorResult.ErrorContent == null ? string.Empty : errorResult.ErrorContent.ToString();
-                }
+                control.HasError = true;
+                control.ErrorToolTip = errorResult.ErrorContent == null ? string.Empty : errorResult.ErrorContent.ToString();
             }
+        }
+
+        /// <summary>
+        /// The first rule that fails, or null; later rules do not run.
+        /// </summary>
+        private static ValidationResult FirstFailure(Collection<ValidationRule> rules, string text)
+        {
+            return rules == null ? null : rules.Select(rule => rule.Validate(text, CultureInfo.CurrentCulture)).FirstOrDefault(result => !result.IsValid);
         }
 
         #endregion
 
         #region Event Handlers
-
-        private void CustomValidationControlLostFocus(object sender, RoutedEventArgs e)
-        {
-            if (this.DisallowInvalidValue && this.HasError)
-            {
-                this.MainText = this.oldValue;
-            }
-        }
 
         /// <summary>
         /// Keyboard focus events bubble, so this also runs when focus moves inside the control.
@@ -252,8 +242,8 @@ namespace Tordadex.MsiEditor.Wpf.Controls
         }
 
         /// <summary>
-        /// When focus leaves the whole control, an outer MainText binding that updates on lost
-        /// focus is pushed to its source, after an invalid text was put back if it must be.
+        /// When focus leaves the whole control, an invalid text is put back if it must be, and then
+        /// an outer MainText binding that updates on lost focus is pushed to its source.
         /// </summary>
         private void CustomValidationControlOnIsKeyboardFocusWithinChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
@@ -262,14 +252,14 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                 return;
             }
 
+            if (this.DisallowInvalidValue && this.HasError)
+            {
+                this.MainText = this.oldValue;
+            }
+
             BindingExpression expression = this.GetBindingExpression(MainTextProperty);
             if (expression != null && expression.ParentBinding.UpdateSourceTrigger == UpdateSourceTrigger.LostFocus)
             {
-                if (this.DisallowInvalidValue && this.HasError)
-                {
-                    this.MainText = this.oldValue;
-                }
-
                 expression.UpdateSource();
             }
         }

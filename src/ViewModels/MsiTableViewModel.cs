@@ -182,7 +182,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 fields.Add(this.NewField(column, fields));
             }
 
-            var window = new NewRowWindow(fields, () => this.ValidateNewRow(fields) != null)
+            MsiRow row = null;
+            var window = new NewRowWindow(fields, () => (row = this.ValidateNewRow(fields)) != null)
             {
                 Title = this.Table.TableName,
                 Owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(item => item.IsActive) ?? GeneralConfig.MainWindow
@@ -192,7 +193,6 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 return;
             }
 
-            MsiRow row = this.ValidateNewRow(fields);
             if (!this.IsSkipAdd)
             {
                 var operation = new AddRowOperation(row);

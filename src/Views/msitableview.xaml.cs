@@ -580,13 +580,6 @@ namespace Tordadex.MsiEditor.Wpf.Views
             var popup = sender as Popup;
             if (popup != null)
             {
-                var filtersView = popup.Child as FiltersView;
-                if (filtersView != null)
-                {
-                    filtersView.Click -= FiltersViewClick;
-                    filtersView.Click += FiltersViewClick;
-                }
-
                 var window = Window.GetWindow(popup);
                 if (window != null)
                 {
