@@ -19,7 +19,6 @@ namespace Tordadex.MsiEditor
         private readonly object lookupSyncRoot = new object();
         private readonly HashSet<string> pendingLookupTables = new HashSet<string>();
         private int lookupSuspendCount;
-        private Dispatcher lookupDispatcher;
         private LookupHelper lookupHelper;
         private LookupMaps lookupMaps;
 
@@ -84,7 +83,6 @@ namespace Tordadex.MsiEditor
         /// </summary>
         internal void BuildLookups(Dispatcher dispatcher)
         {
-            this.lookupDispatcher = dispatcher;
             this.MsiChanged -= this.OnMsiChangedForLookups;
             this.MsiChanged += this.OnMsiChangedForLookups;
             lock (this.pendingLookupTables)
@@ -131,7 +129,7 @@ namespace Tordadex.MsiEditor
         /// </summary>
         internal void FlushLookupUpdates()
         {
-            this.OnLookupThread(() => this.UpdatePendingLookups(true));
+            this.OnDispatcher(() => this.UpdatePendingLookups(true));
         }
 
         private void OnMsiChangedForLookups(MsiTable table, MsiRow row, MsiColumn column, MsiChangeType changeType)
@@ -147,18 +145,6 @@ namespace Tordadex.MsiEditor
             }
 
             this.FlushLookupUpdates();
-        }
-
-        private void OnLookupThread(Action action)
-        {
-            if (this.lookupDispatcher == null || this.lookupDispatcher.CheckAccess())
-            {
-                action();
-            }
-            else
-            {
-                this.lookupDispatcher.BeginInvoke(DispatcherPriority.Normal, action);
-            }
         }
 
         /// <summary>

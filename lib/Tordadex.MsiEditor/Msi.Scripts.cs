@@ -27,16 +27,16 @@ namespace Tordadex.MsiEditor
         {
             try
             {
+                string current = this.NewTempFile(".msi");
+                this.WriteCopy(current);
                 string scripted = this.NewTempFile(".msi");
-                this.WriteCopy(scripted);
+                File.Copy(current, scripted);
                 bool? result = handler.Run(scripted);
                 if (result != true)
                 {
                     return result;
                 }
 
-                string current = this.NewTempFile(".msi");
-                this.WriteCopy(current);
                 string transform = this.NewTempFile(".tmp");
                 lock (this.SyncRoot)
                 {

@@ -115,10 +115,7 @@ namespace Tordadex.MsiEditor
             this.SetCurrentTransform(null);
             this.IsAlredyComparedMsi = false;
             this.Load(this.OriginalMsiFilePath);
-            foreach (BaseUndoRedo operation in this.UndoRedoHistory.Operations)
-            {
-                operation.Bind(this);
-            }
+            BaseUndoRedo.BindAll(this.UndoRedoHistory.Operations, this);
 
             if (this.dispatcher != null)
             {
@@ -181,10 +178,16 @@ namespace Tordadex.MsiEditor
         {
             var operations = MsiComparer.Compare(this, other);
             other.Close();
-            foreach (BaseUndoRedo operation in operations)
-            {
-                operation.Do();
-            }
+            // The lookups follow all the changes once, with the TransformApplied change below.
+            this.SuspendLookupUpdatesDuring(
+                () =>
+                {
+                    foreach (BaseUndoRedo operation in operations)
+                    {
+                        operation.Do();
+                    }
+                },
+                false);
 
             this.IsEmptyComparation = operations.Count == 0;
             this.OnMsiChanged(null, null, null, MsiChangeType.TransformApplied);

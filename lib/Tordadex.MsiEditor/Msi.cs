@@ -213,11 +213,6 @@ namespace Tordadex.MsiEditor
                 }
             }
 
-            foreach (MsiTable table in this.Tables.Where(table => table.RowCountInDataBase < SmallTableRowCount))
-            {
-                table.Load();
-            }
-
             this.KeepSelectedTable();
         }
 
@@ -500,17 +495,19 @@ namespace Tordadex.MsiEditor
         internal IEnumerable<object[]> ReadRows(MsiTable table)
         {
             var rows = new List<object[]>();
-            this.Query(string.Format("SELECT * FROM `{0}`", table.TableName), record =>
-            {
-                var values = new object[table.Columns.Count];
-                foreach (MsiColumn column in table.Columns)
-                {
-                    values[column.IndexOf] = ReadField(record, (uint)column.IndexOf + 1, column.DataType);
-                }
-
-                rows.Add(values);
-            });
+            this.Query(string.Format("SELECT * FROM `{0}`", table.TableName), record => rows.Add(ReadValues(record, table.Columns)));
             return rows;
+        }
+
+        private static object[] ReadValues(uint record, MsiColumnCollection columns)
+        {
+            var values = new object[columns.Count];
+            foreach (MsiColumn column in columns)
+            {
+                values[column.IndexOf] = ReadField(record, (uint)column.IndexOf + 1, column.DataType);
+            }
+
+            return values;
         }
 
         /// <summary>
@@ -702,7 +699,24 @@ namespace Tordadex.MsiEditor
             this.Query("SELECT `Name` FROM `_Tables`", record => names.Add(MsiPInvoke.GetString(record, 1)));
             foreach (string name in names)
             {
-                this.Tables.Add(new MsiTable(this, name, this.ReadColumns(name), this.CountRows(name)));
+                // One pass counts the rows, and keeps those of a small table, which is read with them.
+                MsiColumnCollection columns = this.ReadColumns(name);
+                var rows = new List<object[]>();
+                int count = 0;
+                this.Query(string.Format("SELECT * FROM `{0}`", name), record =>
+                {
+                    if (count++ < SmallTableRowCount)
+                    {
+                        rows.Add(ReadValues(record, columns));
+                    }
+                });
+
+                var table = new MsiTable(this, name, columns, count);
+                this.Tables.Add(table);
+                if (count < SmallTableRowCount)
+                {
+                    table.Load(rows);
+                }
             }
         }
 
@@ -748,13 +762,6 @@ namespace Tordadex.MsiEditor
                 MsiPInvoke.Close(types);
                 MsiPInvoke.Close(view);
             }
-        }
-
-        private int CountRows(string tableName)
-        {
-            int count = 0;
-            this.Query(string.Format("SELECT * FROM `{0}`", tableName), record => count++);
-            return count;
         }
 
         private void OnLoadedToEnd()

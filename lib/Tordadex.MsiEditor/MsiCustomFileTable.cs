@@ -30,9 +30,9 @@ namespace Tordadex.MsiEditor
 
         protected override IEnumerable<KeyValuePair<MsiRow, MsiRow>> BuildRows()
         {
-            Dictionary<string, MsiRow> components = this.LiveRows("Component").ToDictionary(row => row.Keys[0].ToString());
+            Dictionary<string, MsiRow> components = this.Msi.LookupMaps.LiveRows("Component").ToDictionary(row => row.Keys[0].ToString());
             var lookupMaps = this.Msi.LookupMaps;
-            foreach (MsiRow file in this.LiveRows("File"))
+            foreach (MsiRow file in this.Msi.LookupMaps.LiveRows("File"))
             {
                 MsiRow component;
                 if (components.TryGetValue(file["Component_"].ToString(), out component) && this.SelectedIds.Contains(component["Directory_"].ToString()))
@@ -42,7 +42,7 @@ namespace Tordadex.MsiEditor
                 }
             }
 
-            foreach (MsiRow ini in this.LiveRows("IniFile").Where(row => this.SelectedIds.Contains(row["DirProperty"].ToString())))
+            foreach (MsiRow ini in this.Msi.LookupMaps.LiveRows("IniFile").Where(row => this.SelectedIds.Contains(row["DirProperty"].ToString())))
             {
                 var item = lookupMaps == null || lookupMaps.IniFileMap == null ? null : lookupMaps.IniFileMap[ini.Keys[0].ToString()];
                 yield return this.Row(ini, this.ValuesOf(ini, "IniFile", "FileName", null, null, null, "Component_", null), item == null ? null : item.FileTargetPath);

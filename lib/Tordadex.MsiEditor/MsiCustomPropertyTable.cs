@@ -47,7 +47,7 @@ namespace Tordadex.MsiEditor
 
         protected override IEnumerable<KeyValuePair<MsiRow, MsiRow>> BuildRows()
         {
-            return this.LiveRows("Property").Where(row => this.filters == null || this.filters.Shows(row.Keys[0].ToString()))
+            return this.Msi.LookupMaps.LiveRows("Property").Where(row => this.filters == null || this.filters.Shows(row.Keys[0].ToString()))
                 .Select(row => new KeyValuePair<MsiRow, MsiRow>(new MsiRow(this, this.ValuesOf(row, "Property", "Value")) { RowState = row.RowState }, row)).ToList();
         }
 

@@ -25,7 +25,7 @@ namespace Tordadex.MsiEditor
 
         protected override IEnumerable<KeyValuePair<MsiRow, MsiRow>> BuildRows()
         {
-            return this.LiveRows("Registry").Where(row => this.SelectedIds.Contains(row.Keys[0].ToString()))
+            return this.Msi.LookupMaps.LiveRows("Registry").Where(row => this.SelectedIds.Contains(row.Keys[0].ToString()))
                 .Select(row => new KeyValuePair<MsiRow, MsiRow>(new MsiCustomRegistryRow(this, this.ValuesOf(row, "Registry", "Name", "Value", "Component_"), row), row)).ToList();
         }
 

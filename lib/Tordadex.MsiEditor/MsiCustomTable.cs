@@ -73,15 +73,6 @@ namespace Tordadex.MsiEditor
         protected abstract string[] SourceTables { get; }
 
         /// <summary>
-        /// The rows (not deleted) of a real table, none when the package lacks it.
-        /// </summary>
-        protected IEnumerable<MsiRow> LiveRows(string tableName)
-        {
-            MsiTable table = this.Msi.Tables[tableName];
-            return table == null ? Enumerable.Empty<MsiRow>() : table.Rows.Where(row => row.RowState != MsiRowState.Deleted).ToList();
-        }
-
-        /// <summary>
         /// Builds the rows again from the real tables.
         /// </summary>
         internal void Fill()

@@ -19,11 +19,9 @@ namespace Tordadex.MsiEditor
 
         internal const uint ErrorSuccess = 0;
         internal const uint ErrorMoreData = 234;
-        internal const uint ErrorNoMoreItems = 259;
         internal const uint ErrorNoData = 232;
         internal const uint ErrorFunctionFailed = 1627;
         internal const uint ErrorFileInvalid = 1006;
-        internal const int MsiNullInteger = unchecked((int)0x80000000);
 
         internal static readonly IntPtr MsiDbOpenReadOnly = IntPtr.Zero;
         internal static readonly IntPtr MsiDbOpenTransact = new IntPtr(1);
@@ -32,7 +30,6 @@ namespace Tordadex.MsiEditor
         internal const int MsiColInfoTypes = 1;
 
         // Summary information property types.
-        internal const uint VtEmpty = 0;
         internal const uint VtI2 = 2;
         internal const uint VtI4 = 3;
         internal const uint VtLpstr = 30;

@@ -251,13 +251,13 @@ namespace Tordadex.MsiEditor
         /// </summary>
         internal void Write(uint database)
         {
-            if (!this.IsChanged)
+            List<uint> properties = this.Changed.ToList();
+            if (properties.Count == 0)
             {
                 return;
             }
 
             uint summary;
-            List<uint> properties = this.Changed.ToList();
             MsiPInvoke.Check(MsiPInvoke.MsiGetSummaryInformationW(database, null, (uint)properties.Count, out summary), "MsiGetSummaryInformation");
             try
             {

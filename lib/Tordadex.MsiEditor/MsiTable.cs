@@ -148,6 +148,14 @@ namespace Tordadex.MsiEditor
         /// </summary>
         public void Load()
         {
+            this.Load(null);
+        }
+
+        /// <summary>
+        /// Takes <paramref name="rows"/> as the rows of the package, or reads them when null.
+        /// </summary>
+        internal void Load(IEnumerable<object[]> rows)
+        {
             lock (this.Msi.SyncRoot)
             {
                 if (!this.IsTableloading)
@@ -155,7 +163,7 @@ namespace Tordadex.MsiEditor
                     return;
                 }
 
-                foreach (object[] values in this.Msi.ReadRows(this))
+                foreach (object[] values in rows ?? this.Msi.ReadRows(this))
                 {
                     this.Rows.Add(new MsiRow(this, values));
                 }

@@ -79,9 +79,9 @@ namespace Tordadex.MsiEditor.UndoRedo
         }
 
         /// <summary>
-        /// Binds the sub-operations of an operation made of several.
+        /// Binds operations, such as the sub-operations of an operation made of several.
         /// </summary>
-        protected static void BindAll(IEnumerable<BaseUndoRedo> operations, Msi msi)
+        internal static void BindAll(IEnumerable<BaseUndoRedo> operations, Msi msi)
         {
             foreach (BaseUndoRedo operation in operations)
             {
@@ -90,9 +90,10 @@ namespace Tordadex.MsiEditor.UndoRedo
         }
 
         /// <summary>
-        /// Marks the cells the sub-operations of an operation made of several changed.
+        /// Marks the cells operations changed, such as the sub-operations of an operation made of
+        /// several.
         /// </summary>
-        protected static void MarkAll(IEnumerable<BaseUndoRedo> operations)
+        internal static void MarkAll(IEnumerable<BaseUndoRedo> operations)
         {
             foreach (BaseUndoRedo operation in operations)
             {

@@ -187,10 +187,15 @@ namespace Tordadex.MsiEditor.UndoRedo
 
         public override void Undo()
         {
-            foreach (BaseUndoRedo operation in Enumerable.Reverse(this.Operations))
-            {
-                operation.Undo();
-            }
+            this.Msi.SuspendLookupUpdatesDuring(
+                () =>
+                {
+                    foreach (BaseUndoRedo operation in Enumerable.Reverse(this.Operations))
+                    {
+                        operation.Undo();
+                    }
+                },
+                true);
         }
 
         internal override void Bind(Msi msi)
@@ -286,13 +291,16 @@ namespace Tordadex.MsiEditor.UndoRedo
             while (this.applied < this.Operations.Count && !this.isCanceled)
             {
                 int end = Math.Min(this.applied + BatchSize, this.Operations.Count);
-                this.OnDispatcher(() =>
-                {
-                    for (; this.applied < end; this.applied++)
+                // The lookups follow each batch once.
+                this.OnDispatcher(() => this.Msi.SuspendLookupUpdatesDuring(
+                    () =>
                     {
-                        this.Operations[this.applied].Do();
-                    }
-                });
+                        for (; this.applied < end; this.applied++)
+                        {
+                            this.Operations[this.applied].Do();
+                        }
+                    },
+                    true));
             }
         }
 

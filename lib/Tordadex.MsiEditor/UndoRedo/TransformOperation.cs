@@ -71,15 +71,21 @@ namespace Tordadex.MsiEditor.UndoRedo
                 }
             }
 
-            foreach (BaseUndoRedo operation in this.Operations)
-            {
-                if (this.Msi.CancelLoadingTransform)
+            // The lookups follow all the changes once, with the TransformApplied change below.
+            this.Msi.SuspendLookupUpdatesDuring(
+                () =>
                 {
-                    break;
-                }
+                    foreach (BaseUndoRedo operation in this.Operations)
+                    {
+                        if (this.Msi.CancelLoadingTransform)
+                        {
+                            break;
+                        }
 
-                operation.Do();
-            }
+                        operation.Do();
+                    }
+                },
+                false);
 
             this.Msi.SetCurrentTransform(this);
             this.Msi.OnMsiChanged(null, null, null, MsiChangeType.TransformApplied);
@@ -107,10 +113,15 @@ namespace Tordadex.MsiEditor.UndoRedo
                 return;
             }
 
-            foreach (BaseUndoRedo operation in Enumerable.Reverse(this.Operations))
-            {
-                operation.Undo();
-            }
+            this.Msi.SuspendLookupUpdatesDuring(
+                () =>
+                {
+                    foreach (BaseUndoRedo operation in Enumerable.Reverse(this.Operations))
+                    {
+                        operation.Undo();
+                    }
+                },
+                false);
 
             this.Msi.SetCurrentTransform(previous);
             this.Msi.OnMsiChanged(null, null, null, MsiChangeType.TransformApplied);

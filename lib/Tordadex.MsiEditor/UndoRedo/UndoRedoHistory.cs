@@ -282,10 +282,7 @@ namespace Tordadex.MsiEditor.UndoRedo
                 operation.Do();
             }
 
-            foreach (BaseUndoRedo operation in this.Operations.Skip(this.CurrentIndex))
-            {
-                operation.Bind(msi);
-            }
+            BaseUndoRedo.BindAll(this.Operations.Skip(this.CurrentIndex), msi);
         }
 
         /// <summary>
@@ -295,15 +292,8 @@ namespace Tordadex.MsiEditor.UndoRedo
         public void ReloadHistoryAsMarked(MsiTableCollection tables)
         {
             Msi msi = tables.Select(table => table.Msi).FirstOrDefault();
-            foreach (BaseUndoRedo operation in this.Operations)
-            {
-                operation.Bind(msi);
-            }
-
-            foreach (BaseUndoRedo operation in this.Operations.Take(this.CurrentIndex))
-            {
-                operation.Mark();
-            }
+            BaseUndoRedo.BindAll(this.Operations, msi);
+            BaseUndoRedo.MarkAll(this.Operations.Take(this.CurrentIndex));
 
             this.zeroIndex = this.CurrentIndex;
         }
