@@ -153,9 +153,7 @@ namespace Tordadex.MsiEditor
                 }
 
                 MsiPInvoke.Check(MsiPInvoke.MsiDatabaseCommit(database), "MsiDatabaseCommit");
-                var sequence = new Msi(this.UndoRedoHistory, this.LookupConfig);
-                sequence.database = database;
-                sequence.Query("SELECT `Action`, `Sequence` FROM `_ICESequence` ORDER BY `Sequence`", record => actions.Add(MsiPInvoke.GetString(record, 1)));
+                Query(database, "SELECT `Action`, `Sequence` FROM `_ICESequence` ORDER BY `Sequence`", record => actions.Add(MsiPInvoke.GetString(record, 1)));
             }
             finally
             {

@@ -518,32 +518,41 @@ namespace Tordadex.MsiEditor
         {
             lock (this.SyncRoot)
             {
-                uint view;
-                MsiPInvoke.Check(MsiPInvoke.MsiDatabaseOpenViewW(this.database, sql, out view), "MsiDatabaseOpenView: " + sql);
-                uint parameterRecord = parameters.Length == 0 ? 0 : CreateRecord(parameters);
-                try
-                {
-                    MsiPInvoke.Check(MsiPInvoke.MsiViewExecute(view, parameterRecord), "MsiViewExecute: " + sql);
-                    uint record;
-                    while (onRecord != null && MsiPInvoke.MsiViewFetch(view, out record) == MsiPInvoke.ErrorSuccess)
-                    {
-                        try
-                        {
-                            onRecord(record);
-                        }
-                        finally
-                        {
-                            MsiPInvoke.Close(record);
-                        }
-                    }
+                Query(this.database, sql, onRecord, parameters);
+            }
+        }
 
-                    MsiPInvoke.MsiViewClose(view);
-                }
-                finally
+        /// <summary>
+        /// Runs a query on the database <paramref name="database"/>, as the instance method does
+        /// on the package.
+        /// </summary>
+        internal static void Query(uint database, string sql, Action<uint> onRecord, params object[] parameters)
+        {
+            uint view;
+            MsiPInvoke.Check(MsiPInvoke.MsiDatabaseOpenViewW(database, sql, out view), "MsiDatabaseOpenView: " + sql);
+            uint parameterRecord = parameters.Length == 0 ? 0 : CreateRecord(parameters);
+            try
+            {
+                MsiPInvoke.Check(MsiPInvoke.MsiViewExecute(view, parameterRecord), "MsiViewExecute: " + sql);
+                uint record;
+                while (onRecord != null && MsiPInvoke.MsiViewFetch(view, out record) == MsiPInvoke.ErrorSuccess)
                 {
-                    MsiPInvoke.Close(parameterRecord);
-                    MsiPInvoke.Close(view);
+                    try
+                    {
+                        onRecord(record);
+                    }
+                    finally
+                    {
+                        MsiPInvoke.Close(record);
+                    }
                 }
+
+                MsiPInvoke.MsiViewClose(view);
+            }
+            finally
+            {
+                MsiPInvoke.Close(parameterRecord);
+                MsiPInvoke.Close(view);
             }
         }
 
