@@ -295,7 +295,7 @@ namespace Tordadex.MsiEditor
                 return;
             }
 
-            File.WriteAllBytes(filePath, binary == null ? new byte[0] : this.ReadStream(table, row.KeyValues(row.OriginalValues), column));
+            File.WriteAllBytes(filePath, binary == null ? new byte[0] : this.ReadBinary(row, column));
         }
 
         /// <summary>
@@ -317,9 +317,7 @@ namespace Tordadex.MsiEditor
                 throw new MsiException(string.Format("No schema is known for the table {0}.", name));
             }
 
-            table = new MsiTable(this, name, new MsiColumnCollection(schema.Columns.Select((column, index) => new MsiColumn(column.Key, new MsiColumnInfo(column.Value), index, schema.Keys.Contains(column.Key)))), 0);
-            table.IsInDatabase = false;
-            table.MarkLoaded();
+            table = MsiTable.NewTable(this, name, schema.NewColumns());
             this.AddTable(table);
             return table;
         }
@@ -476,6 +474,16 @@ namespace Tordadex.MsiEditor
                 record => data = MsiPInvoke.ReadStream(record, 1),
                 keys);
             return data;
+        }
+
+        /// <summary>
+        /// The data of a binary cell: the file that holds it when it is set, otherwise the
+        /// stream in the package (found by the row's keys as read).
+        /// </summary>
+        internal byte[] ReadBinary(MsiRow row, MsiColumn column)
+        {
+            var binary = (MsiBinary)row[column.IndexOf];
+            return binary.FilePath != null ? File.ReadAllBytes(binary.FilePath) : this.ReadStream(row.Table, row.KeyValues(row.OriginalValues), column);
         }
 
         internal void OnTableStateChanged(MsiTable table, MsiTableState state)

@@ -21,9 +21,7 @@ namespace Tordadex.MsiEditor
                 MsiTable table = current.Tables[targetTable.TableName];
                 if (table == null)
                 {
-                    table = new MsiTable(current, targetTable.TableName, new MsiColumnCollection(targetTable.Columns.Select(column => new MsiColumn(column.ColumnName, column.ColumnInfo, column.IndexOf, column.IsKeyColumn))), 0);
-                    table.IsInDatabase = false;
-                    table.MarkLoaded();
+                    table = MsiTable.NewTable(current, targetTable.TableName, targetTable.Columns.Select(column => new MsiColumn(column.ColumnName, column.ColumnInfo, column.IndexOf, column.IsKeyColumn)));
                     operations.Add(new TableOperation(table, true));
                 }
 
@@ -53,7 +51,7 @@ namespace Tordadex.MsiEditor
                     MsiRow added = table.NewRow();
                     foreach (MsiColumn column in columns)
                     {
-                        added.SetValue(column, Value(current, target, targetTable, targetRow, targetTable.Columns[column.ColumnName]));
+                        added.SetValue(column, Value(current, target, targetRow, targetTable.Columns[column.ColumnName]));
                     }
 
                     operations.Add(new AddRowOperation(added));
@@ -63,9 +61,9 @@ namespace Tordadex.MsiEditor
                 foreach (MsiColumn column in columns)
                 {
                     MsiColumn targetColumn = targetTable.Columns[column.ColumnName];
-                    if (!SameValue(current, table, row, column, target, targetTable, targetRow, targetColumn))
+                    if (!SameValue(current, row, column, target, targetRow, targetColumn))
                     {
-                        operations.Add(new EditCellOperation(row, column, row[column.IndexOf], Value(current, target, targetTable, targetRow, targetColumn)));
+                        operations.Add(new EditCellOperation(row, column, row[column.IndexOf], Value(current, target, targetRow, targetColumn)));
                     }
                 }
             }
@@ -81,7 +79,7 @@ namespace Tordadex.MsiEditor
         /// A cell of the target as a value of the current package; a stream is kept in a file of
         /// the current package's temporary folder.
         /// </summary>
-        private static object Value(Msi current, Msi target, MsiTable targetTable, MsiRow targetRow, MsiColumn targetColumn)
+        private static object Value(Msi current, Msi target, MsiRow targetRow, MsiColumn targetColumn)
         {
             var binary = targetRow[targetColumn.IndexOf] as MsiBinary;
             if (binary == null)
@@ -90,26 +88,20 @@ namespace Tordadex.MsiEditor
             }
 
             string file = current.NewTempFile(".bin");
-            File.WriteAllBytes(file, Data(target, targetTable, targetRow, targetColumn));
+            File.WriteAllBytes(file, target.ReadBinary(targetRow, targetColumn));
             return new MsiBinary { FilePath = file, Size = binary.Size };
         }
 
-        private static bool SameValue(Msi current, MsiTable table, MsiRow row, MsiColumn column, Msi target, MsiTable targetTable, MsiRow targetRow, MsiColumn targetColumn)
+        private static bool SameValue(Msi current, MsiRow row, MsiColumn column, Msi target, MsiRow targetRow, MsiColumn targetColumn)
         {
             object value = row[column.IndexOf];
             object targetValue = targetRow[targetColumn.IndexOf];
             if (value is MsiBinary && targetValue is MsiBinary)
             {
-                return Data(current, table, row, column).SequenceEqual(Data(target, targetTable, targetRow, targetColumn));
+                return current.ReadBinary(row, column).SequenceEqual(target.ReadBinary(targetRow, targetColumn));
             }
 
             return Equals(value, targetValue);
-        }
-
-        private static byte[] Data(Msi msi, MsiTable table, MsiRow row, MsiColumn column)
-        {
-            var binary = (MsiBinary)row[column.IndexOf];
-            return binary.FilePath != null ? File.ReadAllBytes(binary.FilePath) : msi.ReadStream(table, row.KeyValues(row.OriginalValues), column);
         }
     }
 }

@@ -240,6 +240,18 @@ namespace Tordadex.MsiEditor
         }
 
         /// <summary>
+        /// A table of <paramref name="msi"/> that the package file does not have yet, with
+        /// <paramref name="columns"/> and no rows to read.
+        /// </summary>
+        internal static MsiTable NewTable(Msi msi, string tableName, IEnumerable<MsiColumn> columns)
+        {
+            var table = new MsiTable(msi, tableName, new MsiColumnCollection(columns), 0);
+            table.IsInDatabase = false;
+            table.MarkLoaded();
+            return table;
+        }
+
+        /// <summary>
         /// Adds a row (a new one, or one taken out before), at <paramref name="index"/> or at the
         /// end.
         /// </summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Tordadex.MsiEditor.Helpers;
 
 namespace Tordadex.MsiEditor.FileOperations
 {
@@ -30,7 +31,7 @@ namespace Tordadex.MsiEditor.FileOperations
             List<MsiRow> rows = table == null ? new List<MsiRow>() : table.Rows.Where(row => row.RowState != MsiRowState.Deleted).ToList();
             Func<MsiRow, bool> underParent = row => ((row["Directory_Parent"] as string) ?? string.Empty) == parentKey;
             MsiRow existing = rows.FirstOrDefault(row => (string)row["Directory"] == name && underParent(row))
-                ?? rows.FirstOrDefault(row => underParent(row) && string.Equals(LongTargetName(row["DefaultDir"] as string), name, StringComparison.OrdinalIgnoreCase));
+                ?? rows.FirstOrDefault(row => underParent(row) && string.Equals(new MsiPath(row["DefaultDir"] as string).LongName, name, StringComparison.OrdinalIgnoreCase));
             if (existing != null)
             {
                 this.KeyName = (string)existing["Directory"];
@@ -78,15 +79,6 @@ namespace Tordadex.MsiEditor.FileOperations
                 this.relativeTargetPath = value;
                 this.InformationField = value;
             }
-        }
-
-        /// <summary>
-        /// The long target name of a DefaultDir ("target[:source]", each "short|long" or one name).
-        /// </summary>
-        internal static string LongTargetName(string defaultDir)
-        {
-            string target = (defaultDir ?? string.Empty).Split(':')[0];
-            return target.Substring(target.IndexOf('|') + 1);
         }
     }
 }

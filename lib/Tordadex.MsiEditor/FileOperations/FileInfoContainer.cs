@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using Tordadex.MsiEditor.Helpers;
 using Tordadex.MsiEditor.Lookup;
 
 namespace Tordadex.MsiEditor.FileOperations
@@ -42,7 +43,7 @@ namespace Tordadex.MsiEditor.FileOperations
                 {
                     MsiRow component = row.RowState == MsiRowState.Deleted ? null : componentTable.Rows.GetByKeys(row["Component_"] as string);
                     return component != null && (string)component["Directory_"] == directoryInfo.KeyName
-                        && string.Equals(DirectoryInfoContainer.LongTargetName(row["FileName"] as string), this.Name, StringComparison.OrdinalIgnoreCase);
+                        && string.Equals(new MsiPath(row["FileName"] as string).LongName, this.Name, StringComparison.OrdinalIgnoreCase);
                 });
             }
 

@@ -31,7 +31,7 @@ namespace Tordadex.MsiEditor.Lookup
         /// <summary>
         /// The items ordered by their text, ignoring case.
         /// </summary>
-        public static List<SpecialLookupCollectionItem> SortCollection(List<SpecialLookupCollectionItem> items)
+        public static List<SpecialLookupCollectionItem> SortCollection(IEnumerable<SpecialLookupCollectionItem> items)
         {
             return items.OrderBy(item => item.Text, StringComparer.OrdinalIgnoreCase).ToList();
         }

@@ -77,11 +77,6 @@ namespace Tordadex.MsiEditor.Lookup
             }
         }
 
-        private static List<SpecialLookupCollectionItem> Sorted(IEnumerable<SpecialLookupCollectionItem> items)
-        {
-            return items.OrderBy(item => item.Text, StringComparer.OrdinalIgnoreCase).ToList();
-        }
-
         private ObservableCollection<SpecialLookupCollectionItem> List(string name, Func<List<SpecialLookupCollectionItem>> read)
         {
             lock (this.lists)
@@ -103,14 +98,14 @@ namespace Tordadex.MsiEditor.Lookup
             switch (lookupType)
             {
                 case SpecialLookupType.Directory:
-                    return Sorted(maps.DirectoryMap.Values.Select(directory => new SpecialLookupCollectionItem(directory.MapItemId, directory.FullTargetPath)));
+                    return LookupHelper.SortCollection(maps.DirectoryMap.Values.Select(directory => new SpecialLookupCollectionItem(directory.MapItemId, directory.FullTargetPath)));
                 case SpecialLookupType.Property:
-                    return Sorted(maps.DirectoryMap.Values.Select(directory => new SpecialLookupCollectionItem(directory.MapItemId, directory.FullTargetPath))
+                    return LookupHelper.SortCollection(maps.DirectoryMap.Values.Select(directory => new SpecialLookupCollectionItem(directory.MapItemId, directory.FullTargetPath))
                         .Concat(maps.Config.RootDirectories.Where(root => !maps.DirectoryMap.ContainsKey(root.DirecotryId)).Select(root => new SpecialLookupCollectionItem(root.DirecotryId, root.DirecotryId))));
                 case SpecialLookupType.File:
-                    return Sorted(maps.FileMap.Values.Select(file => new SpecialLookupCollectionItem(file.MapItemId, file.FileTargetPath)));
+                    return LookupHelper.SortCollection(maps.FileMap.Values.Select(file => new SpecialLookupCollectionItem(file.MapItemId, file.FileTargetPath)));
                 case SpecialLookupType.Component:
-                    return Sorted(maps.ComponentMap.Values.Select(component => new SpecialLookupCollectionItem(component.MapItemId, component.ComponentInfo)));
+                    return LookupHelper.SortCollection(maps.ComponentMap.Values.Select(component => new SpecialLookupCollectionItem(component.MapItemId, component.ComponentInfo)));
                 default:
                     return maps.Config.ConfigItems.Select(item => new SpecialLookupCollectionItem(item.Value, item.Description)).ToList();
             }
@@ -134,7 +129,7 @@ namespace Tordadex.MsiEditor.Lookup
                 }
             }
 
-            return Sorted(items);
+            return LookupHelper.SortCollection(items);
         }
     }
 }

@@ -34,5 +34,13 @@ namespace Tordadex.MsiEditor.Schema
         public IList<KeyValuePair<string, string>> Columns { get; private set; }
 
         public IList<string> Keys { get; private set; }
+
+        /// <summary>
+        /// The columns of a new table of this definition, in table order.
+        /// </summary>
+        internal IEnumerable<MsiColumn> NewColumns()
+        {
+            return this.Columns.Select((column, index) => new MsiColumn(column.Key, new MsiColumnInfo(column.Value), index, this.Keys.Contains(column.Key)));
+        }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -148,8 +147,7 @@ namespace Tordadex.MsiEditor.UndoRedo
                 List<KeyValuePair<string, string>> files = BuildOperations.CabinetFiles(row);
                 if (files != null)
                 {
-                    Directory.CreateDirectory(this.Msi.TempFolder);
-                    string file = Path.Combine(this.Msi.TempFolder, Guid.NewGuid().ToString("N") + ".cab");
+                    string file = this.Msi.NewTempFile(".cab");
                     CabinetBuilder.Create(file, files, true);
                     this.CabinetName = ((string)row["Cabinet"]).Substring(1);
                     this.CabinetFile = file;

@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using Tordadex.MsiEditor.FileOperations;
 using Tordadex.MsiEditor.FileOperations.Shortcuts;
+using Tordadex.MsiEditor.Lookup.MsiStandartTables;
 using Tordadex.MsiEditor.Schema;
 
 namespace Tordadex.MsiEditor.UndoRedo
@@ -26,7 +27,6 @@ namespace Tordadex.MsiEditor.UndoRedo
         /// </summary>
         internal const string ShortcutsComponent = "Shortcuts";
 
-        private const int ComponentRegistryKeyPath = 0x4;
         private const int FileNoncompressed = 0x2000;
         private const int FileCompressed = 0x4000;
 
@@ -179,9 +179,7 @@ namespace Tordadex.MsiEditor.UndoRedo
             }
 
             TableBase schema = TableBase.SchemaStorage.Tables[tableName];
-            table = new MsiTable(this.msi, tableName, new MsiColumnCollection(schema.Columns.Select((column, index) => new MsiColumn(column.Key, new MsiColumnInfo(column.Value), index, schema.Keys.Contains(column.Key)))), 0);
-            table.IsInDatabase = false;
-            table.MarkLoaded();
+            table = MsiTable.NewTable(this.msi, tableName, schema.NewColumns());
             this.newTables.Add(tableName, table);
             this.AddTablesOperations.Add(new AddPredefinedTableOperation(tableName, this.msi));
             return table;
@@ -230,7 +228,7 @@ namespace Tordadex.MsiEditor.UndoRedo
         {
             List<string> fileKeys = component.Files.Where(file => !file.IsIgnored).Select(file => file.KeyName).ToList();
             string keyPath = component.DummyKeyPath != null || fileKeys.Contains(component.KeyPath) ? component.KeyPath : fileKeys.FirstOrDefault();
-            int attributes = component.Attribute | (component.DummyKeyPath != null ? ComponentRegistryKeyPath : 0);
+            int attributes = component.Attribute | (component.DummyKeyPath != null ? (int)ComponentAttributes.Registry : 0);
             this.NewRow("Component", component.KeyName, component.GUID.ToString("B").ToUpperInvariant(), component.DirectoryInfo.KeyName, attributes, null, keyPath);
             this.NewRow("FeatureComponents", this.info.Feature, component.KeyName);
             if (component.DummyKeyPath != null)

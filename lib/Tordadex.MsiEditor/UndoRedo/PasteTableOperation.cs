@@ -97,13 +97,10 @@ namespace Tordadex.MsiEditor.UndoRedo
             MsiTable table = this.Msi.Tables[this.TableName];
             if (table == null)
             {
-                table = this.addedTable = new MsiTable(
+                table = this.addedTable = MsiTable.NewTable(
                     this.Msi,
                     this.TableName,
-                    new MsiColumnCollection(this.tableInfo.Columns.Select((column, index) => new MsiColumn(column.Name, new MsiColumnInfo(column.Definition), index, column.IsKey))),
-                    0);
-                table.IsInDatabase = false;
-                table.MarkLoaded();
+                    this.tableInfo.Columns.Select((column, index) => new MsiColumn(column.Name, new MsiColumnInfo(column.Definition), index, column.IsKey)));
             }
 
             var operations = new List<BaseUndoRedo>();

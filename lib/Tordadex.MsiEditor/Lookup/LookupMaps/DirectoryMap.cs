@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
 namespace Tordadex.MsiEditor.Lookup.LookupMaps
@@ -6,25 +5,8 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
     /// <summary>
     /// The directories by key, and the directory tree.
     /// </summary>
-    public class DirectoryMap : Dictionary<string, DirectoryPath>
+    public class DirectoryMap : KeyedMap<DirectoryPath>
     {
         public ObservableCollection<DirectoryTreeItem> DirectoryTree { get; internal set; }
-
-        /// <summary>
-        /// Gets the directory with this key, or null.
-        /// </summary>
-        public new DirectoryPath this[string key]
-        {
-            get
-            {
-                DirectoryPath value;
-                return key != null && this.TryGetValue(key, out value) ? value : null;
-            }
-
-            internal set
-            {
-                base[key] = value;
-            }
-        }
     }
 }

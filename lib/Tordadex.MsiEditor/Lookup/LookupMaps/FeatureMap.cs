@@ -7,7 +7,7 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
     /// The features by key, and the feature tree (features, their components, and under each
     /// component the tables whose rows belong to it).
     /// </summary>
-    public class FeatureMap : Dictionary<string, FeatureMapItem>
+    public class FeatureMap : KeyedMap<FeatureMapItem>
     {
         public ObservableCollection<FeatureTreeItem> FeatureTree { get; internal set; }
 
@@ -15,22 +15,5 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
         /// Gets the component items whose children changed in place at the last update.
         /// </summary>
         public IEnumerable<ComponentTreeItem> UpdatedComponentTreeItems { get; internal set; }
-
-        /// <summary>
-        /// Gets the feature with this key, or null.
-        /// </summary>
-        public new FeatureMapItem this[string key]
-        {
-            get
-            {
-                FeatureMapItem value;
-                return key != null && this.TryGetValue(key, out value) ? value : null;
-            }
-
-            internal set
-            {
-                base[key] = value;
-            }
-        }
     }
 }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Tordadex.MsiEditor.Lookup.LookupMaps.Interfaces;
 
 namespace Tordadex.MsiEditor.Lookup.LookupMaps
@@ -6,7 +5,7 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
     /// <summary>
     /// The files of the File or IniFile table by key.
     /// </summary>
-    public class FileMap : Dictionary<string, FileMapItem>, IFileMap
+    public class FileMap : KeyedMap<FileMapItem>, IFileMap
     {
         internal FileMap(LookupMapType mapType)
         {
@@ -14,22 +13,5 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
         }
 
         public LookupMapType MapType { get; private set; }
-
-        /// <summary>
-        /// Gets the file with this key, or null.
-        /// </summary>
-        public new FileMapItem this[string key]
-        {
-            get
-            {
-                FileMapItem value;
-                return key != null && this.TryGetValue(key, out value) ? value : null;
-            }
-
-            internal set
-            {
-                base[key] = value;
-            }
-        }
     }
 }

@@ -93,9 +93,8 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
         /// </summary>
         public ObservableCollection<SpecialLookupCollectionItem> GetEnvironmentVariables()
         {
-            return new ObservableCollection<SpecialLookupCollectionItem>(Environment.GetEnvironmentVariables().Cast<DictionaryEntry>()
-                .Select(variable => new SpecialLookupCollectionItem((string)variable.Key, (string)variable.Value))
-                .OrderBy(item => item.Text, StringComparer.OrdinalIgnoreCase));
+            return new ObservableCollection<SpecialLookupCollectionItem>(LookupHelper.SortCollection(Environment.GetEnvironmentVariables().Cast<DictionaryEntry>()
+                .Select(variable => new SpecialLookupCollectionItem((string)variable.Key, (string)variable.Value))));
         }
 
         /// <summary>
