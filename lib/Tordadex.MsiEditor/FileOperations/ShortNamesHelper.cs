@@ -33,6 +33,17 @@ namespace Tordadex.MsiEditor.FileOperations
         /// </summary>
         public static string GetFileName(string longName, Msi msi)
         {
+            return GetFileName(longName, new Lazy<HashSet<string>>(() => UsedShortNames(msi)));
+        }
+
+        /// <summary>
+        /// The Filename value for <paramref name="longName"/>, with the package's short names
+        /// (<see cref="UsedShortNames"/>) taken from <paramref name="usedShortNames"/> only when a
+        /// new short name is made; a caller that makes several names while the package's File and
+        /// Directory rows stay as they are reads them once.
+        /// </summary>
+        internal static string GetFileName(string longName, Lazy<HashSet<string>> usedShortNames)
+        {
             if (IsShortName(longName))
             {
                 HandedOut.Add(longName);
@@ -47,7 +58,7 @@ namespace Tordadex.MsiEditor.FileOperations
                 extension = extension.Substring(0, 3);
             }
 
-            HashSet<string> used = UsedShortNames(msi);
+            HashSet<string> used = usedShortNames.Value;
             for (int number = 1; ; number++)
             {
                 string tail = "~" + number;
@@ -58,6 +69,36 @@ namespace Tordadex.MsiEditor.FileOperations
                     return candidate + "|" + longName;
                 }
             }
+        }
+
+        /// <summary>
+        /// The short parts of every File.FileName and of the target and source names of every
+        /// Directory.DefaultDir ("target[:source]", each "short|long" or a single name).
+        /// </summary>
+        internal static HashSet<string> UsedShortNames(Msi msi)
+        {
+            var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var names = new List<string>();
+            MsiTable files = msi.Tables["File"];
+            if (files != null)
+            {
+                files.Load();
+                names.AddRange(files.Rows.Select(row => row["FileName"].ToString()));
+            }
+
+            MsiTable directories = msi.Tables["Directory"];
+            if (directories != null)
+            {
+                directories.Load();
+                names.AddRange(directories.Rows.SelectMany(row => row["DefaultDir"].ToString().Split(':')));
+            }
+
+            foreach (string name in names)
+            {
+                used.Add(name.Split('|')[0]);
+            }
+
+            return used;
         }
 
         /// <summary>
@@ -93,36 +134,6 @@ namespace Tordadex.MsiEditor.FileOperations
             }
 
             return result.ToString();
-        }
-
-        /// <summary>
-        /// The short parts of every File.FileName and of the target and source names of every
-        /// Directory.DefaultDir ("target[:source]", each "short|long" or a single name).
-        /// </summary>
-        private static HashSet<string> UsedShortNames(Msi msi)
-        {
-            var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var names = new List<string>();
-            MsiTable files = msi.Tables["File"];
-            if (files != null)
-            {
-                files.Load();
-                names.AddRange(files.Rows.Select(row => row["FileName"].ToString()));
-            }
-
-            MsiTable directories = msi.Tables["Directory"];
-            if (directories != null)
-            {
-                directories.Load();
-                names.AddRange(directories.Rows.SelectMany(row => row["DefaultDir"].ToString().Split(':')));
-            }
-
-            foreach (string name in names)
-            {
-                used.Add(name.Split('|')[0]);
-            }
-
-            return used;
         }
     }
 }

@@ -44,17 +44,24 @@ namespace Tordadex.MsiEditor.UndoRedo
         /// </summary>
         private readonly Dictionary<string, MsiTable> newTables = new Dictionary<string, MsiTable>();
 
+        /// <summary>
+        /// The short names the package uses, read once when the first short name is made: no row
+        /// of the package changes while the operations are worked out.
+        /// </summary>
+        private readonly Lazy<HashSet<string>> usedShortNames;
+
         public BuildOperations(Msi msi, InfoContainer info)
         {
             this.msi = msi;
             this.info = info;
+            this.usedShortNames = new Lazy<HashSet<string>>(() => ShortNamesHelper.UsedShortNames(msi));
             this.AddTablesOperations = new List<BaseUndoRedo>();
             this.EditCellOperations = new List<EditCellOperation>();
             this.NewRows = new List<MsiRow>();
 
             foreach (DirectoryInfoContainer directory in info.Directories ?? new List<DirectoryInfoContainer>())
             {
-                this.NewRow("Directory", directory.KeyName, BaseInfoContainer.Normalize(directory.Parent), ShortNamesHelper.GetFileName(directory.Name, msi));
+                this.NewRow("Directory", directory.KeyName, BaseInfoContainer.Normalize(directory.Parent), this.FileName(directory.Name));
             }
 
             List<ComponentInfoContainer> components = info.Components ?? new List<ComponentInfoContainer>();
@@ -69,7 +76,7 @@ namespace Tordadex.MsiEditor.UndoRedo
 
             foreach (IniFile iniFile in (info.IniFiles ?? new List<IniFile>()).Where(iniFile => iniFile.IsLoadSuccess))
             {
-                string fileName = ShortNamesHelper.GetFileName(iniFile.FileName, msi);
+                string fileName = this.FileName(iniFile.FileName);
                 foreach (IniFileEntry entry in iniFile.Entries)
                 {
                     this.NewRow("IniFile", this.NewKey("IniFile", iniFile.FileName), fileName, iniFile.DirProperty, entry.Section, entry.Key, entry.Value, 0, iniFile.ComponentName);
@@ -202,6 +209,15 @@ namespace Tordadex.MsiEditor.UndoRedo
         }
 
         /// <summary>
+        /// The Filename value for <paramref name="longName"/> (see
+        /// <see cref="ShortNamesHelper.GetFileName(string, Msi)"/>).
+        /// </summary>
+        private string FileName(string longName)
+        {
+            return ShortNamesHelper.GetFileName(longName, this.usedShortNames);
+        }
+
+        /// <summary>
         /// A key for a new row of <paramref name="tableName"/> named after <paramref name="name"/>
         /// that neither the table nor the new rows have.
         /// </summary>
@@ -269,7 +285,7 @@ namespace Tordadex.MsiEditor.UndoRedo
                 MsiRow hashRow = null;
                 if (!replaced.Contains(file))
                 {
-                    this.NewRow("File", file.KeyName, component, ShortNamesHelper.GetFileName(file.Name, this.msi), size, version, language, compression, sequence);
+                    this.NewRow("File", file.KeyName, component, this.FileName(file.Name), size, version, language, compression, sequence);
                 }
                 else
                 {
@@ -359,7 +375,7 @@ namespace Tordadex.MsiEditor.UndoRedo
                 "Shortcut",
                 this.NewKey("Shortcut", name),
                 this.info.Directory,
-                ShortNamesHelper.GetFileName(name, this.msi),
+                this.FileName(name),
                 ShortcutsComponent,
                 target != null ? "[#" + target.KeyName + "]" : link.Target ?? link.RelativePath,
                 link.Arguments,

@@ -17,16 +17,22 @@ namespace Tordadex.MsiEditor.UndoRedo
         {
         }
 
+        /// <summary>
+        /// Does the edits; the group has brought the lookups up to date, the grids follow.
+        /// </summary>
         public override void Do()
         {
             base.Do();
-            this.UpdateLookups();
+            this.UpdateLayouts();
         }
 
+        /// <summary>
+        /// Undoes the edits; the group has brought the lookups up to date, the grids follow.
+        /// </summary>
         public override void Undo()
         {
             base.Undo();
-            this.UpdateLookups();
+            this.UpdateLayouts();
         }
 
         /// <summary>
@@ -35,6 +41,14 @@ namespace Tordadex.MsiEditor.UndoRedo
         public void UpdateLookups()
         {
             this.Msi.FlushLookupUpdates();
+            this.UpdateLayouts();
+        }
+
+        /// <summary>
+        /// Shows the rows of the edited tables again.
+        /// </summary>
+        private void UpdateLayouts()
+        {
             foreach (MsiTable table in this.Operations.Select(operation => this.Msi.Tables[operation.TableName]).Where(table => table != null).Distinct())
             {
                 table.UpdateLayout();
