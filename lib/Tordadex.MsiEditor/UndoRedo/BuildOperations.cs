@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using Tordadex.MsiEditor.FileOperations;
 using Tordadex.MsiEditor.FileOperations.Shortcuts;
+using Tordadex.MsiEditor.Lookup.MsiStandartTables;
 using Tordadex.MsiEditor.Schema;
 
 namespace Tordadex.MsiEditor.UndoRedo
@@ -26,7 +27,6 @@ namespace Tordadex.MsiEditor.UndoRedo
         /// </summary>
         internal const string ShortcutsComponent = "Shortcuts";
 
-        private const int ComponentRegistryKeyPath = 0x4;
         private const int FileNoncompressed = 0x2000;
         private const int FileCompressed = 0x4000;
 
@@ -44,17 +44,24 @@ namespace Tordadex.MsiEditor.UndoRedo
         /// </summary>
         private readonly Dictionary<string, MsiTable> newTables = new Dictionary<string, MsiTable>();
 
+        /// <summary>
+        /// The short names the package uses, read once when the first short name is made: no row
+        /// of the package changes while the operations are worked out.
+        /// </summary>
+        private readonly Lazy<HashSet<string>> usedShortNames;
+
         public BuildOperations(Msi msi, InfoContainer info)
         {
             this.msi = msi;
             this.info = info;
+            this.usedShortNames = new Lazy<HashSet<string>>(() => ShortNamesHelper.UsedShortNames(msi));
             this.AddTablesOperations = new List<BaseUndoRedo>();
             this.EditCellOperations = new List<EditCellOperation>();
             this.NewRows = new List<MsiRow>();
 
             foreach (DirectoryInfoContainer directory in info.Directories ?? new List<DirectoryInfoContainer>())
             {
-                this.NewRow("Directory", directory.KeyName, BaseInfoContainer.Normalize(directory.Parent), ShortNamesHelper.GetFileName(directory.Name, msi));
+                this.NewRow("Directory", directory.KeyName, BaseInfoContainer.Normalize(directory.Parent), this.FileName(directory.Name));
             }
 
             List<ComponentInfoContainer> components = info.Components ?? new List<ComponentInfoContainer>();
@@ -69,7 +76,7 @@ namespace Tordadex.MsiEditor.UndoRedo
 
             foreach (IniFile iniFile in (info.IniFiles ?? new List<IniFile>()).Where(iniFile => iniFile.IsLoadSuccess))
             {
-                string fileName = ShortNamesHelper.GetFileName(iniFile.FileName, msi);
+                string fileName = this.FileName(iniFile.FileName);
                 foreach (IniFileEntry entry in iniFile.Entries)
                 {
                     this.NewRow("IniFile", this.NewKey("IniFile", iniFile.FileName), fileName, iniFile.DirProperty, entry.Section, entry.Key, entry.Value, 0, iniFile.ComponentName);
@@ -179,9 +186,7 @@ namespace Tordadex.MsiEditor.UndoRedo
             }
 
             TableBase schema = TableBase.SchemaStorage.Tables[tableName];
-            table = new MsiTable(this.msi, tableName, new MsiColumnCollection(schema.Columns.Select((column, index) => new MsiColumn(column.Key, new MsiColumnInfo(column.Value), index, schema.Keys.Contains(column.Key)))), 0);
-            table.IsInDatabase = false;
-            table.MarkLoaded();
+            table = MsiTable.NewTable(this.msi, tableName, schema.NewColumns());
             this.newTables.Add(tableName, table);
             this.AddTablesOperations.Add(new AddPredefinedTableOperation(tableName, this.msi));
             return table;
@@ -201,6 +206,15 @@ namespace Tordadex.MsiEditor.UndoRedo
 
             this.NewRows.Add(row);
             return row;
+        }
+
+        /// <summary>
+        /// The Filename value for <paramref name="longName"/> (see
+        /// <see cref="ShortNamesHelper.GetFileName(string, Msi)"/>).
+        /// </summary>
+        private string FileName(string longName)
+        {
+            return ShortNamesHelper.GetFileName(longName, this.usedShortNames);
         }
 
         /// <summary>
@@ -230,7 +244,7 @@ namespace Tordadex.MsiEditor.UndoRedo
         {
             List<string> fileKeys = component.Files.Where(file => !file.IsIgnored).Select(file => file.KeyName).ToList();
             string keyPath = component.DummyKeyPath != null || fileKeys.Contains(component.KeyPath) ? component.KeyPath : fileKeys.FirstOrDefault();
-            int attributes = component.Attribute | (component.DummyKeyPath != null ? ComponentRegistryKeyPath : 0);
+            int attributes = component.Attribute | (component.DummyKeyPath != null ? (int)ComponentAttributes.Registry : 0);
             this.NewRow("Component", component.KeyName, component.GUID.ToString("B").ToUpperInvariant(), component.DirectoryInfo.KeyName, attributes, null, keyPath);
             this.NewRow("FeatureComponents", this.info.Feature, component.KeyName);
             if (component.DummyKeyPath != null)
@@ -271,7 +285,7 @@ namespace Tordadex.MsiEditor.UndoRedo
                 MsiRow hashRow = null;
                 if (!replaced.Contains(file))
                 {
-                    this.NewRow("File", file.KeyName, component, ShortNamesHelper.GetFileName(file.Name, this.msi), size, version, language, compression, sequence);
+                    this.NewRow("File", file.KeyName, component, this.FileName(file.Name), size, version, language, compression, sequence);
                 }
                 else
                 {
@@ -361,7 +375,7 @@ namespace Tordadex.MsiEditor.UndoRedo
                 "Shortcut",
                 this.NewKey("Shortcut", name),
                 this.info.Directory,
-                ShortNamesHelper.GetFileName(name, this.msi),
+                this.FileName(name),
                 ShortcutsComponent,
                 target != null ? "[#" + target.KeyName + "]" : link.Target ?? link.RelativePath,
                 link.Arguments,
