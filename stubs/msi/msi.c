@@ -355,14 +355,24 @@ static void record_forget_stream(Handle *h, UINT field)
         stream_cache_clear(&h->streams[field]);
 }
 
+/* The whole of a stream. */
+static GBytes *read_all(GInputStream *in)
+{
+    GOutputStream *out = g_memory_output_stream_new_resizable();
+    GBytes *b = NULL;
+    if (g_output_stream_splice(out, in, G_OUTPUT_STREAM_SPLICE_CLOSE_SOURCE |
+                               G_OUTPUT_STREAM_SPLICE_CLOSE_TARGET, NULL, NULL) >= 0)
+        b = g_memory_output_stream_steal_as_bytes(G_MEMORY_OUTPUT_STREAM(out));
+    g_object_unref(out);
+    return b;
+}
+
 /* The field's stream, read whole on first use. NULL if not a stream. */
 static StreamCache *record_stream(Handle *h, UINT field)
 {
     LibmsiRecord *rec = h->obj;
     StreamCache *sc;
     GInputStream *in;
-    GOutputStream *out;
-    gssize n;
 
     if (field > libmsi_record_get_field_count(rec))
         return NULL;
@@ -373,12 +383,7 @@ static StreamCache *record_stream(Handle *h, UINT field)
         return sc;
     if (libmsi_record_is_null(rec, field) || !(in = libmsi_record_get_stream(rec, field)))
         return NULL;
-    out = g_memory_output_stream_new_resizable();
-    n = g_output_stream_splice(out, in, G_OUTPUT_STREAM_SPLICE_CLOSE_SOURCE |
-                               G_OUTPUT_STREAM_SPLICE_CLOSE_TARGET, NULL, NULL);
-    if (n >= 0)
-        sc->data = g_memory_output_stream_steal_as_bytes(G_MEMORY_OUTPUT_STREAM(out));
-    g_object_unref(out);
+    sc->data = read_all(in);
     g_object_unref(in);
     sc->pos = 0;
     return sc->data ? sc : NULL;
@@ -426,29 +431,56 @@ static guint db_codepage(LibmsiDatabase *db)
     return cp;
 }
 
+/* UTF-8 -> bytes in a string pool codepage (0: ANSI, taken as 1252); '?' for what does not fit. */
+static char *to_codepage(const char *s, guint cp, gsize *len)
+{
+    char *charset, *out;
+    if (cp == 65001) {
+        *len = strlen(s);
+        return g_strdup(s);
+    }
+    charset = g_strdup_printf("CP%u", cp ? cp : 1252);
+    out = g_convert_with_fallback(s, -1, charset, "UTF-8", "?", NULL, len, NULL);
+    g_free(charset);
+    if (!out) {
+        *len = strlen(s);
+        out = g_strdup(s);
+    }
+    return out;
+}
+
+static char *from_codepage(const char *s, gsize len, guint cp)
+{
+    char *charset, *out;
+    if (cp == 65001)
+        return g_utf8_make_valid(s, len);
+    charset = g_strdup_printf("CP%u", cp ? cp : 1252);
+    out = g_convert_with_fallback(s, len, "UTF-8", charset, "?", NULL, NULL, NULL);
+    g_free(charset);
+    return out ? out : g_utf8_make_valid(s, len);
+}
+
 /*
  * libmsi crashes on commit when a string holds characters its codepage
  * cannot store (e.g. "a\u65e5" in a 1252 database).  Like Windows' lossy
- * conversion, replace those by '?'.  Returns a new string or NULL when s
- * can be stored as is.
+ * conversion, replace those by '?'.  s is valid UTF-8 (from to_utf8() or
+ * libmsi).  Returns a new string or NULL when s can be stored as is.
  */
 static char *fit_codepage(LibmsiDatabase *db, const char *s)
 {
     guint cp;
-    char *charset, *narrow, *wide = NULL;
+    gsize len;
+    char *narrow, *wide;
     const char *p;
 
     for (p = s; *p && !(*p & 0x80); p++)
         ;
     if (!*p || (cp = db_codepage(db)) == 65001)
         return NULL;
-    charset = g_strdup_printf("CP%u", cp ? cp : 1252);
-    narrow = g_convert_with_fallback(s, -1, charset, "UTF-8", "?", NULL, NULL, NULL);
-    if (narrow)
-        wide = g_convert(narrow, -1, "UTF-8", charset, NULL, NULL, NULL);
+    narrow = to_codepage(s, cp, &len);
+    wide = from_codepage(narrow, len, cp);
     g_free(narrow);
-    g_free(charset);
-    if (wide && strcmp(wide, s) == 0) {
+    if (strcmp(wide, s) == 0) {
         g_free(wide);
         wide = NULL;
     }
@@ -1068,18 +1100,6 @@ static void query_done(LibmsiQuery *q)
     g_object_unref(q);
 }
 
-/* The whole of a stream. */
-static GBytes *read_all(GInputStream *in)
-{
-    GOutputStream *out = g_memory_output_stream_new_resizable();
-    GBytes *b = NULL;
-    if (g_output_stream_splice(out, in, G_OUTPUT_STREAM_SPLICE_CLOSE_SOURCE |
-                               G_OUTPUT_STREAM_SPLICE_CLOSE_TARGET, NULL, NULL) >= 0)
-        b = g_memory_output_stream_steal_as_bytes(G_MEMORY_OUTPUT_STREAM(out));
-    g_object_unref(out);
-    return b;
-}
-
 /* Tables and their columns (name -> TableDef), and the table names in order. */
 static GHashTable *read_schema(LibmsiDatabase *db, GPtrArray **order)
 {
@@ -1150,13 +1170,16 @@ static void row_free(gpointer p)
     g_free(row);
 }
 
-/* Cells of a fetched row (strings and streams owned). */
-static void record_cells(LibmsiRecord *rec, const TableDef *t, Cell *cells)
+/*
+ * Cells of a fetched row (strings and streams owned).  keys_only reads only
+ * the key columns (never binary) and leaves the other cells null.
+ */
+static void record_cells(LibmsiRecord *rec, const TableDef *t, Cell *cells, gboolean keys_only)
 {
     for (guint i = 0; i < t->ncols; i++) {
         Cell *c = &cells[i];
         GInputStream *in;
-        if (libmsi_record_is_null(rec, i + 1))
+        if ((keys_only && !(t->types[i] & MSITYPE_KEY)) || libmsi_record_is_null(rec, i + 1))
             continue;
         if (COL_IS_BINARY(t->types[i])) {
             if ((in = libmsi_record_get_stream(rec, i + 1)) && (c->b = read_all(in)))
@@ -1173,8 +1196,11 @@ static void record_cells(LibmsiRecord *rec, const TableDef *t, Cell *cells)
     }
 }
 
-/* All rows of table t (MAX_COLUMNS cells each, unused ones null); NULL on failure. */
-static GPtrArray *read_rows(LibmsiDatabase *db, const TableDef *t)
+/*
+ * All rows of table t (MAX_COLUMNS cells each, unused ones null; with keys_only
+ * only the key cells read, see record_cells()); NULL on failure.
+ */
+static GPtrArray *read_rows(LibmsiDatabase *db, const TableDef *t, gboolean keys_only)
 {
     char *sql = g_strdup_printf("SELECT * FROM `%s`", t->name);
     LibmsiQuery *q = query_run(db, sql, NULL);
@@ -1188,7 +1214,7 @@ static GPtrArray *read_rows(LibmsiDatabase *db, const TableDef *t)
     while ((rec = query_next(q))) {
         Row *row = g_new0(Row, 1);
         row->cells = g_new0(Cell, MAX_COLUMNS);
-        record_cells(rec, t, row->cells);
+        record_cells(rec, t, row->cells, keys_only);
         row->key = row_key(t, row->cells);
         g_ptr_array_add(rows, row);
         g_object_unref(rec);
@@ -1273,35 +1299,6 @@ static char *stream_name_decode(const char *name)
         }
     }
     return g_string_free(out, FALSE);
-}
-
-/* UTF-8 -> bytes in a string pool codepage (0: ANSI, taken as 1252); '?' for what does not fit. */
-static char *to_codepage(const char *s, guint cp, gsize *len)
-{
-    char *charset, *out;
-    if (cp == 65001) {
-        *len = strlen(s);
-        return g_strdup(s);
-    }
-    charset = g_strdup_printf("CP%u", cp ? cp : 1252);
-    out = g_convert_with_fallback(s, -1, charset, "UTF-8", "?", NULL, len, NULL);
-    g_free(charset);
-    if (!out) {
-        *len = strlen(s);
-        out = g_strdup(s);
-    }
-    return out;
-}
-
-static char *from_codepage(const char *s, gsize len, guint cp)
-{
-    char *charset, *out;
-    if (cp == 65001)
-        return g_utf8_make_valid(s, len);
-    charset = g_strdup_printf("CP%u", cp ? cp : 1252);
-    out = g_convert_with_fallback(s, len, "UTF-8", charset, "?", NULL, NULL, NULL);
-    g_free(charset);
-    return out ? out : g_utf8_make_valid(s, len);
 }
 
 static void put_le(GByteArray *a, guint32 v, guint bytes)
@@ -1466,7 +1463,7 @@ static void emit_column(Transform *tr, const TableDef *t, guint index, int numbe
 static gboolean diff_rows(Transform *tr, LibmsiDatabase *db, LibmsiDatabase *ref,
                           const TableDef *t, const TableDef *rt)
 {
-    GPtrArray *rows = read_rows(db, t), *refs = rt ? read_rows(ref, rt) : NULL;
+    GPtrArray *rows = read_rows(db, t, FALSE), *refs = rt ? read_rows(ref, rt, FALSE) : NULL;
     GHashTable *by_key = g_hash_table_new(g_str_hash, g_str_equal);
     gboolean key0 = (t->types[0] & MSITYPE_KEY) != 0;
 
@@ -1763,7 +1760,7 @@ static GHashTable *xtable_keys(LibmsiDatabase *db, XTable *xt)
     if (xt->keys)
         return xt->keys;
     xt->keys = g_hash_table_new_full(g_str_hash, g_str_equal, g_free, NULL);
-    if (!xt->owned && (rows = read_rows(db, xt->def))) {
+    if (!xt->owned && (rows = read_rows(db, xt->def, TRUE))) {
         for (guint i = 0; i < rows->len; i++)
             g_hash_table_add(xt->keys, g_strdup(((Row *)g_ptr_array_index(rows, i))->key));
         g_ptr_array_free(rows, TRUE);
@@ -2056,7 +2053,7 @@ static gboolean apply_row(LibmsiDatabase *db, const TableDef *t, const Op *op)
             g_string_printf(sql, "SELECT * FROM `%s` WHERE %s", t->name, where->str);
             if ((q = query_run(db, sql->str, params))) {
                 if ((rec = query_next(q))) {
-                    record_cells(rec, t, cur);
+                    record_cells(rec, t, cur, FALSE);
                     g_object_unref(rec);
                 }
                 query_done(q);
@@ -2494,7 +2491,7 @@ static UINT do_DatabaseMerge(MSIHANDLE hDatabase, MSIHANDLE hDatabaseMerge, LPCW
     for (guint i = 0; r == ERROR_SUCCESS && i < merge_order->len; i++) {
         TableDef *mt = g_hash_table_lookup(merge_schema, g_ptr_array_index(merge_order, i));
         TableDef *t = g_hash_table_lookup(schema, mt->name);
-        GPtrArray *rows = read_rows(m->obj, mt), *have = t ? read_rows(h->obj, t) : NULL;
+        GPtrArray *rows = read_rows(m->obj, mt, FALSE), *have = t ? read_rows(h->obj, t, FALSE) : NULL;
         GHashTable *by_key = g_hash_table_new(g_str_hash, g_str_equal);
         int count = 0;
 

@@ -1,5 +1,6 @@
-// Part of the TipsViewer stand-in (see Program.cs): a copy of the tips contract or its plain service.
-using System.ServiceModel;
+// Part of the TipsViewer stand-in (see Program.cs): its plain service for the tips contract, which
+// is the program's own src/TipsServiceRef linked in (see TipsViewer.csproj).
+using Tordadex.MsiEditor.Wpf.TipsServiceRef;
 
 namespace TipsViewer
 {

@@ -4,6 +4,7 @@
 // and ask for tips. It is not a rebuild of that application: it holds no tips and shows nothing.
 using System;
 using System.ServiceModel;
+using Tordadex.MsiEditor.Wpf.TipsServiceRef;
 
 namespace TipsViewer
 {
