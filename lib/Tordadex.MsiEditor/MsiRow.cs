@@ -351,10 +351,17 @@ namespace Tordadex.MsiEditor
             {
                 // Going back past a save: the package holds the present values.
                 this.originalValues = this.values;
-                if (state == MsiRowState.NotChanged)
-                {
-                    state = MsiRowState.Modified;
-                }
+            }
+
+            if (this.RowState == MsiRowState.New)
+            {
+                // The package does not hold the row (it may have left at a save): it stays new.
+                state = MsiRowState.New;
+            }
+            else if (state != MsiRowState.Deleted)
+            {
+                // The package holds the row: it is changed while its values differ from the package's.
+                state = this.originalValues == null || this.originalValues.SequenceEqual(newValues) ? MsiRowState.NotChanged : MsiRowState.Modified;
             }
 
             this.values = (object[])newValues.Clone();
@@ -376,6 +383,14 @@ namespace Tordadex.MsiEditor
                 this.Table.Rows.ChangeKey(this, oldKey);
                 this.Table.OnRowChanged(this, null, MsiChangeType.RowChanged);
             }
+        }
+
+        /// <summary>
+        /// Brings a deleted row back: it is changed while its values differ from the package's.
+        /// </summary>
+        internal void Undelete()
+        {
+            this.RowState = this.originalValues == null ? MsiRowState.NotChanged : MsiRowState.Modified;
         }
 
         /// <summary>

@@ -265,6 +265,13 @@ namespace Tordadex.MsiEditor
         /// </summary>
         internal void AddRow(MsiRow row, int index = -1)
         {
+            if (row.RowState == MsiRowState.Deleted)
+            {
+                // The row left the package at a save: it goes in again as a new row.
+                row.AcceptChanges();
+                row.RowState = MsiRowState.New;
+            }
+
             bool wasEmpty = this.DefaultView.Count == 0;
             this.Rows.Insert(index < 0 ? this.Rows.Count : index, row);
             this.OnRowChanged(row, null, MsiChangeType.RowChanged);

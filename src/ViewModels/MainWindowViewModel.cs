@@ -3711,6 +3711,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             if (history != null)
             {
                 viewModel.Msi.UndoRedoHistory = history;
+                this.operationHistoryViewModel = new OperationHistoryViewModel(history, this.window);
                 viewModel.UpdateEvents();
                 viewModel.Msi.UndoRedoHistory.Reload();
 

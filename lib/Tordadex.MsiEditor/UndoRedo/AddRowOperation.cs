@@ -6,7 +6,6 @@ namespace Tordadex.MsiEditor.UndoRedo
     public class AddRowOperation : BaseUndoRedo
     {
         private MsiRow row;
-        private MsiRowState stateBefore;
 
         public AddRowOperation()
         {
@@ -38,7 +37,7 @@ namespace Tordadex.MsiEditor.UndoRedo
             }
             else if (target.RowState == MsiRowState.Deleted)
             {
-                target.RowState = this.stateBefore;
+                target.Undelete();
                 table.OnRowChanged(target, null, MsiChangeType.RowChanged);
             }
         }
@@ -46,7 +45,6 @@ namespace Tordadex.MsiEditor.UndoRedo
         public override void Undo()
         {
             MsiRow target = this.Row();
-            this.stateBefore = target.RowState;
             target.Table.DeleteRow(target);
         }
 
@@ -70,27 +68,7 @@ namespace Tordadex.MsiEditor.UndoRedo
 
         private MsiRow Row()
         {
-            if (this.row == null)
-            {
-                MsiTable table = this.Msi.Tables[this.TableName];
-                string[] keys = new string[table.KeyColumns.Count];
-                for (int index = 0; index < keys.Length; index++)
-                {
-                    keys[index] = this.Values[table.KeyColumns[index].IndexOf];
-                }
-
-                this.row = this.FindRow(this.TableName, keys);
-                if (this.row == null)
-                {
-                    this.row = table.NewRow();
-                    foreach (MsiColumn column in table.Columns)
-                    {
-                        this.row.SetValue(column, this.Values[column.IndexOf]);
-                    }
-                }
-            }
-
-            return this.row;
+            return this.row ?? (this.row = this.RowOf(this.TableName, this.Values));
         }
     }
 }

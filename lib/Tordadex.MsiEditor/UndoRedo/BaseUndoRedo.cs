@@ -128,5 +128,25 @@ namespace Tordadex.MsiEditor.UndoRedo
             table.Load();
             return table.Rows.GetByKeys(MsiRow.GetDictionaryKey(keys.Select(key => (object)key ?? string.Empty).ToArray()));
         }
+
+        /// <summary>
+        /// The row of <paramref name="tableName"/> with the keys of these value texts, or a new
+        /// row with the values when the table has none.
+        /// </summary>
+        protected MsiRow RowOf(string tableName, string[] values)
+        {
+            MsiTable table = this.Msi.Tables[tableName];
+            MsiRow row = this.FindRow(tableName, table.KeyColumns.Select(column => values[column.IndexOf]).ToArray());
+            if (row == null)
+            {
+                row = table.NewRow();
+                foreach (MsiColumn column in table.Columns)
+                {
+                    row.SetValue(column, values[column.IndexOf]);
+                }
+            }
+
+            return row;
+        }
     }
 }

@@ -10,7 +10,7 @@ namespace Tordadex.MsiEditor.UndoRedo
     public class DeleteRowOperation : BaseUndoRedo
     {
         private List<MsiRow> rows;
-        private List<KeyValuePair<int, MsiRowState>> before;
+        private List<int> positions;
 
         public DeleteRowOperation()
         {
@@ -23,19 +23,20 @@ namespace Tordadex.MsiEditor.UndoRedo
             this.rows = rows.ToList();
             this.Msi = this.rows[0].Table.Msi;
             this.TableName = this.rows[0].Table.TableName;
-            this.Keys = this.rows.Select(row => ToText(row.Keys)).ToList();
+            this.Values = this.rows.Select(row => ToText(row.Values)).ToList();
             this.Description = string.Format("{0}: delete {1} row(s)", this.TableName, this.rows.Count);
         }
 
         /// <summary>
-        /// Gets or sets the key texts of the deleted rows.
+        /// Gets or sets the values of the deleted rows as text, which bring them back when the
+        /// package no longer has them.
         /// </summary>
-        public List<string[]> Keys { get; set; }
+        public List<string[]> Values { get; set; }
 
         public override void Do()
         {
             List<MsiRow> targets = this.Rows();
-            this.before = targets.Select(row => new KeyValuePair<int, MsiRowState>(row.IndexOf, row.RowState)).ToList();
+            this.positions = targets.Select(row => row.IndexOf).ToList();
             foreach (MsiRow row in targets)
             {
                 row.Table.DeleteRow(row);
@@ -50,11 +51,11 @@ namespace Tordadex.MsiEditor.UndoRedo
                 MsiRow row = targets[index];
                 if (!row.IsAttached)
                 {
-                    row.Table.AddRow(row, this.before[index].Key);
+                    row.Table.AddRow(row, this.positions == null ? -1 : this.positions[index]);
                 }
                 else
                 {
-                    row.RowState = this.before == null ? MsiRowState.NotChanged : this.before[index].Value;
+                    row.Undelete();
                     row.Table.OnRowChanged(row, null, MsiChangeType.RowChanged);
                 }
             }
@@ -68,7 +69,7 @@ namespace Tordadex.MsiEditor.UndoRedo
 
         private List<MsiRow> Rows()
         {
-            return this.rows ?? (this.rows = this.Keys.Select(keys => this.FindRow(this.TableName, keys)).Where(row => row != null).ToList());
+            return this.rows ?? (this.rows = this.Values.Select(values => this.RowOf(this.TableName, values)).ToList());
         }
     }
 }

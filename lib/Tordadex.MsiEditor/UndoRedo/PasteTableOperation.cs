@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
@@ -11,11 +10,10 @@ namespace Tordadex.MsiEditor.UndoRedo
     /// copied values and the others are added. <see cref="Do"/> records the operation in the
     /// package's history the first time; undo takes the table or the rows back.
     /// </summary>
-    public class PasteTableOperation : BaseUndoRedo
+    public class PasteTableOperation : GroupOperation
     {
         private MsiTableInfo tableInfo;
         private MsiTable addedTable;
-        private GroupOperation rowOperations;
 
         public PasteTableOperation()
         {
@@ -37,11 +35,21 @@ namespace Tordadex.MsiEditor.UndoRedo
         /// </summary>
         public string TableInfoXml { get; set; }
 
+        /// <summary>
+        /// Gets or sets whether the paste adds its table to the package.
+        /// </summary>
+        public bool AddsTable { get; set; }
+
         public override void Do()
         {
-            if (this.rowOperations == null)
+            if (this.tableInfo != null && this.Operations.Count == 0)
             {
                 this.Prepare();
+            }
+            else if (this.AddsTable && this.addedTable == null && this.Msi.Tables[this.TableName] == null)
+            {
+                // A history read from its file, on a package without the table.
+                this.addedTable = this.NewTable();
             }
 
             if (this.addedTable != null && this.Msi.Tables[this.TableName] == null)
@@ -49,7 +57,7 @@ namespace Tordadex.MsiEditor.UndoRedo
                 this.Msi.AddTable(this.addedTable);
             }
 
-            this.rowOperations.Do();
+            base.Do();
             if (!this.Msi.UndoRedoHistory.Contains(this))
             {
                 this.Msi.UndoRedoHistory.Do(this);
@@ -58,10 +66,12 @@ namespace Tordadex.MsiEditor.UndoRedo
 
         public override void Undo()
         {
-            this.rowOperations.Undo();
-            if (this.addedTable != null && this.Msi.Tables[this.TableName] == this.addedTable)
+            base.Undo();
+            MsiTable table = this.Msi.Tables[this.TableName];
+            if (this.AddsTable && table != null && (this.addedTable == null || table == this.addedTable))
             {
-                this.Msi.RemoveTable(this.addedTable);
+                this.addedTable = table;
+                this.Msi.RemoveTable(table);
             }
         }
 
@@ -77,14 +87,10 @@ namespace Tordadex.MsiEditor.UndoRedo
             }
         }
 
-        internal override void Bind(Msi msi)
-        {
-            base.Bind(msi);
-            this.rowOperations = null;
-            this.addedTable = null;
-        }
-
-        private void Prepare()
+        /// <summary>
+        /// A table with the copied table's columns, not in the package yet.
+        /// </summary>
+        private MsiTable NewTable()
         {
             if (this.tableInfo == null)
             {
@@ -94,16 +100,21 @@ namespace Tordadex.MsiEditor.UndoRedo
                 }
             }
 
+            return MsiTable.NewTable(
+                this.Msi,
+                this.TableName,
+                this.tableInfo.Columns.Select((column, index) => new MsiColumn(column.Name, new MsiColumnInfo(column.Definition), index, column.IsKey)));
+        }
+
+        private void Prepare()
+        {
             MsiTable table = this.Msi.Tables[this.TableName];
             if (table == null)
             {
-                table = this.addedTable = MsiTable.NewTable(
-                    this.Msi,
-                    this.TableName,
-                    this.tableInfo.Columns.Select((column, index) => new MsiColumn(column.Name, new MsiColumnInfo(column.Definition), index, column.IsKey)));
+                table = this.addedTable = this.NewTable();
+                this.AddsTable = true;
             }
 
-            var operations = new List<BaseUndoRedo>();
             foreach (string[] values in this.tableInfo.Rows)
             {
                 MsiRow row = table.NewRow();
@@ -115,17 +126,21 @@ namespace Tordadex.MsiEditor.UndoRedo
                 MsiRow existing = this.addedTable == null ? table.Rows.GetByKeys(row.GetDictionaryKey()) : null;
                 if (existing == null)
                 {
-                    operations.Add(new AddRowOperation(row));
+                    this.Operations.Add(new AddRowOperation(row));
                     continue;
+                }
+
+                if (existing.RowState == MsiRowState.Deleted)
+                {
+                    // A row cut from the table comes back.
+                    this.Operations.Add(new AddRowOperation(existing));
                 }
 
                 foreach (MsiColumn column in table.Columns.Where(column => !column.IsKeyColumn && column.DataType != typeof(MsiBinary) && !Equals(existing[column.IndexOf], row[column.IndexOf])))
                 {
-                    operations.Add(new EditCellOperation(existing, column, existing[column.IndexOf], row[column.IndexOf]));
+                    this.Operations.Add(new EditCellOperation(existing, column, existing[column.IndexOf], row[column.IndexOf]));
                 }
             }
-
-            this.rowOperations = new GroupOperation(operations, this.Msi, this.Description, this.TableName, null);
         }
     }
 }
