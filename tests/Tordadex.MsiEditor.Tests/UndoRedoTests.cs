@@ -108,7 +108,10 @@ namespace Tordadex.MsiEditor.Tests
             string path = TestPackage.Copy();
             Msi msi = TestPackage.Open(path);
             MsiCellView cell = msi.Tables["Property"].DefaultView.GetRowView(new[] { "SAMPLEPROPERTY" })["Value"];
+            cell.Value = "First value";
             cell.Value = "Saved value";
+            MsiRow deleted = msi.Tables["Property"].Rows.GetByKeys("ProductName");
+            Record(msi, new DeleteRowOperation(new[] { deleted }));
             Assert.False(msi.UndoRedoHistory.IsZeroState);
 
             msi.Save(null);
@@ -116,11 +119,16 @@ namespace Tordadex.MsiEditor.Tests
             Assert.True(msi.UndoRedoHistory.IsZeroState);
 
             msi.UndoRedoHistory.Undo();
+            Assert.Equal(MsiRowState.New, deleted.RowState);
+            msi.UndoRedoHistory.Undo();
+            msi.UndoRedoHistory.Undo();
             Assert.False(msi.UndoRedoHistory.IsZeroState);
             Assert.Equal(MsiRowState.Modified, cell.RowView.RowState);
             Assert.True(msi.IsChanged);
             msi.Save(null);
-            Assert.Equal("Sample value", TestPackage.Open(path).Tables["Property"].Rows.GetByKeys("SAMPLEPROPERTY")["Value"]);
+            Msi saved = TestPackage.Open(path);
+            Assert.Equal("Sample value", saved.Tables["Property"].Rows.GetByKeys("SAMPLEPROPERTY")["Value"]);
+            Assert.NotNull(saved.Tables["Property"].Rows.GetByKeys("ProductName"));
         }
 
         [Fact]
@@ -134,6 +142,12 @@ namespace Tordadex.MsiEditor.Tests
             added["Property"] = "HISTORYPROPERTY";
             added["Value"] = "added";
             Record(msi, new AddRowOperation(added));
+            Record(msi, new DeleteRowOperation(new[] { msi.Tables["Property"].Rows.GetByKeys("ProductName") }));
+            var pasted = new MsiTableInfo(msi.Tables["Property"], Enumerable.Empty<MsiRow>());
+            pasted.Rows.Add(new[] { "PASTEDPROPERTY", "pasted" });
+            var xml = new StringWriter();
+            new XmlSerializer(typeof(MsiTableInfo)).Serialize(xml, pasted);
+            new PasteTableOperation(pasted, msi, xml.ToString()).Do();
             msi.Save(null);
             string historyFile = Path.Combine(TestPackage.NewFolder(), msi.UndoRedoHistory.GetUnicIdentifier() + msi.OperationHistoryExtension);
             msi.UndoRedoHistory.Serialize(historyFile);
@@ -146,7 +160,7 @@ namespace Tordadex.MsiEditor.Tests
             reopened.ClearModifiedTables();
 
             Assert.Equal(reopened.GetUnicIdentifier(), history.GetUnicIdentifier());
-            Assert.Equal(2, history.Count);
+            Assert.Equal(4, history.Count);
             Assert.True(history.IsZeroState);
             Assert.False(reopened.IsChanged);
             MsiRowView sample = reopened.Tables["Property"].DefaultView.GetRowView(new[] { "SAMPLEPROPERTY" });
@@ -154,6 +168,12 @@ namespace Tordadex.MsiEditor.Tests
             Assert.False(sample["Property"].CellState(StateFlags.Modified));
             Assert.True(reopened.Tables["Property"].DefaultView.GetRowView(new[] { "HISTORYPROPERTY" })["Value"].CellState(StateFlags.Modified));
 
+            Assert.True(reopened.Tables["Property"].DefaultView.GetRowView(new[] { "PASTEDPROPERTY" })["Value"].CellState(StateFlags.Modified));
+
+            history.Undo();
+            Assert.Equal(MsiRowState.Deleted, reopened.Tables["Property"].Rows.GetByKeys("PASTEDPROPERTY").RowState);
+            history.Undo();
+            Assert.Equal(MsiRowState.New, reopened.Tables["Property"].Rows.GetByKeys("ProductName").RowState);
             history.Undo();
             history.Undo();
             Assert.Equal("Sample value", sample.Row["Value"]);
