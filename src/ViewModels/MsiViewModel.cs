@@ -679,7 +679,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             {
                 showEmptyTables = value;
                 OnPropertyChanged("ShowEmptyTables");
-
+                // The list is rebuilt as View > Show empty tables does, also when the code sets it.
+                TablesTab.HideTableCommand.Execute(value);
             }
         }
 
@@ -1620,7 +1621,9 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                     catch (Exception) { }
                 }
 
-                TablesTab.SelectedTableViewModel.SelectedRowView = rowView;
+                // SelectTableByName hands the table to the grid at ApplicationIdle, which clears the
+                // selection, so the row is chosen after it at the same priority.
+                Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() => TablesTab.SelectedTableViewModel.SelectedRowView = rowView));
             }
         }
 
