@@ -527,9 +527,9 @@ namespace Tordadex.MsiEditor.Wpf.Configuration
 
             ValidationExpanderHeight = 150;
 
-            // History autosave always starts as false. The stored "AutoSaveHistory" value is
-            // written by Save but not read here.
+            // History autosave starts as Save stored it, and off when nothing was stored.
             bool autoSave = false;
+            bool.TryParse(GetValue("AutoSaveHistory", bool.FalseString), out autoSave);
             IsAutoSaveHistory = autoSave;
 
             ImportRegFileSize = GetValue("ImportRegFileSize", string.Empty);

@@ -88,8 +88,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         ///</summary>
         public string ProductCopyright
         {
-            // Takes the first AssemblyCopyrightAttribute of the executing assembly. Indexing [0]
-            // requires the assembly to carry one.
+            // Takes the AssemblyCopyrightAttribute that the build gives the executing assembly.
             get { return ((AssemblyCopyrightAttribute)Attribute.GetCustomAttributes(Assembly.GetExecutingAssembly(), typeof(AssemblyCopyrightAttribute), false)[0]).Copyright; }
         }
 

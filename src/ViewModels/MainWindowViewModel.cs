@@ -2497,10 +2497,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                     Logger.Log(LogLevel.Info, string.Format("Shutdown this Application coz it already exists."));
                     Application.Current.Shutdown();
                 }
-                else
-                {
-                    return;
-                }
+
+                return;
             }
 
             GeneralConfig.SetCurrentMutex(filePath);
@@ -2743,10 +2741,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                     Logger.Log(LogLevel.Info, string.Format("Shutdown this Application coz it already exists."));
                     Application.Current.Shutdown();
                 }
-                else
-                {
-                    return;
-                }
+
+                return;
             }
 
             // The mutex name combines transform and base package so the same transform over
