@@ -2496,9 +2496,12 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 {
                     Logger.Log(LogLevel.Info, string.Format("Shutdown this Application coz it already exists."));
                     Application.Current.Shutdown();
+                    return;
                 }
-
-                return;
+                else
+                {
+                    return;
+                }
             }
 
             GeneralConfig.SetCurrentMutex(filePath);
@@ -2740,9 +2743,12 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 {
                     Logger.Log(LogLevel.Info, string.Format("Shutdown this Application coz it already exists."));
                     Application.Current.Shutdown();
+                    return;
                 }
-
-                return;
+                else
+                {
+                    return;
+                }
             }
 
             // The mutex name combines transform and base package so the same transform over
