@@ -251,7 +251,7 @@ namespace Tordadex.MsiEditor
         /// A table of <paramref name="msi"/> that the package file does not have yet, with
         /// <paramref name="columns"/> and no rows to read.
         /// </summary>
-        internal static MsiTable NewTable(Msi msi, string tableName, IEnumerable<MsiColumn> columns)
+        public static MsiTable NewTable(Msi msi, string tableName, IEnumerable<MsiColumn> columns)
         {
             var table = new MsiTable(msi, tableName, new MsiColumnCollection(columns), 0);
             table.IsInDatabase = false;

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Windows.Data;
+using Tordadex.MsiEditor.Schema;
 using Tordadex.MsiEditor.Wpf.Controls;
 using Tordadex.MsiEditor.Wpf.ViewModels;
 
@@ -32,6 +33,10 @@ namespace Tordadex.MsiEditor.Wpf.Converters
                 return null;
             //we execute this code only if one cell is selected
             MsiTable table = msi.Msi.Tables.FirstOrDefault(el => el.TableName.Equals(tableName));
+            // A new row of a standard table the package lacks (added with the row, as by New
+            // value) is edited against that table as it will be added.
+            if (table == null && isNew && TableBase.SchemaStorage.Tables.ContainsKey(tableName))
+                table = MsiTable.NewTable(msi.Msi, tableName, TableBase.SchemaStorage.Tables[tableName].NewColumns());
             if (table == null) return null;
 
             // In new-row mode this may return null, and the view model then carries a null

@@ -79,6 +79,13 @@ namespace Tordadex.MsiEditor.Wpf.Helpers
                 return;
             }
 
+            // A value the column's type cannot hold (letters in a number cell) is refused here,
+            // before it is recorded; the panel's box shows why.
+            if (!string.IsNullOrEmpty(value) && !System.ComponentModel.TypeDescriptor.GetConverter(column.DataType).IsValid(value))
+            {
+                return;
+            }
+
             var operation = new EditCellOperation(row, column, row[column.IndexOf], value);
             table.UndoRedoHistory.Do(operation);
             operation.Do();

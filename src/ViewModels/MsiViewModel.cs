@@ -1833,7 +1833,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                         var componentTable = Msi.Tables[MsiStandardTables.Component.ToString()];
                         var componentRow = componentTable.NewRow();
                         componentRow[MsiStandardColumns.Component.ToString()] = registryId;
-                        componentRow[MsiStandardColumns.ComponentId.ToString()] = Guid.NewGuid().ToString().ToUpper();
+                        componentRow[MsiStandardColumns.ComponentId.ToString()] = "{" + Guid.NewGuid().ToString().ToUpper() + "}";
                         componentRow[MsiStandardColumns.Directory_.ToString()] = "TARGETDIR";
                         componentRow[MsiStandardColumns.Attributes.ToString()] = (short)4;
                         componentRow[MsiStandardColumns.KeyPath.ToString()] = registryId;

@@ -38,7 +38,7 @@ namespace Tordadex.MsiEditor.Schema
         /// <summary>
         /// The columns of a new table of this definition, in table order.
         /// </summary>
-        internal IEnumerable<MsiColumn> NewColumns()
+        public IEnumerable<MsiColumn> NewColumns()
         {
             return this.Columns.Select((column, index) => new MsiColumn(column.Key, new MsiColumnInfo(column.Value), index, this.Keys.Contains(column.Key)));
         }

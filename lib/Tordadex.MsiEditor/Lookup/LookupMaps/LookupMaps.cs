@@ -135,7 +135,7 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
 
             if ((parts & MapParts.Shortcuts) != 0)
             {
-                this.ShortCutItemList = this.LiveRows("Shortcut").Select(row => new ShortcutItem(row)).ToList();
+                this.ShortCutItemList = this.LiveRows("Shortcut").Select(row => this.ShortCutItemList.FirstOrDefault(item => item.CurrentMsiRow == row) ?? new ShortcutItem(row)).ToList();
             }
 
             if ((parts & MapParts.Properties) != 0)
@@ -522,8 +522,9 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
         private void BuildRegistry()
         {
             var map = new RegistryMap();
+            Dictionary<string, TreeItemBase> items = TreeItemBase.Walk(this.RegistryMap.RegistryTree).ToDictionary(item => item.FullPathInTree);
             List<RegistryTreeItem> roots = Enum.GetValues(typeof(RegistryHive)).Cast<RegistryHive>().OrderBy(hive => (int)hive)
-                .Select(hive => new RegistryTreeItem(this, hive.ToString(), null, hive)).ToList();
+                .Select(hive => this.RegistryItem(items, hive.ToString(), null, hive)).ToList();
             foreach (MsiRow row in this.LiveRows("Registry"))
             {
                 object root = row["Root"];
@@ -538,7 +539,7 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
                     RegistryTreeItem subKey = (RegistryTreeItem)item.Children.FirstOrDefault(child => string.Equals(child.Name, name, StringComparison.OrdinalIgnoreCase));
                     if (subKey == null)
                     {
-                        subKey = new RegistryTreeItem(this, name, item, item.RegistryHive);
+                        subKey = this.RegistryItem(items, name, item, item.RegistryHive);
                         item.Children.Add(subKey);
                     }
 
@@ -556,8 +557,23 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
             }
 
             map.RegistryTree = roots;
-            TreeItemBase.CopyState(this.RegistryMap.RegistryTree, roots);
             this.RegistryMap = map;
+        }
+
+        /// <summary>
+        /// The item of the tree before at the same path, emptied, so that it keeps its states and
+        /// whoever holds it sees its new children; a new item when there was none.
+        /// </summary>
+        private RegistryTreeItem RegistryItem(Dictionary<string, TreeItemBase> items, string name, RegistryTreeItem parent, RegistryHive hive)
+        {
+            TreeItemBase item;
+            if (!items.TryGetValue(parent == null ? name : parent.FullPathInTree + "\\" + name, out item))
+            {
+                return new RegistryTreeItem(this, name, parent, hive);
+            }
+
+            ((RegistryTreeItem)item).Clear();
+            return (RegistryTreeItem)item;
         }
     }
 }

@@ -65,6 +65,15 @@ namespace Tordadex.MsiEditor.Lookup.LookupMaps
         }
 
         /// <summary>
+        /// Takes the subkeys and values out, for the tree to be built again.
+        /// </summary>
+        internal void Clear()
+        {
+            this.Children = new List<TreeItemBase>();
+            this.mapItems.Clear();
+        }
+
+        /// <summary>
         /// Renames the key; a root cannot be renamed.
         /// </summary>
         protected override void Rename(string newName)
