@@ -66,7 +66,7 @@ namespace Tordadex.MsiEditor
                 this.UndoRedoHistory.Do(operation);
                 return true;
             }
-            catch (Exception ex) when (ex is MsiException || ex is IOException || ex is UnauthorizedAccessException)
+            catch (Exception ex)
             {
                 Logger.Log(LogLevel.Error, ex, "The scriptlet could not run on '{0}'", this.OriginalMsiFilePath);
                 return null;

@@ -51,7 +51,7 @@ namespace Tordadex.MsiEditor
                 {
                     this.RunValidation(cubPath);
                 }
-                catch (Exception ex) when (ex is MsiException || ex is IOException || ex is UnauthorizedAccessException)
+                catch (Exception ex)
                 {
                     Logger.Log(LogLevel.Error, ex, "Validation with '{0}' failed", cubPath);
                 }

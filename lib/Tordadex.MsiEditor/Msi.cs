@@ -659,7 +659,7 @@ namespace Tordadex.MsiEditor
             {
                 File.Copy(this.OriginalMsiFilePath, target, true);
             }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is NotSupportedException)
+            catch (Exception ex)
             {
                 throw new MsiOriginalFileIOException(string.Format("The package could not be written to '{0}'.", target), ex);
             }
@@ -677,7 +677,7 @@ namespace Tordadex.MsiEditor
             {
                 File.SetAttributes(target, File.GetAttributes(target) & ~FileAttributes.ReadOnly);
             }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            catch (Exception ex)
             {
                 throw new MsiOriginalFileIOException(string.Format("The package '{0}' cannot be written.", target), ex);
             }

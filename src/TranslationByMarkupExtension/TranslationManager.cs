@@ -11,10 +11,19 @@ namespace TranslationByMarkupExtension
     /// </summary>
     public class TranslationManager : INotifyPropertyChanged
     {
+        private static readonly TranslationManager instance = new TranslationManager();
         private CultureInfo currentLanguage = CultureInfo.CurrentUICulture;
 
+        private TranslationManager()
+        {
+            this.TranslationProvider = new ResxTranslationProvider("Tordadex.MsiEditor.Wpf.Resources.Translations", typeof(TranslationManager).Assembly);
+        }
+
         /// <summary>The one manager of the program.</summary>
-        public static TranslationManager Instance { get; } = new TranslationManager();
+        public static TranslationManager Instance
+        {
+            get { return instance; }
+        }
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -33,15 +42,17 @@ namespace TranslationByMarkupExtension
                 this.currentLanguage = value;
 
                 // "Item[]" is the name WPF bindings listen to for a change of every indexer value.
-                this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
+                if (this.PropertyChanged != null)
+                {
+                    this.PropertyChanged(this, new PropertyChangedEventArgs("Item[]"));
+                }
             }
         }
 
         /// <summary>
         /// Where the texts come from: by default the Translations resources of this assembly.
         /// </summary>
-        public ResxTranslationProvider TranslationProvider { get; set; } =
-            new ResxTranslationProvider("Tordadex.MsiEditor.Wpf.Resources.Translations", typeof(TranslationManager).Assembly);
+        public ResxTranslationProvider TranslationProvider { get; set; }
 
         /// <summary>The text of a key in the current language; the binding path of TranslateExtension.</summary>
         public string this[string key]

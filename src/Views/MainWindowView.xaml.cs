@@ -15,8 +15,8 @@ namespace Tordadex.MsiEditor.Wpf.Views
 
             // The view model's commands take the event arguments: the close can be cancelled, the
             // drop carries the file names.
-            this.Closing += (sender, e) => (this.DataContext as MainWindowViewModel)?.CloseWindowCommand.Execute(e);
-            this.Drop += (sender, e) => (this.DataContext as MainWindowViewModel)?.DropFileCommand.Execute(e);
+            this.Closing += (sender, e) => ((MainWindowViewModel)this.DataContext).CloseWindowCommand.Execute(e);
+            this.Drop += (sender, e) => ((MainWindowViewModel)this.DataContext).DropFileCommand.Execute(e);
         }
 
         private void WindowLoaded(object sender, RoutedEventArgs e)

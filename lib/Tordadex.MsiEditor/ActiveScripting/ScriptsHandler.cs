@@ -90,7 +90,7 @@ namespace Tordadex.MsiEditor.ActiveScripting
                         library = XDocument.Load(reader);
                     }
                 }
-                catch (Exception ex) when (ex is XmlException || ex is XmlSchemaException)
+                catch (Exception ex)
                 {
                     Logger.Log(LogLevel.Warning, ex, "The scriptlet library '{0}' is not valid", file);
                     HasScriptErrors = true;
@@ -132,7 +132,7 @@ namespace Tordadex.MsiEditor.ActiveScripting
             if (script.StoredName != null && !sameLibrary)
             {
                 XDocument old = XDocument.Load(script.StoredFilePath);
-                FindEntry(old, script.StoredName)?.Remove();
+                RemoveEntry(old, script.StoredName);
                 WriteLibrary(old, script.StoredFilePath);
             }
 
@@ -165,7 +165,7 @@ namespace Tordadex.MsiEditor.ActiveScripting
         public void DeleteScript(ScriptInfo script)
         {
             XDocument library = XDocument.Load(script.FilePath);
-            FindEntry(library, script.Name)?.Remove();
+            RemoveEntry(library, script.Name);
             WriteLibrary(library, script.FilePath);
         }
 
@@ -197,6 +197,15 @@ namespace Tordadex.MsiEditor.ActiveScripting
         private static XElement FindEntry(XDocument library, string name)
         {
             return library.Root.Elements("scriptlet").FirstOrDefault(entry => (string)entry.Attribute("name") == name);
+        }
+
+        private static void RemoveEntry(XDocument library, string name)
+        {
+            XElement entry = FindEntry(library, name);
+            if (entry != null)
+            {
+                entry.Remove();
+            }
         }
 
         private static void WriteLibrary(XDocument library, string path)

@@ -35,7 +35,7 @@ namespace Tordadex.MsiEditor.SoftValidation
 
                 this.IsLoaded = true;
             }
-            catch (Exception ex) when (ex is System.IO.IOException || ex is System.Xml.XmlException || ex is ArgumentException || ex is NullReferenceException || ex is UnauthorizedAccessException)
+            catch (Exception ex)
             {
                 Logger.Log(LogLevel.Error, ex, "Unable to read the soft validation configuration '{0}'", path);
             }

@@ -262,7 +262,7 @@ namespace Tordadex.MsiEditor.UndoRedo
                     return (UndoRedoHistory)new XmlSerializer(typeof(UndoRedoHistory)).Deserialize(reader);
                 }
             }
-            catch (Exception ex) when (ex is IOException || ex is InvalidOperationException || ex is UnauthorizedAccessException)
+            catch (Exception ex)
             {
                 Logger.Log(LogLevel.Error, ex, "Unable to read the operation history '{0}'", path);
                 return null;

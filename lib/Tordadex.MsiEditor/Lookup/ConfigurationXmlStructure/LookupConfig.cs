@@ -78,7 +78,7 @@ namespace Tordadex.MsiEditor.Lookup.ConfigurationXmlStructure
                     return (LookupConfig)new XmlSerializer(typeof(LookupConfig)).Deserialize(reader);
                 }
             }
-            catch (Exception ex) when (ex is IOException || ex is InvalidOperationException || ex is UnauthorizedAccessException)
+            catch (Exception ex)
             {
                 Logger.Log(LogLevel.Error, ex, "Unable to read the lookup configuration '{0}'", path);
                 return null;
