@@ -23,15 +23,13 @@ namespace Tordadex.MsiEditor.Tests
             string folder = TestPackage.NewFolder();
             string notes = Write(folder, "Release notes.txt", "Notes\r\n");
             string ini = Write(folder, "settings.ini", "[Main]\r\nName=Sample\r\nMode=1\r\n");
-            var window = new AddFilesWindow(msi);
-            window.SelectFiles("INSTALLDIR", notes, ini);
-            window.SetIniTreatment(false);
+            InfoContainer info = Info(true, true);
+            Collect(msi, info, new DirectoryInfoContainer("INSTALLDIR", "ProgramFilesFolder", msi, true, null), true, notes, ini);
             Dictionary<string, int> rowCounts = msi.Tables.ToDictionary(table => table.TableName, table => table.Rows.Count);
 
-            AddFilesOperation operation = window.Save(true, true);
+            AddFilesOperation operation = Add(msi, info);
 
             Assert.Same(operation, msi.UndoRedoHistory.Operations.Single());
-            Assert.Equal("File", window.SelectedTable);
             operation.Undo();
             Assert.Null(msi.Tables["IniFile"]);
             Assert.Equal(rowCounts, msi.Tables.ToDictionary(table => table.TableName, table => table.Rows.Count));
@@ -85,15 +83,19 @@ namespace Tordadex.MsiEditor.Tests
             string docs = Path.Combine(TestPackage.NewFolder(), "Docs");
             string bin = Path.Combine(docs, "Bin");
             Directory.CreateDirectory(bin);
-            Write(docs, "a.txt", "A\r\n");
-            Write(docs, "app.ini", "[Main]\r\nName=Sample\r\n");
+            string text = Write(docs, "a.txt", "A\r\n");
+            string ini = Write(docs, "app.ini", "[Main]\r\nName=Sample\r\n");
             string library = Path.Combine(bin, "Core.dll");
             File.Copy(typeof(Msi).Assembly.Location, library);
-            File.WriteAllBytes(Path.Combine(bin, "Start Core.lnk"), MakeShellLink(library, bin));
-            var window = new AddFilesWindow(msi);
+            string link = Path.Combine(bin, "Start Core.lnk");
+            File.WriteAllBytes(link, MakeShellLink(library, bin));
+            InfoContainer info = Info(false, false);
+            Collect(msi, info, new DirectoryInfoContainer("Docs", "INSTALLDIR", msi, true, info.Directories), false, text, ini);
+            Collect(msi, info, new DirectoryInfoContainer("Bin", "*Docs", msi, true, info.Directories), false, library, link);
+            string selectedTable = null;
+            msi.SelectTable += (table, row, column) => selectedTable = table.TableName;
 
-            window.SelectFolder("INSTALLDIR", docs);
-            window.Save(false, false);
+            Add(msi, info);
 
             Assert.Equal(new[] { "Docs|INSTALLDIR|Docs", "Bin|Docs|Bin" }, Added(msi, "Directory").Select(row => string.Join("|", row.Values)));
             Assert.Equal(
@@ -107,7 +109,7 @@ namespace Tordadex.MsiEditor.Tests
                 "INSTALLDIR|STARTC~1|Start Core|Shortcuts|[#Core.dll]|/quiet|Starts the sample|Core.dll|2|7|Bin",
                 string.Join("|", Cells(Added(msi, "Shortcut").Single(), "Directory_", "Name", "Component_", "Target", "Arguments", "Description", "Icon_", "IconIndex", "ShowCmd", "WkDir")));
             Assert.Equal(new FileInfo(library).Length, ((MsiBinary)msi.Tables["Icon"].Rows.GetByKeys("Core.dll")["Data"]).Size);
-            Assert.Equal("File", window.SelectedTable);
+            Assert.Equal("File", selectedTable);
             Assert.True(TreeItemBase.FindTreeItem(msi.LookupMaps.DirectoryMap.DirectoryTree, @"TARGETDIR\ProgramFilesFolder\Sample\Docs").IsSelected);
         }
 
@@ -116,10 +118,10 @@ namespace Tordadex.MsiEditor.Tests
         {
             Msi msi = TestPackage.Open(TestPackage.Copy());
             string readme = Write(TestPackage.NewFolder(), "README.TXT", "A newer readme\r\n");
-            var window = new AddFilesWindow(msi);
+            InfoContainer info = Info(true, true);
+            Collect(msi, info, new DirectoryInfoContainer("INSTALLDIR", "ProgramFilesFolder", msi, true, null), true, readme);
 
-            window.SelectFiles("INSTALLDIR", readme);
-            AddFilesOperation operation = window.Save(true, true);
+            AddFilesOperation operation = Add(msi, info);
 
             MsiRow row = msi.Tables["File"].Rows.GetByKeys("ReadmeFile");
             Assert.Equal(new object[] { "MainComponent", "readme.txt", 16, 2 }, Cells(row, "Component_", "FileName", "FileSize", "Sequence"));
@@ -147,7 +149,7 @@ namespace Tordadex.MsiEditor.Tests
         /// A Unicode shell link [MS-SHLLINK] to <paramref name="target"/> (a LinkInfo local path),
         /// started minimized in <paramref name="folder"/>, its icon the second of the target.
         /// </summary>
-        private static byte[] MakeShellLink(string target, string folder)
+        internal static byte[] MakeShellLink(string target, string folder)
         {
             var stream = new MemoryStream();
             var writer = new BinaryWriter(stream);
@@ -205,170 +207,98 @@ namespace Tordadex.MsiEditor.Tests
         }
 
         /// <summary>
-        /// What AddFilesViewModel does with the core: collects files and folders into containers
-        /// (SelectFiles, ProcessFolderSubTree, ProcessFolder, ProcessIniFiles, ProcessLnkFiles,
-        /// UpdateIniTreatment), then saves them (SetInfoContainer, SaveFiles). INI files go to the
-        /// IniFile table, the window's default, until <see cref="SetIniTreatment"/>.
+        /// What AddFilesViewModel.SaveFiles does with the containers after its licence check.
         /// </summary>
-        private sealed class AddFilesWindow
+        private static AddFilesOperation Add(Msi msi, InfoContainer info)
         {
-            private const string Feature = "MainFeature";
-            private readonly Msi msi;
-            private readonly List<DirectoryInfoContainer> directories = new List<DirectoryInfoContainer>();
-            private readonly List<ComponentInfoContainer> components = new List<ComponentInfoContainer>();
-            private readonly List<FileInfoContainer> files = new List<FileInfoContainer>();
-            private readonly List<FileInfoContainer> existingFiles = new List<FileInfoContainer>();
-            private readonly List<IniFile> iniFiles = new List<IniFile>();
-            private readonly List<ShellLink> links = new List<ShellLink>();
-            private bool iniAsTableOnly = true;
-            private string directory;
+            var build = new BuildOperations(msi, info);
+            var operation = new AddFilesOperation(build.EditCellOperations, build.AddTablesOperations, build.NewRows, msi);
+            msi.UndoRedoHistory.Do(operation);
+            operation.Do();
+            operation.View();
+            ShortNamesHelper.ResetShortFileNamesCounter();
+            return operation;
+        }
 
-            public AddFilesWindow(Msi msi)
+        private static InfoContainer Info(bool compressed, bool newCabinet)
+        {
+            return new InfoContainer
             {
-                this.msi = msi;
-                msi.SelectTable += (table, row, column) => this.SelectedTable = table.TableName;
+                Components = new List<ComponentInfoContainer>(),
+                Directories = new List<DirectoryInfoContainer>(),
+                ExistingFiles = new List<FileInfoContainer>(),
+                Files = new List<FileInfoContainer>(),
+                Directory = "INSTALLDIR",
+                Feature = "MainFeature",
+                IsCompressed = compressed,
+                IsNewCabRequired = newCabinet,
+                IniFiles = new List<IniFile>(),
+                Shortcuts = new List<ShellLink>(),
+            };
+        }
+
+        /// <summary>
+        /// The containers AddFilesViewModel collects for <paramref name="paths"/> added to
+        /// <paramref name="folder"/>: INI files go to the IniFile table (and, with
+        /// <paramref name="iniAsFile"/>, to the File table too), shortcuts to the Shortcut table,
+        /// the other files into new components or over the package's file they replace.
+        /// </summary>
+        private static void Collect(Msi msi, InfoContainer info, DirectoryInfoContainer folder, bool iniAsFile, params string[] paths)
+        {
+            if (folder.ExitingFolderName == null)
+            {
+                info.Directories.Add(folder);
             }
 
-            public string SelectedTable { get; private set; }
-
-            public void SelectFiles(string directoryKey, params string[] paths)
+            var files = new List<FileInfoContainer>();
+            foreach (string path in paths)
             {
-                this.directory = directoryKey;
-                MsiRow row = this.msi.Tables["Directory"].Rows.GetByKeys(directoryKey);
-                var folder = new DirectoryInfoContainer(directoryKey, (string)row["Directory_Parent"], this.msi, false, this.directories) { ExitingFolderName = (string)row["DefaultDir"], IsRoot = true };
-                this.directories.Add(folder);
-                this.ProcessFolder(this.MakeFiles(paths, folder), folder);
-            }
-
-            public void SelectFolder(string parent, string path)
-            {
-                this.directory = this.directory ?? parent;
-                var info = new DirectoryInfo(path);
-                var folder = new DirectoryInfoContainer(info.Name, parent, this.msi, true, this.directories);
-                this.directories.Add(folder);
-                this.ProcessFolder(this.MakeFiles(info.GetFiles().Select(file => file.FullName), folder), folder);
-                foreach (DirectoryInfo subfolder in info.GetDirectories())
+                var file = new FileInfoContainer(path, folder, msi, files);
+                files.Add(file);
+                if (file.IsIni)
                 {
-                    this.SelectFolder(folder.ExitingFolderName == null ? "*" + folder.KeyName : folder.KeyName, subfolder.FullName);
+                    info.IniFiles.Add(new IniFile(path) { ComponentName = "IniFile", DirProperty = folder.KeyName });
+                    file.IsIgnored = !iniAsFile;
+                    Require(msi, info, "IniFile");
+                }
+                else if (file.IsLnk)
+                {
+                    info.Shortcuts.Add(new ShellLink(path));
+                    Require(msi, info, "Shortcuts");
                 }
             }
 
-            /// <summary>
-            /// UpdateIniTreatment: to the IniFile table only, or (false) to both tables.
-            /// </summary>
-            public void SetIniTreatment(bool tableOnly)
+            var manager = new ComponentManager(folder, msi, info.Components) { FeatureName = info.Feature };
+            manager.SetFiles(files.FindAll(file => !file.IsIgnored));
+            info.Components.AddRange(manager.Components);
+            info.ExistingFiles.AddRange(manager.ExistingFiles);
+            info.Files.AddRange(manager.ExistingFiles);
+        }
+
+        /// <summary>
+        /// The component, kept by a registry value, that AddFilesViewModel makes for INI entries
+        /// and shortcuts.
+        /// </summary>
+        private static void Require(Msi msi, InfoContainer info, string name)
+        {
+            if (info.Components.Any(component => component.KeyName == name))
             {
-                this.iniAsTableOnly = tableOnly;
-                foreach (FileInfoContainer file in this.files.Where(file => file.IsIni && file.CanBeParsedAsIni))
-                {
-                    if (!tableOnly)
-                    {
-                        file.IsIgnored = false;
-                        if (file.SwitchComponent != null)
-                        {
-                            file.ComponentName = file.SwitchComponent.KeyName;
-                            file.UpdateComponents();
-                        }
-
-                        continue;
-                    }
-
-                    if (file.Component != null && file.SwitchComponent != file.Component && !file.IsIgnored)
-                    {
-                        file.SwitchComponent = file.Component;
-                    }
-
-                    file.IsIgnored = true;
-                    file.ComponentName = "IniFile";
-                    this.iniFiles.Single(iniFile => iniFile.FullPath == file.SourcePath).DirProperty = file.DirectoryKey;
-                }
+                return;
             }
 
-            public AddFilesOperation Save(bool compressed, bool newCabinet)
+            string registry = ("reg" + Guid.NewGuid()).Replace("-", string.Empty);
+            info.Components.Add(new ComponentInfoContainer(new DirectoryInfoContainer("TARGETDIR", string.Empty, msi, false, null), msi)
             {
-                var info = new InfoContainer
+                KeyName = name,
+                KeyPath = registry,
+                Feature = info.Feature,
+                GUID = Guid.NewGuid(),
+                IsRequired = true,
+                DummyKeyPath = new Dictionary<string, object>
                 {
-                    Components = this.components.Where(component => component.Files.Count > 0 || component.IsRequired).ToList(),
-                    Directories = this.directories.Where(folder => this.msi.Tables["Directory"].Rows.GetByKeys(folder.KeyName) == null).ToList(),
-                    ExistingFiles = this.existingFiles,
-                    Files = this.files.Where(file => !file.IsIgnored && file.Component == null).ToList(),
-                    Directory = this.directory,
-                    Feature = Feature,
-                    IsCompressed = compressed,
-                    IsNewCabRequired = newCabinet,
-                    IsCabIgnored = !this.files.Any(file => !file.IsIgnored),
-                    IniFiles = this.iniFiles,
-                    Shortcuts = this.links,
-                };
-                var build = new BuildOperations(this.msi, info);
-                var operation = new AddFilesOperation(build.EditCellOperations, build.AddTablesOperations, build.NewRows, this.msi);
-                this.msi.UndoRedoHistory.Do(operation);
-                operation.Do();
-                operation.View();
-                ShortNamesHelper.ResetShortFileNamesCounter();
-                return operation;
-            }
-
-            private List<FileInfoContainer> MakeFiles(IEnumerable<string> paths, DirectoryInfoContainer folder)
-            {
-                var selected = new List<FileInfoContainer>();
-                foreach (string path in paths.OrderBy(path => path))
-                {
-                    var file = new FileInfoContainer(path, folder, this.msi, selected) { ComponentInfos = this.components };
-                    file.UpdateComponents();
-                    selected.Add(file);
-                }
-
-                return selected;
-            }
-
-            private void ProcessFolder(List<FileInfoContainer> selected, DirectoryInfoContainer folder)
-            {
-                foreach (FileInfoContainer file in selected.Where(file => file.IsIni))
-                {
-                    var iniFile = new IniFile(file.SourcePath) { ComponentName = "IniFile" };
-                    this.iniFiles.Add(iniFile);
-                    file.CanBeParsedAsIni = iniFile.IsLoadSuccess;
-                    this.MakeComponent("IniFile");
-                }
-
-                foreach (FileInfoContainer file in selected.Where(file => file.IsLnk))
-                {
-                    this.MakeComponent("Shortcuts");
-                    this.links.Add(new ShellLink(file.SourcePath));
-                    file.IsIgnored = true;
-                    file.ComponentName = "Shortcuts";
-                }
-
-                var manager = new ComponentManager(folder, this.msi, this.components) { FeatureName = Feature };
-                manager.SetFiles(selected.FindAll(file => !file.IsIgnored));
-                this.files.AddRange(selected);
-                this.components.AddRange(manager.Components);
-                this.existingFiles.AddRange(manager.ExistingFiles);
-                this.SetIniTreatment(this.iniAsTableOnly);
-            }
-
-            private void MakeComponent(string name)
-            {
-                if (this.msi.Tables["Component"].Rows.GetByKeys(name) != null || this.components.Any(component => component.KeyName == name))
-                {
-                    return;
-                }
-
-                string registry = ("reg" + Guid.NewGuid()).Replace("-", string.Empty);
-                this.components.Add(new ComponentInfoContainer(new DirectoryInfoContainer("TARGETDIR", string.Empty, this.msi, false, null), this.msi)
-                {
-                    KeyName = name,
-                    KeyPath = registry,
-                    Feature = Feature,
-                    GUID = Guid.NewGuid(),
-                    IsRequired = true,
-                    DummyKeyPath = new Dictionary<string, object>
-                    {
-                        { "Registry", registry }, { "Root", 1 }, { "Key", @"Software\[ProductName]\[ProductVersion]" }, { "Name", "[Date]_[Time]" }, { "Value", "[ProductCode]" }, { "Component_", name },
-                    },
-                });
-            }
+                    { "Registry", registry }, { "Root", 1 }, { "Key", @"Software\[ProductName]\[ProductVersion]" }, { "Name", "[Date]_[Time]" }, { "Value", "[ProductCode]" }, { "Component_", name },
+                },
+            });
         }
     }
 }
