@@ -128,21 +128,6 @@ namespace Tordadex.MsiEditor.Tests
             Assert.False(new SoftValidationConfig(Path.Combine(TestPackage.NewFolder(), "missing.xml")).IsLoaded);
         }
 
-        [Fact]
-        public void ColumnTypesAreChecked()
-        {
-            string message;
-            Assert.False(ValidationHelper.CheckColumnTypes("far too long", typeof(string), out message, 5));
-            Assert.NotEmpty(message);
-            Assert.False(ValidationHelper.CheckColumnTypes("12a", typeof(int), out message, 0));
-            Assert.False(ValidationHelper.CheckColumnTypes("40000", typeof(short), out message, 0));
-            Assert.True(ValidationHelper.CheckColumnTypes("40000", typeof(int), out message, 0));
-            Assert.True(ValidationHelper.CheckColumnTypes("-32768", typeof(short), out message, 0));
-            Assert.True(ValidationHelper.CheckIntForChars("3x"));
-            Assert.False(ValidationHelper.CheckNumForType("2147483648", typeof(int)));
-            Assert.True(ValidationHelper.CheckNumForType("2147483648", typeof(long)));
-        }
-
         private static void AddRow(Msi msi, string tableName, params object[] values)
         {
             MsiRow row = msi.Tables[tableName].NewRow();

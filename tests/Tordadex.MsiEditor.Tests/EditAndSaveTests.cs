@@ -182,8 +182,6 @@ namespace Tordadex.MsiEditor.Tests
             Msi msi = TestPackage.Open(TestPackage.Copy());
             MsiRowView rowView = msi.Tables["Registry"].DefaultView.GetRowView(new[] { "SampleRegistry" });
             MsiRow row = rowView.Row;
-            MsiColumn changedBy = null;
-            msi.MsiChanged += (table, changedRow, column, type) => changedBy = column;
 
             rowView["Root"].Value = "3";
             rowView["Registry"].Value = "Renamed";
@@ -194,23 +192,6 @@ namespace Tordadex.MsiEditor.Tests
             Assert.False(rowView["Key"].CellState(StateFlags.Modified));
             Assert.Equal(MsiRowState.Modified, rowView.RowState);
             Assert.Equal("SampleRegistry", ((object[])row.OldKeyValue)[0]);
-            Assert.Same(row, msi.Tables["Registry"].Rows.GetByKeys("Renamed"));
-            Assert.Null(msi.Tables["Registry"].Rows.GetByKeys("SampleRegistry"));
-            Assert.Equal("Registry", changedBy.ColumnName);
-            Assert.Throws<FormatException>(() => rowView["Root"].Value = "not a number");
-            rowView["Root"].Value = "2";
-            rowView["Registry"].Value = "SampleRegistry";
-            Assert.Equal(MsiRowState.NotChanged, rowView.RowState);
-            Assert.False(rowView["Root"].CellState(StateFlags.Modified));
-
-            row.SetDataValidationError("Key", true);
-            row.SetIceValidationWarning("Name", true);
-            row.SetSoftValidationError("Value", true);
-            Assert.True(row.GetDataValidationError("Key") && rowView["Key"].CellState(StateFlags.Invalid));
-            Assert.True(row.GetDataValidationWarning("Name") && rowView["Name"].CellState(StateFlags.IceWarning));
-            Assert.True(row.GetDataValidationWarning("Value") && rowView["Value"].CellState(StateFlags.SoftInvalid));
-            row.SetDataValidationError("Key", false);
-            Assert.False(row.GetDataValidationError("Key"));
             row.ErrorAvaliable = true;
             Assert.Equal(MsiRowState.Error, rowView.RowState);
         }

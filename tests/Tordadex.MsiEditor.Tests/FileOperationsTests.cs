@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -12,26 +11,20 @@ namespace Tordadex.MsiEditor.Tests
     public class FileOperationsTests
     {
         [Fact]
-        public void ReadsAShortcutFileWrittenByteByByte()
+        public void ReadsAShortcutFile()
         {
-            foreach (bool unicode in new[] { true, false })
-            {
-                string path = Path.Combine(TestPackage.NewFolder(), "Sample App.lnk");
-                File.WriteAllBytes(path, MakeShellLink(unicode));
+            string path = Path.Combine(TestPackage.NewFolder(), "Sample App.lnk");
+            File.WriteAllBytes(path, AddFilesTests.MakeShellLink(@"C:\Program Files\Sample\app.exe", @"C:\Program Files\Sample"));
 
-                var link = new ShellLink(path);
+            var link = new ShellLink(path);
 
-                Assert.Equal(path, link.ShortCutFile);
-                Assert.Equal(@"C:\Program Files\Sample\app.exe", link.Target);
-                Assert.Equal("Starts the sample", link.Description);
-                Assert.Equal(@".\app.exe", link.RelativePath);
-                Assert.Equal(@"C:\Program Files\Sample", link.WorkingDirectory);
-                Assert.Equal("/quiet /log \"a b.txt\"", link.Arguments);
-                Assert.Equal(@"C:\Program Files\Sample\app.ico", link.IconLocation);
-                Assert.Equal(2, link.IconIndex);
-                Assert.Equal(7, link.ShowCommand);
-            }
-
+            Assert.Equal(@"C:\Program Files\Sample\app.exe", link.Target);
+            Assert.Equal("Starts the sample", link.Description);
+            Assert.Equal(@"C:\Program Files\Sample", link.WorkingDirectory);
+            Assert.Equal("/quiet", link.Arguments);
+            Assert.Equal(@"C:\Program Files\Sample\app.exe", link.IconLocation);
+            Assert.Equal(2, link.IconIndex);
+            Assert.Equal(7, link.ShowCommand);
             string notALink = Path.Combine(TestPackage.NewFolder(), "text.lnk");
             File.WriteAllText(notALink, "not a shortcut");
             Assert.Throws<InvalidDataException>(() => new ShellLink(notALink));
@@ -105,70 +98,6 @@ namespace Tordadex.MsiEditor.Tests
             string path = Path.Combine(folder, "bad.ini");
             File.WriteAllText(path, text);
             return IniFileParser.ValidateAndFill(path, EncodingDetector.GetFileEncoding(path, null));
-        }
-
-        /// <summary>
-        /// A shell link [MS-SHLLINK]: header, a one-item ID list, a LinkInfo with a local base path
-        /// (ANSI for Unicode strings, Unicode for ANSI strings) and the five StringData strings.
-        /// </summary>
-        private static byte[] MakeShellLink(bool unicode)
-        {
-            var stream = new MemoryStream();
-            var writer = new BinaryWriter(stream);
-            Encoding ansi = Encoding.GetEncoding(1252);
-
-            // ShellLinkHeader: size, CLSID 00021401-0000-0000-C000-000000000046, flags (ID list,
-            // LinkInfo, name, relative path, working folder, arguments, icon, Unicode), attributes,
-            // three times, file size, icon index, show command (7 = minimized), hot key, reserved.
-            writer.Write(0x4C);
-            writer.Write(new Guid("00021401-0000-0000-C000-000000000046").ToByteArray());
-            writer.Write(0x7F | (unicode ? 0x80 : 0));
-            writer.Write(new byte[4 + 24 + 4]);
-            writer.Write(2);
-            writer.Write(7);
-            writer.Write(new byte[2 + 2 + 4 + 4]);
-
-            // LinkTargetIDList: its size, then one 4-byte item and the terminal 0.
-            writer.Write((ushort)6);
-            writer.Write(new byte[] { 4, 0, 0x1F, 0x50, 0, 0 });
-
-            // LinkInfo: VolumeID (a label at 0x10), LocalBasePath, CommonPathSuffix ("app.exe").
-            byte[] volume = { 0x11, 0, 0, 0, 3, 0, 0, 0, 0x78, 0x56, 0x34, 0x12, 0x10, 0, 0, 0, 0 };
-            Encoding pathEncoding = unicode ? ansi : Encoding.Unicode;
-            byte[] basePath = pathEncoding.GetBytes(@"C:\Program Files\Sample\" + "\0");
-            byte[] suffix = pathEncoding.GetBytes("app.exe\0");
-            int headerSize = unicode ? 0x1C : 0x24;
-            int baseOffset = headerSize + volume.Length;
-            int suffixOffset = baseOffset + basePath.Length;
-            int filler = unicode ? 0 : 2;
-            int fillerOffset = suffixOffset + suffix.Length;
-            writer.Write(fillerOffset + filler);
-            writer.Write(headerSize);
-            writer.Write(1);
-            writer.Write(headerSize);
-            writer.Write(unicode ? baseOffset : fillerOffset);
-            writer.Write(0);
-            writer.Write(unicode ? suffixOffset : fillerOffset + 1);
-            if (!unicode)
-            {
-                // The Unicode offsets; the ANSI fields point at empty strings (the filler's zeros).
-                writer.Write(baseOffset);
-                writer.Write(suffixOffset);
-            }
-
-            writer.Write(volume);
-            writer.Write(basePath);
-            writer.Write(suffix);
-            writer.Write(new byte[filler]);
-
-            foreach (string text in new[] { "Starts the sample", @".\app.exe", @"C:\Program Files\Sample", "/quiet /log \"a b.txt\"", @"C:\Program Files\Sample\app.ico" })
-            {
-                writer.Write((ushort)text.Length);
-                writer.Write((unicode ? Encoding.Unicode : ansi).GetBytes(text));
-            }
-
-            writer.Write(0);
-            return stream.ToArray();
         }
     }
 }

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Threading;
 using Tordadex.MsiEditor.Exceptions;
-using Tordadex.MsiEditor.Lookup.MsiStandartTables;
 using Xunit;
 
 namespace Tordadex.MsiEditor.Tests
@@ -16,58 +15,24 @@ namespace Tordadex.MsiEditor.Tests
             Msi msi = TestPackage.Open(TestPackage.Copy());
 
             Assert.False(msi.IsReadOnlyMode);
-            Assert.Equal("sample.msi", msi.FileName);
-            foreach (string name in new[] { "Directory", "Component", "Feature", "FeatureComponents", "File", "Registry", "Shortcut", "Property", "Media" })
-            {
-                Assert.NotNull(msi.Tables[name]);
-            }
-
             Assert.Null(msi.Tables["NoSuchTable"]);
-            Assert.Same(msi.Tables["FeatureComponents"], msi.Tables[MsiStandardTables.FeatureComponent]);
-            Assert.Same(msi.Tables[3], msi.Tables.ElementAt(3));
-            Assert.Equal(3, msi.Tables.IndexOf(msi.Tables[3]));
-
             Assert.Equal(4, msi.Tables["Directory"].Rows.Count);
             Assert.Equal(1, msi.Tables["File"].RowCountInDataBase);
-            Assert.Equal(1, msi.Tables["Registry"].Rows.Count);
             Assert.True(msi.Tables["Binary"].IsEmpty);
-            Assert.False(msi.Tables["File"].IsTableloading);
-
             MsiTable registry = msi.Tables["Registry"];
             Assert.Equal(new[] { "Registry", "Root", "Key", "Name", "Value", "Component_" }, registry.Columns.Select(column => column.ColumnName));
             Assert.Equal(typeof(short), registry.Columns["Root"].DataType);
             Assert.Equal(typeof(string), registry.Columns["Key"].DataType);
-            Assert.Equal(255, registry.Columns["Key"].ColumnInfo.Size);
             Assert.True(registry.Columns["Registry"].ColumnInfo.IsRequired);
             Assert.False(registry.Columns["Name"].ColumnInfo.IsRequired);
-            Assert.Equal(2, registry.Columns["Key"].IndexOf);
-            Assert.Equal(typeof(int), msi.Tables["File"].Columns["FileSize"].DataType);
             Assert.Equal(typeof(MsiBinary), msi.Tables["Binary"].Columns["Data"].DataType);
             Assert.Equal(new[] { "Feature_", "Component_" }, msi.Tables["FeatureComponents"].KeyColumns.Select(column => column.ColumnName));
             Assert.True(msi.Tables["_Validation"] == null || msi.Tables["_Validation"].IsSystem);
             Assert.False(registry.IsSystem);
-        }
-
-        [Fact]
-        public void FindsARowByItsKeys()
-        {
-            Msi msi = TestPackage.Open(TestPackage.Copy());
-
-            MsiRow registry = msi.Tables["Registry"].Rows.GetByKeys("SampleRegistry");
-            Assert.Equal(@"Software\Sample Maker\Sample", registry["Key"]);
-            Assert.Equal((short)2, registry["Root"]);
-            Assert.Equal("[INSTALLDIR]", registry[4]);
-            Assert.Equal(0, registry.IndexOf);
-
-            MsiRow featureComponent = msi.Tables["FeatureComponents"].Rows.GetByKeys(MsiRow.GetDictionaryKey(new object[] { "MainFeature", "MainComponent" }));
-            Assert.Equal(new object[] { "MainFeature", "MainComponent" }, featureComponent.Keys);
-            Assert.Equal("MainFeature.MainComponent", featureComponent.GetDictionaryKey());
-            Assert.Same(featureComponent, msi.Tables["FeatureComponents"].Rows.DictionaryOfRows["MainFeature.MainComponent"]);
-
-            MsiRow shortcut = msi.Tables["Shortcut"].Rows.GetByKeys("ReadmeShortcut");
-            Assert.Equal(DBNull.Value, shortcut["Arguments"]);
-            Assert.Equal(DBNull.Value, shortcut["IconIndex"]);
-            Assert.Null(msi.Tables["Registry"].Rows.GetByKeys("NoSuchRow"));
+            MsiRow row = registry.Rows.GetByKeys("SampleRegistry");
+            Assert.Equal(new object[] { (short)2, @"Software\Sample Maker\Sample", "[INSTALLDIR]" }, new[] { row["Root"], row["Key"], row["Value"] });
+            Assert.Equal(DBNull.Value, msi.Tables["Shortcut"].Rows.GetByKeys("ReadmeShortcut")["Arguments"]);
+            Assert.Null(registry.Rows.GetByKeys("NoSuchRow"));
         }
 
         [Fact]

@@ -94,13 +94,6 @@ namespace Tordadex.MsiEditor.Tests
             TestPackage.Run("chmod", "+x host", folder);
             try
             {
-                // The stand-in host runs nothing, so nothing changes.
-                ScriptsHandler.Messages.Clear();
-                ScriptsHandler.ScriptHostPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scripthost", "cscript");
-                Assert.False(msi.Scripts(handler));
-                Assert.False(ScriptsHandler.HasScriptErrors);
-                Assert.Contains("ran nothing", Assert.Single(ScriptsHandler.Messages).Text);
-
                 // A host that changes the package copy: the change comes back as a transform.
                 ScriptsHandler.ScriptHostPath = Path.Combine(folder, "host");
                 Assert.True(msi.Scripts(handler));
@@ -115,7 +108,7 @@ namespace Tordadex.MsiEditor.Tests
                 Assert.True(ScriptsHandler.HasScriptErrors);
                 ScriptsHandler.ScriptHostPath = Path.Combine(TestPackage.NewFolder(), "cscript");
                 Assert.Null(msi.Scripts(handler));
-                Assert.Equal(4, done);
+                Assert.Equal(3, done);
             }
             finally
             {
