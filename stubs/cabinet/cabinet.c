@@ -307,8 +307,6 @@ FCIAPI BOOL FCIFlushCabinet(HFCI hfci, BOOL fGetNextCab, PFNFCIGETNEXTCABINET pf
         return fail(ctx->perf, FCIERR_USER_ABORT, 0);
     g_ptr_array_set_size(ctx->entries, 0);
     ctx->ccab.iCab++;
-    if (fGetNextCab && !pfnfcignc(&ctx->ccab, (ULONG)size, ctx->pv))
-        return fail(ctx->perf, FCIERR_USER_ABORT, 0);
     return TRUE;
 }
 

@@ -19,7 +19,7 @@
  * queries and writes a Windows Installer transform (.mst: string pool plus
  * one stream per changed table, in the transform stream format) with libgsf;
  * MsiDatabaseApplyTransformW reads such a file with libgsf, checks it
- * against the database under the error conditions and makes the changes
+ * against the database and makes the changes
  * with SQL (libmsi_database_apply_transform of libmsi 0.101 misreads the
  * table stream names and changes nothing); MsiDatabaseMergeW merges through
  * queries too (libmsi_database_merge crashes on conflicts when no error
@@ -30,9 +30,8 @@
  *
  * MsiOpenPackageW, MsiSetExternalUIW and MsiDoActionW are a plain stand-in
  * for the installer engine: a package handle is the package opened read
- * only, the UI handler is only kept, and MsiDoActionW runs nothing (it
- * answers ERROR_SUCCESS for a row of the CustomAction table and
- * ERROR_FUNCTION_NOT_CALLED otherwise), so ICE actions report nothing here.
+ * only, the UI handler is only kept, and MsiDoActionW runs nothing, so ICE
+ * actions report nothing here.
  *
  * To add an entry point: write a static do_Xxx() using the handle helpers,
  * then an exported wrapper with the LOCKED() macro below.
@@ -89,7 +88,6 @@ typedef int (*INSTALLUI_HANDLERW)(void *pvContext, UINT iMessageType, LPCWSTR sz
 #define ERROR_BAD_QUERY_SYNTAX    1615
 #define ERROR_INSTALL_PACKAGE_OPEN_FAILED 1619
 #define ERROR_INSTALL_TRANSFORM_FAILURE   1624
-#define ERROR_FUNCTION_NOT_CALLED 1626
 #define ERROR_INVALID_FIELD       1616
 #define ERROR_FUNCTION_FAILED     1627
 #define ERROR_INVALID_TABLE       1628
@@ -99,13 +97,8 @@ typedef int (*INSTALLUI_HANDLERW)(void *pvContext, UINT iMessageType, LPCWSTR sz
 
 #define MSI_NULL_INTEGER          ((int)0x80000000)
 
-/* MsiOpenDatabase persist modes (szPersist values below 0x10000) */
-#define MSIDBOPEN_READONLY        0
+/* MsiOpenDatabase persist modes: the two the core passes (else read only) */
 #define MSIDBOPEN_TRANSACT        1
-#define MSIDBOPEN_DIRECT          2
-#define MSIDBOPEN_CREATE          3
-#define MSIDBOPEN_CREATEDIRECT    4
-#define MSIDBOPEN_PATCHFILE       16   /* 32 / sizeof(WCHAR) */
 
 /* Summary information property types (VARENUM) */
 #define VT_EMPTY                  0
@@ -134,7 +127,6 @@ typedef struct {
     guint markers;           /* view: number of '?' parameters in the query */
     StreamCache *streams;    /* record: count+1 entries, allocated lazily */
     guint update_count;      /* summary info */
-    gboolean owns_db;        /* summary info opened from a path */
 } Handle;
 
 static GMutex msi_lock;       /* static GMutex needs no init */
@@ -253,8 +245,6 @@ static UINT copy_out(const char *utf8, LPWSTR buf, DWORD *pcch)
     gunichar2 *w;
     UINT r = ERROR_SUCCESS;
 
-    if (!pcch)
-        return buf ? ERROR_INVALID_PARAMETER : ERROR_SUCCESS;
     w = g_utf8_to_utf16(utf8 ? utf8 : "", -1, NULL, &len, NULL);
     if (!w) {
         /* invalid UTF-8 from the file: degrade gracefully */
@@ -509,45 +499,19 @@ static void record_fit_codepage(LibmsiDatabase *db, LibmsiRecord *rec)
 
 static UINT do_OpenDatabase(LPCWSTR szDatabasePath, LPCWSTR szPersist, MSIHANDLE *phDatabase)
 {
-    uintptr_t mode = (uintptr_t)szPersist;
-    guint flags;
-    char *path, *persist = NULL;
+    char *path = to_utf8(szDatabasePath);
     LibmsiDatabase *db;
     GError *err = NULL;
-    gboolean create = FALSE;
 
-    if (!szDatabasePath || !phDatabase)
-        return ERROR_INVALID_PARAMETER;
     *phDatabase = 0;
-
-    if (mode >= 0x10000) {
-        /* szPersist is the output path: read the source, write there on commit */
-        if (!(persist = to_utf8(szPersist)))
-            return ERROR_INVALID_PARAMETER;
-        flags = LIBMSI_DB_FLAGS_TRANSACT;
-    } else {
-        flags = (mode & MSIDBOPEN_PATCHFILE) ? LIBMSI_DB_FLAGS_PATCH : 0;
-        switch (mode & ~(uintptr_t)MSIDBOPEN_PATCHFILE) {
-        case MSIDBOPEN_READONLY:     flags |= LIBMSI_DB_FLAGS_READONLY; break;
-        case MSIDBOPEN_TRANSACT:
-        case MSIDBOPEN_DIRECT:       flags |= LIBMSI_DB_FLAGS_TRANSACT; break; /* no direct mode */
-        case MSIDBOPEN_CREATE:
-        case MSIDBOPEN_CREATEDIRECT: flags |= LIBMSI_DB_FLAGS_CREATE; create = TRUE; break;
-        default:                     return ERROR_INVALID_PARAMETER;
-        }
-    }
-    if (!(path = to_utf8(szDatabasePath))) {
-        g_free(persist);
-        return ERROR_INVALID_PARAMETER;
-    }
-    db = libmsi_database_new(path, flags, persist, &err);
+    db = libmsi_database_new(path, (uintptr_t)szPersist == MSIDBOPEN_TRANSACT ? LIBMSI_DB_FLAGS_TRANSACT
+                                                                         : LIBMSI_DB_FLAGS_READONLY, NULL, &err);
     g_free(path);
-    g_free(persist);
     if (!db) {
         /* libmsi reports a missing or foreign file as NULL without an error */
         if (err)
             g_error_free(err);
-        return create ? ERROR_CREATE_FAILED : ERROR_OPEN_FAILED;
+        return ERROR_OPEN_FAILED;
     }
     if (err)
         g_error_free(err);
@@ -577,8 +541,7 @@ static UINT do_DatabaseGetPrimaryKeys(MSIHANDLE hDatabase, LPCWSTR szTableName, 
 
     if (!h)
         return ERROR_INVALID_HANDLE;
-    if (!szTableName || !phRecord || !(table = to_utf8(szTableName)))
-        return ERROR_INVALID_PARAMETER;
+    table = to_utf8(szTableName);
     *phRecord = 0;
     rec = libmsi_database_get_primary_keys(h->obj, table, &err);
     g_free(table);
@@ -601,8 +564,7 @@ static UINT do_DatabaseOpenView(MSIHANDLE hDatabase, LPCWSTR szQuery, MSIHANDLE 
 
     if (!h)
         return ERROR_INVALID_HANDLE;
-    if (!szQuery || !phView || !(sql = to_utf8(szQuery)))
-        return ERROR_INVALID_PARAMETER;
+    sql = to_utf8(szQuery);
     *phView = 0;
     if ((fitted = fit_codepage(h->obj, sql))) {
         g_free(sql);
@@ -632,11 +594,8 @@ static UINT do_ViewExecute(MSIHANDLE hView, MSIHANDLE hRecord)
         return ERROR_INVALID_HANDLE;
     if (hRecord && !(r = handle_get(hRecord, H_RECORD)))
         return ERROR_INVALID_HANDLE;
-    /* libmsi crashes or corrupts memory when the record has fewer fields
-       than the query has '?' markers (NULL included), and when a query
-       without markers gets an empty record: refuse the one, drop the other */
-    if (h->markers && (!r || libmsi_record_get_field_count(r->obj) < h->markers))
-        return ERROR_INVALID_PARAMETER;
+    /* libmsi crashes or corrupts memory when a query without markers gets
+       an empty record: drop it */
     if (h->markers)
         record_fit_codepage(h->db, r->obj);
     ok = libmsi_query_execute(h->obj, h->markers ? r->obj : NULL, &err);
@@ -654,8 +613,6 @@ static UINT do_ViewFetch(MSIHANDLE hView, MSIHANDLE *phRecord)
 
     if (!h)
         return ERROR_INVALID_HANDLE;
-    if (!phRecord)
-        return ERROR_INVALID_PARAMETER;
     *phRecord = 0;
     if (!h->executed)
         return ERROR_FUNCTION_FAILED;
@@ -691,8 +648,6 @@ static UINT do_ViewGetColumnInfo(MSIHANDLE hView, int eColumnInfo, MSIHANDLE *ph
 
     if (!h)
         return ERROR_INVALID_HANDLE;
-    if (!phRecord || (eColumnInfo != LIBMSI_COL_INFO_NAMES && eColumnInfo != LIBMSI_COL_INFO_TYPES))
-        return ERROR_INVALID_PARAMETER;
     *phRecord = 0;
     rec = libmsi_query_get_column_info(h->obj, (LibmsiColInfo)eColumnInfo, &err);
     if (!rec || err) {
@@ -754,17 +709,7 @@ static UINT do_RecordGetString(MSIHANDLE hRecord, UINT iField, LPWSTR szValueBuf
 
     if (!h)
         return ERROR_INVALID_HANDLE;
-    if (szValueBuf && !pcchValueBuf)
-        return ERROR_INVALID_PARAMETER;
-    if (record_field_kind(h->obj, iField, &s) == F_STREAM) {
-        /* like Windows: a stream field has no string value */
-        if (pcchValueBuf) {
-            if (szValueBuf && *pcchValueBuf > 0)
-                szValueBuf[0] = 0;
-            *pcchValueBuf = 0;
-        }
-        return ERROR_INVALID_PARAMETER;
-    }
+    record_field_kind(h->obj, iField, &s);
     r = copy_out(s, szValueBuf, pcchValueBuf); /* null or out of range -> "" */
     g_free(s);
     return r;
@@ -796,8 +741,6 @@ static UINT do_RecordSetInteger(MSIHANDLE hRecord, UINT iField, int iValue)
 
     if (!h)
         return ERROR_INVALID_HANDLE;
-    if (iField > libmsi_record_get_field_count(h->obj))
-        return ERROR_INVALID_PARAMETER;
     record_forget_stream(h, iField);
     /* libmsi stores MSI_NULL_INTEGER as a non-null int: clear the field instead */
     ok = iValue == MSI_NULL_INTEGER ? libmsi_record_set_string(h->obj, iField, NULL)
@@ -813,12 +756,10 @@ static UINT do_RecordSetString(MSIHANDLE hRecord, UINT iField, LPCWSTR szValue)
 
     if (!h)
         return ERROR_INVALID_HANDLE;
-    if (iField > libmsi_record_get_field_count(h->obj))
-        return ERROR_INVALID_PARAMETER;
-    if (szValue && szValue[0] && !(s = to_utf8(szValue)))
-        return ERROR_INVALID_PARAMETER;
+    if (szValue[0])
+        s = to_utf8(szValue);
     record_forget_stream(h, iField);
-    ok = libmsi_record_set_string(h->obj, iField, s); /* NULL -> null field */
+    ok = libmsi_record_set_string(h->obj, iField, s); /* NULL ("") -> null field */
     g_free(s);
     return ok ? ERROR_SUCCESS : ERROR_FUNCTION_FAILED;
 }
@@ -831,16 +772,7 @@ static UINT do_RecordSetStream(MSIHANDLE hRecord, UINT iField, LPCWSTR szFilePat
 
     if (!h)
         return ERROR_INVALID_HANDLE;
-    if (iField == 0 || iField > libmsi_record_get_field_count(h->obj))
-        return ERROR_INVALID_PARAMETER;
-    if (!szFilePath) {
-        /* NULL path: rewind the field's stream */
-        if (!record_field_is_stream(h->obj, iField))
-            return ERROR_INVALID_PARAMETER;
-        if (h->streams)
-            h->streams[iField].pos = 0;
-        return ERROR_SUCCESS;
-    }
+    /* a binary cell the core holds no file for */
     if (!(path = to_utf8(szFilePath)))
         return ERROR_INVALID_PARAMETER;
     if (!g_file_test(path, G_FILE_TEST_IS_REGULAR)) {
@@ -861,8 +793,6 @@ static UINT do_RecordReadStream(MSIHANDLE hRecord, UINT iField, char *szDataBuf,
 
     if (!h)
         return ERROR_INVALID_HANDLE;
-    if (!pcbDataBuf || iField > libmsi_record_get_field_count(h->obj))
-        return ERROR_INVALID_PARAMETER;
     if (!(sc = record_stream(h, iField)))
         return ERROR_INVALID_DATATYPE;
     size = g_bytes_get_size(sc->data);
@@ -888,30 +818,13 @@ static UINT do_GetSummaryInformation(MSIHANDLE hDatabase, LPCWSTR szDatabasePath
     LibmsiDatabase *db;
     LibmsiSummaryInfo *si;
     GError *err = NULL;
-    gboolean owns = FALSE;
     Handle *h;
     MSIHANDLE id;
 
-    if (!phSummaryInfo)
-        return ERROR_INVALID_PARAMETER;
     *phSummaryInfo = 0;
-    if (hDatabase) {
-        if (!(h = handle_get(hDatabase, H_DATABASE)))
-            return ERROR_INVALID_HANDLE;
-        db = g_object_ref(h->obj);
-    } else {
-        char *path = to_utf8(szDatabasePath);
-        if (!path)
-            return ERROR_INVALID_PARAMETER;
-        db = libmsi_database_new(path, uiUpdateCount ? LIBMSI_DB_FLAGS_TRANSACT
-                                                     : LIBMSI_DB_FLAGS_READONLY, NULL, &err);
-        g_free(path);
-        if (err)
-            g_clear_error(&err);
-        if (!db)
-            return ERROR_OPEN_FAILED;
-        owns = TRUE;
-    }
+    if (!(h = handle_get(hDatabase, H_DATABASE)))
+        return ERROR_INVALID_HANDLE;
+    db = g_object_ref(h->obj);
     si = libmsi_summary_info_new(db, uiUpdateCount, &err);
     if (!si) {
         g_object_unref(db);
@@ -922,7 +835,6 @@ static UINT do_GetSummaryInformation(MSIHANDLE hDatabase, LPCWSTR szDatabasePath
     id = handle_new(H_SUMINFO, si, db);
     h = handle_get(id, H_SUMINFO);
     h->update_count = uiUpdateCount;
-    h->owns_db = owns;
     *phSummaryInfo = id;
     return ERROR_SUCCESS;
 }
@@ -939,8 +851,6 @@ static UINT do_SummaryInfoGetProperty(MSIHANDLE hSummaryInfo, UINT uiProperty, U
 
     if (!h)
         return ERROR_INVALID_HANDLE;
-    if (szValueBuf && !pcchValueBuf)
-        return ERROR_INVALID_PARAMETER;
     if (puiDataType)
         *puiDataType = VT_EMPTY;
     if (uiProperty > PID_MAX)
@@ -997,16 +907,9 @@ static UINT do_SummaryInfoSetProperty(MSIHANDLE hSummaryInfo, UINT uiProperty, U
         ok = libmsi_summary_info_set_int(h->obj, uiProperty, iValue, &err);
         break;
     case VT_LPSTR:
-        if (!szValue || !(s = to_utf8(szValue)))
-            return ERROR_INVALID_PARAMETER;
+        s = to_utf8(szValue);
         ok = libmsi_summary_info_set_string(h->obj, uiProperty, s, &err);
         g_free(s);
-        break;
-    case VT_FILETIME:
-        if (!pftValue)
-            return ERROR_INVALID_PARAMETER;
-        ok = libmsi_summary_info_set_filetime(h->obj, uiProperty,
-                 ((guint64)pftValue->dwHighDateTime << 32) | pftValue->dwLowDateTime, &err);
         break;
     default:
         return ERROR_DATATYPE_MISMATCH;
@@ -1026,9 +929,6 @@ static UINT do_SummaryInfoPersist(MSIHANDLE hSummaryInfo)
     if (h->update_count == 0)
         return ERROR_FUNCTION_FAILED;
     if (!libmsi_summary_info_persist(h->obj, &err) || err)
-        return map_error(err, ERROR_FUNCTION_FAILED);
-    /* opened from a path: Windows writes straight to the file */
-    if (h->owns_db && (!libmsi_database_commit(h->db, &err) || err))
         return map_error(err, ERROR_FUNCTION_FAILED);
     return ERROR_SUCCESS;
 }
@@ -1620,8 +1520,7 @@ static UINT do_DatabaseGenerateTransform(MSIHANDLE hDatabase, MSIHANDLE hDatabas
     if (!h || !hr)
         return ERROR_INVALID_HANDLE;
     /* no file name: only tell whether the databases differ */
-    if (szTransformFile && !(path = to_utf8(szTransformFile)))
-        return ERROR_INVALID_PARAMETER;
+    path = to_utf8(szTransformFile);
     schema = read_schema(h->obj, &order);
     ref_schema = read_schema(hr->obj, &ref_order);
     tr = transform_new();
@@ -1667,14 +1566,6 @@ static UINT do_DatabaseGenerateTransform(MSIHANDLE hDatabase, MSIHANDLE hDatabas
     g_free(path);
     return r;
 }
-
-/* Windows Installer's transform error conditions (MSITRANSFORM_ERROR_*) */
-#define TRANSFORM_ERROR_ADDEXISTINGROW    0x01
-#define TRANSFORM_ERROR_DELMISSINGROW     0x02
-#define TRANSFORM_ERROR_ADDEXISTINGTABLE  0x04
-#define TRANSFORM_ERROR_DELMISSINGTABLE   0x08
-#define TRANSFORM_ERROR_UPDATEMISSINGROW  0x10
-#define TRANSFORM_ERROR_CHANGECODEPAGE    0x20
 
 static GBytes *ole_get(GsfInfile *ole, const char *name)
 {
@@ -1802,12 +1693,11 @@ static Op *op_new(GPtrArray *ops, OpKind kind, const char *table)
 /*
  * Reads one table stream of the transform record by record into ops,
  * keeping the tables and row keys as the records leave them; FALSE when a
- * record meets an error condition that is not suppressed or the stream does
- * not parse.
+ * record meets an error condition (a missing row or table to change or
+ * drop, an existing one to add) or the stream does not parse.
  */
 static gboolean read_table_stream(LibmsiDatabase *db, GsfInfile *ole, GHashTable *tables, const char *name,
-                                  GBytes *stream, GPtrArray *strings, guint ref_bytes, int conditions,
-                                  GPtrArray *ops)
+                                  GBytes *stream, GPtrArray *strings, guint ref_bytes, GPtrArray *ops)
 {
     gboolean is_tables = strcmp(name, "_Tables") == 0, is_columns = strcmp(name, "_Columns") == 0;
     XTable *xt = is_tables || is_columns ? NULL : g_hash_table_lookup(tables, name);
@@ -1822,7 +1712,7 @@ static gboolean read_table_stream(LibmsiDatabase *db, GsfInfile *ole, GHashTable
         guint count = (mask & 1) ? mask >> 8 : t->ncols;
         Cell *cells = g_new0(Cell, MAX_COLUMNS);
         GHashTable *keys;
-        gboolean exists, ok = count <= t->ncols, skip = FALSE;
+        gboolean exists, ok = count <= t->ncols;
         char *key = NULL;
         Op *op;
 
@@ -1866,14 +1756,11 @@ static gboolean read_table_stream(LibmsiDatabase *db, GsfInfile *ole, GHashTable
         if (ok && is_tables) {
             ok = cells[0].kind == F_STRING;
             exists = ok && g_hash_table_contains(tables, cells[0].s);
-            if (ok && !mask && !exists)
-                ok = skip = (conditions & TRANSFORM_ERROR_DELMISSINGTABLE) != 0;
-            else if (ok && mask && exists)
-                ok = skip = (conditions & TRANSFORM_ERROR_ADDEXISTINGTABLE) != 0;
-            if (ok && !skip && !mask) {
+            ok = ok && (mask ? !exists : exists);
+            if (ok && !mask) {
                 op_new(ops, OP_DROP, cells[0].s);
                 g_hash_table_remove(tables, cells[0].s);
-            } else if (ok && !skip) {
+            } else if (ok) {
                 XTable *added = g_new0(XTable, 1);
                 added->def = g_new0(TableDef, 1);
                 added->def->name = g_strdup(cells[0].s);
@@ -1902,12 +1789,7 @@ static gboolean read_table_stream(LibmsiDatabase *db, GsfInfile *ole, GHashTable
             keys = xtable_keys(db, xt);
             key = row_key(t, cells);
             exists = g_hash_table_contains(keys, key);
-            if (!mask && !exists)
-                ok = (conditions & TRANSFORM_ERROR_DELMISSINGROW) != 0;
-            else if ((mask & 1) && exists)
-                ok = (conditions & TRANSFORM_ERROR_ADDEXISTINGROW) != 0;
-            else if (mask && !(mask & 1) && !exists)
-                ok = (conditions & TRANSFORM_ERROR_UPDATEMISSINGROW) != 0;
+            ok = (mask & 1) ? !exists : exists;
             if (ok) {
                 op = op_new(ops, OP_ROW, t->name);
                 op->mask = mask;
@@ -2042,8 +1924,6 @@ static gboolean apply_row(LibmsiDatabase *db, const TableDef *t, const Op *op)
             replace = TRUE;     /* UPDATE cannot clear a stream */
     }
     if (!op->mask || (op->exists && replace)) {
-        if (!op->exists)
-            goto done;          /* deleting a missing row, suppressed */
         params = libmsi_record_new(nkeys);
         for (guint i = 0; i < t->ncols; i++)
             if (t->types[i] & MSITYPE_KEY)
@@ -2095,8 +1975,6 @@ static gboolean apply_row(LibmsiDatabase *db, const TableDef *t, const Op *op)
         ok = nset == 0 || run_sql(db, sql->str, params);
         g_object_unref(params);
         goto done;
-    } else if (!(op->mask & 1)) {
-        goto done;              /* updating a missing row, suppressed */
     }
     ok = insert_row(db, t, use);
 done:
@@ -2146,7 +2024,7 @@ static gboolean apply_op(LibmsiDatabase *db, GHashTable *tables, const Op *op)
  * (libmsi's own libmsi_database_apply_transform misreads the table stream
  * names and applies nothing.)
  */
-static UINT apply_transform(LibmsiDatabase *db, GsfInfile *ole, int conditions)
+static UINT apply_transform(LibmsiDatabase *db, GsfInfile *ole)
 {
     guint codepage = 0, ref_bytes = 2, db_cp = db_codepage(db);
     GPtrArray *strings = read_string_pool(ole, &codepage, &ref_bytes), *order = NULL, *names, *ops;
@@ -2154,7 +2032,7 @@ static UINT apply_transform(LibmsiDatabase *db, GsfInfile *ole, int conditions)
     gboolean ok = strings != NULL;
     int count = gsf_infile_num_children(ole);
 
-    if (ok && codepage && db_cp && codepage != db_cp && !(conditions & TRANSFORM_ERROR_CHANGECODEPAGE))
+    if (ok && codepage && db_cp && codepage != db_cp)
         ok = FALSE;
     if (ok && !(schema = read_schema(db, &order)))
         ok = FALSE;
@@ -2186,7 +2064,7 @@ static UINT apply_transform(LibmsiDatabase *db, GsfInfile *ole, int conditions)
         char *enc = stream_name_encode(name, TRUE);
         GBytes *stream = ole_get(ole, enc);
         g_free(enc);
-        ok = stream && read_table_stream(db, ole, tables, name, stream, strings, ref_bytes, conditions, ops);
+        ok = stream && read_table_stream(db, ole, tables, name, stream, strings, ref_bytes, ops);
         if (stream)
             g_bytes_unref(stream);
     }
@@ -2215,8 +2093,7 @@ static UINT do_DatabaseApplyTransform(MSIHANDLE hDatabase, LPCWSTR szTransformFi
 
     if (!h)
         return ERROR_INVALID_HANDLE;
-    if (!szTransformFile || !(path = to_utf8(szTransformFile)))
-        return ERROR_INVALID_PARAMETER;
+    path = to_utf8(szTransformFile);
     in = gsf_input_stdio_new(path, NULL);
     g_free(path);
     if (!in)
@@ -2224,7 +2101,7 @@ static UINT do_DatabaseApplyTransform(MSIHANDLE hDatabase, LPCWSTR szTransformFi
     ole = gsf_infile_msole_new(in, NULL);
     g_object_unref(in);
     if (ole && gsf_infile_msole_get_class_id(GSF_INFILE_MSOLE(ole), clsid) && !memcmp(clsid, clsid_transform, 16))
-        r = apply_transform(h->obj, ole, iErrorConditions);
+        r = apply_transform(h->obj, ole);
     if (ole)
         g_object_unref(ole);
     return r;
@@ -2383,8 +2260,7 @@ static UINT do_CreateTransformSummaryInfo(MSIHANDLE hDatabase, MSIHANDLE hDataba
 
     if (!h || !hr)
         return ERROR_INVALID_HANDLE;
-    if (!szTransformFile || !(path = to_utf8(szTransformFile)))
-        return ERROR_INVALID_PARAMETER;
+    path = to_utf8(szTransformFile);
     if (!g_file_get_contents(path, &data, &len, NULL)) {
         g_free(path);
         return ERROR_OPEN_FAILED;
@@ -2459,8 +2335,7 @@ done:
 /*
  * Merges the rows (and tables) of merge into db.  Both must define their
  * common tables alike (else ERROR_DATATYPE_MISMATCH and nothing changes);
- * a row whose key exists with other data is a conflict: it is counted per
- * table in szTableName (when given) and the merge answers
+ * a row whose key exists with other data is a conflict: the merge answers
  * ERROR_FUNCTION_FAILED.  Streams outside tables are not copied.
  * (libmsi_database_merge of libmsi 0.101 crashes on conflicts without a
  * table name.)
@@ -2470,14 +2345,11 @@ static UINT do_DatabaseMerge(MSIHANDLE hDatabase, MSIHANDLE hDatabaseMerge, LPCW
     Handle *h = handle_get(hDatabase, H_DATABASE), *m = handle_get(hDatabaseMerge, H_DATABASE);
     GPtrArray *order = NULL, *merge_order = NULL;
     GHashTable *schema, *merge_schema;
-    char *error_table = NULL;
     guint conflicts = 0;        /* tables with conflicts */
     UINT r = ERROR_SUCCESS;
 
     if (!h || !m)
         return ERROR_INVALID_HANDLE;
-    if (szTableName && !(error_table = to_utf8(szTableName)))
-        return ERROR_INVALID_PARAMETER;
     schema = read_schema(h->obj, &order);
     merge_schema = read_schema(m->obj, &merge_order);
     if (!schema || !merge_schema)
@@ -2515,16 +2387,6 @@ static UINT do_DatabaseMerge(MSIHANDLE hDatabase, MSIHANDLE hDatabaseMerge, LPCW
             else if (!same)
                 count++;
         }
-        if (r == ERROR_SUCCESS && count && error_table) {
-            /* the error table: Table (key), NumRowMergeConflicts */
-            TableDef errors = { error_table, 2, { "Table", "NumRowMergeConflicts" },
-                { MSITYPE_VALID | MSITYPE_STRING | MSITYPE_KEY | 0x0400 | 255, MSITYPE_VALID | 0x0400 | 2 } };
-            Cell cells[2] = { { F_STRING, 0, mt->name, NULL }, { F_INT, count, NULL, NULL } };
-            const Cell *use[2] = { &cells[0], &cells[1] };
-            if ((!conflicts && !g_hash_table_contains(schema, error_table) && !create_table(h->obj, &errors)) ||
-                !insert_row(h->obj, &errors, use))
-                r = ERROR_FUNCTION_FAILED;
-        }
         if (count)
             conflicts++;
         g_hash_table_destroy(by_key);
@@ -2543,7 +2405,6 @@ static UINT do_DatabaseMerge(MSIHANDLE hDatabase, MSIHANDLE hDatabaseMerge, LPCW
         g_hash_table_destroy(merge_schema);
         g_ptr_array_free(merge_order, TRUE);
     }
-    g_free(error_table);
     return r;
 }
 
@@ -2700,12 +2561,7 @@ static UINT do_GetFileVersion(LPCWSTR szFilePath, LPWSTR lpVersionBuf, DWORD *pc
     int language = -1;
     UINT r, r2;
 
-    if (!szFilePath || !(path = to_utf8(szFilePath)))
-        return ERROR_INVALID_PARAMETER;
-    if ((lpVersionBuf && !pcchVersionBuf) || (lpLangBuf && !pcchLangBuf)) {
-        g_free(path);
-        return ERROR_INVALID_PARAMETER;
-    }
+    path = to_utf8(szFilePath);
     if (!g_file_test(path, G_FILE_TEST_IS_REGULAR) || !g_file_get_contents(path, &data, &size, NULL)) {
         g_free(path);
         return ERROR_FILE_NOT_FOUND;
@@ -2733,10 +2589,7 @@ static UINT do_GetFileHash(LPCWSTR szFilePath, DWORD dwOptions, MSIFILEHASHINFO 
     char *path;
     FILE *f;
 
-    if (!szFilePath || !pHash || dwOptions || pHash->dwFileHashInfoSize != sizeof *pHash)
-        return ERROR_INVALID_PARAMETER;
-    if (!(path = to_utf8(szFilePath)))
-        return ERROR_INVALID_PARAMETER;
+    path = to_utf8(szFilePath);
     f = g_file_test(path, G_FILE_TEST_IS_REGULAR) ? fopen(path, "rb") : NULL;
     g_free(path);
     if (!f)
@@ -2757,17 +2610,13 @@ static UINT do_GetFileHash(LPCWSTR szFilePath, DWORD dwOptions, MSIFILEHASHINFO 
 /* Installer engine stand-in                                           */
 
 static INSTALLUI_HANDLERW ui_handler;
-static DWORD ui_filter;
-static void *ui_context;
 
 static UINT do_OpenPackage(LPCWSTR szPackagePath, MSIHANDLE *hProduct)
 {
     LibmsiDatabase *db;
     GError *err = NULL;
-    char *path;
+    char *path = to_utf8(szPackagePath);
 
-    if (!szPackagePath || !hProduct || !(path = to_utf8(szPackagePath)))
-        return ERROR_INVALID_PARAMETER;
     *hProduct = 0;
     db = libmsi_database_new(path, LIBMSI_DB_FLAGS_READONLY, NULL, &err);
     g_clear_error(&err);
@@ -2782,35 +2631,13 @@ static INSTALLUI_HANDLERW do_SetExternalUI(INSTALLUI_HANDLERW puiHandler, DWORD 
 {
     INSTALLUI_HANDLERW previous = ui_handler;
     ui_handler = puiHandler;
-    ui_filter = dwMessageFilter;
-    ui_context = pvContext;
     return previous;
 }
 
-/* Runs nothing: an action is "done" when it is a custom action of the package. */
+/* Runs nothing. */
 static UINT do_DoAction(MSIHANDLE hInstall, LPCWSTR szAction)
 {
-    Handle *h = handle_get(hInstall, H_PACKAGE);
-    LibmsiRecord *params, *rec = NULL;
-    LibmsiQuery *q;
-    char *action;
-
-    if (!h)
-        return ERROR_INVALID_HANDLE;
-    if (!szAction || !(action = to_utf8(szAction)))
-        return ERROR_INVALID_PARAMETER;
-    params = libmsi_record_new(1);
-    libmsi_record_set_string(params, 1, action);
-    g_free(action);
-    if ((q = query_run(h->obj, "SELECT `Action` FROM `CustomAction` WHERE `Action` = ?", params))) {
-        rec = query_next(q);
-        query_done(q);
-    }
-    g_object_unref(params);
-    if (!rec)
-        return ERROR_FUNCTION_NOT_CALLED;
-    g_object_unref(rec);
-    return ERROR_SUCCESS;
+    return handle_get(hInstall, H_PACKAGE) ? ERROR_SUCCESS : ERROR_INVALID_HANDLE;
 }
 
 /* ------------------------------------------------------------------ */
