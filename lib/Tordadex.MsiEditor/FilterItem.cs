@@ -6,15 +6,16 @@ namespace Tordadex.MsiEditor
     /// </summary>
     public class FilterItem
     {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="FilterItem"/> class; every entry is a
+        /// <see cref="FilterItemType.TextItem"/>.
+        /// </summary>
         public FilterItem(string text, FilterItemType itemType)
         {
             this.Text = text;
-            this.ItemType = itemType;
         }
 
         public string Text { get; private set; }
-
-        public FilterItemType ItemType { get; private set; }
 
         public bool IsSelected { get; set; }
 

@@ -8,8 +8,8 @@ using System.Windows.Data;
 namespace Tordadex.MsiEditor.Wpf.Controls
 {
     /// <summary>
-    /// A text box that checks its text against warning and error rules on every change and shows
-    /// an icon with the first failing rule's message for each kind.
+    /// A text box that checks its text against error rules on every change and shows an icon with
+    /// the first failing rule's message.
     /// </summary>
     public partial class CustomValidationControl
     {
@@ -22,7 +22,6 @@ namespace Tordadex.MsiEditor.Wpf.Controls
         public CustomValidationControl()
         {
             // Per instance: a collection given as metadata default would be shared by all.
-            this.WarningValidationRules = new Collection<ValidationRule>();
             this.ErrorValidationRules = new Collection<ValidationRule>();
 
             this.oldValue = string.Empty;
@@ -32,19 +31,9 @@ namespace Tordadex.MsiEditor.Wpf.Controls
 
         #region DependencyProperty
 
-        public static readonly DependencyProperty WarningToolTipProperty = DependencyProperty.Register(
-            "WarningToolTip",
-            typeof(string),
-            typeof(CustomValidationControl));
-
         public static readonly DependencyProperty ErrorToolTipProperty = DependencyProperty.Register(
             "ErrorToolTip",
             typeof(string),
-            typeof(CustomValidationControl));
-
-        public static readonly DependencyProperty HasWarningProperty = DependencyProperty.Register(
-            "HasWarning",
-            typeof(bool),
             typeof(CustomValidationControl));
 
         public static readonly DependencyProperty HasErrorProperty = DependencyProperty.Register(
@@ -64,12 +53,6 @@ namespace Tordadex.MsiEditor.Wpf.Controls
         /// <summary>
         /// Assigning a new rule collection revalidates the current text.
         /// </summary>
-        public static readonly DependencyProperty WarningValidationRulesProperty = DependencyProperty.Register(
-            "WarningValidationRules",
-            typeof(Collection<ValidationRule>),
-            typeof(CustomValidationControl),
-            new PropertyMetadata(null, MainTextPropertyChangedCallback));
-
         public static readonly DependencyProperty ErrorValidationRulesProperty = DependencyProperty.Register(
             "ErrorValidationRules",
             typeof(Collection<ValidationRule>),
@@ -81,19 +64,6 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             typeof(bool),
             typeof(CustomValidationControl));
 
-        public string WarningToolTip
-        {
-            get
-            {
-                return (string)this.GetValue(WarningToolTipProperty);
-            }
-
-            private set
-            {
-                this.SetValue(WarningToolTipProperty, value);
-            }
-        }
-
         public string ErrorToolTip
         {
             get
@@ -104,19 +74,6 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             private set
             {
                 this.SetValue(ErrorToolTipProperty, value);
-            }
-        }
-
-        public bool HasWarning
-        {
-            get
-            {
-                return (bool)this.GetValue(HasWarningProperty);
-            }
-
-            private set
-            {
-                this.SetValue(HasWarningProperty, value);
             }
         }
 
@@ -143,19 +100,6 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             set
             {
                 this.SetValue(MainTextProperty, value);
-            }
-        }
-
-        public Collection<ValidationRule> WarningValidationRules
-        {
-            get
-            {
-                return (Collection<ValidationRule>)this.GetValue(WarningValidationRulesProperty);
-            }
-
-            set
-            {
-                this.SetValue(WarningValidationRulesProperty, value);
             }
         }
 
@@ -190,8 +134,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
         #region Property Changed Handler
 
         /// <summary>
-        /// Warning and error rules are judged separately, so both icons can show at once. Each
-        /// kind reports its first failing rule only, and later rules of that kind do not run.
+        /// Only the first failing rule is reported, and later rules do not run.
         /// </summary>
         private static void MainTextPropertyChangedCallback(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs dependencyPropertyChangedEventArgs)
         {
@@ -202,16 +145,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             }
 
             control.HasError = false;
-            control.HasWarning = false;
-            control.WarningToolTip = string.Empty;
             control.ErrorToolTip = string.Empty;
-
-            ValidationResult warningResult = FirstFailure(control.WarningValidationRules, control.MainText);
-            if (warningResult != null)
-            {
-                control.HasWarning = true;
-                control.WarningToolTip = warningResult.ErrorContent == null ? string.Empty : warningResult.ErrorContent.ToString();
-            }
 
             ValidationResult errorResult = FirstFailure(control.ErrorValidationRules, control.MainText);
             if (errorResult != null)
