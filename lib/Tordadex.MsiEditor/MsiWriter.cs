@@ -84,18 +84,18 @@ namespace Tordadex.MsiEditor
                     continue;
                 }
 
+                // The row goes in again, or an undo may bring the deleted row back: streams that
+                // stay as they are in the package are kept in files first.
+                foreach (MsiColumn column in table.Columns.Where(column => row[column.IndexOf] is MsiBinary && ((MsiBinary)row[column.IndexOf]).FilePath == null))
+                {
+                    string file = Path.Combine(this.msi.TempFolder, Guid.NewGuid().ToString("N"));
+                    Directory.CreateDirectory(this.msi.TempFolder);
+                    File.WriteAllBytes(file, this.msi.ReadStream(table, originalKeys, column));
+                    row.Values[column.IndexOf] = new MsiBinary { FilePath = file, Size = ((MsiBinary)row[column.IndexOf]).Size };
+                }
+
                 if (row.RowState == MsiRowState.Modified)
                 {
-                    // The row goes in again: streams that stay as they are in the package are
-                    // kept in files first.
-                    foreach (MsiColumn column in table.Columns.Where(column => row[column.IndexOf] is MsiBinary && ((MsiBinary)row[column.IndexOf]).FilePath == null))
-                    {
-                        string file = Path.Combine(this.msi.TempFolder, Guid.NewGuid().ToString("N"));
-                        Directory.CreateDirectory(this.msi.TempFolder);
-                        File.WriteAllBytes(file, this.msi.ReadStream(table, originalKeys, column));
-                        row.Values[column.IndexOf] = new MsiBinary { FilePath = file, Size = ((MsiBinary)row[column.IndexOf]).Size };
-                    }
-
                     reinserted.Add(row);
                 }
 

@@ -72,6 +72,14 @@ namespace Tordadex.MsiEditor.Tests
             reopened.SaveBinaryToFile("Binary", 0, "Data", Path.Combine(folder, "after-save.bin"));
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(folder, "before-save.bin")));
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(folder, "after-save.bin")));
+
+            // A binary row deleted and saved, then brought back by undo, is saved with its data.
+            Do(reopened, new DeleteRowOperation(new[] { reopened.Tables["Binary"].Rows[0] }));
+            reopened.Save(null);
+            reopened.UndoRedoHistory.Undo();
+            reopened.Save(null);
+            TestPackage.Open(path).SaveBinaryToFile("Binary", 0, "Data", Path.Combine(folder, "after-undo.bin"));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(folder, "after-undo.bin")));
         }
 
         [Fact]
