@@ -772,9 +772,7 @@ static UINT do_RecordSetStream(MSIHANDLE hRecord, UINT iField, LPCWSTR szFilePat
 
     if (!h)
         return ERROR_INVALID_HANDLE;
-    /* a binary cell the core holds no file for */
-    if (!(path = to_utf8(szFilePath)))
-        return ERROR_INVALID_PARAMETER;
+    path = to_utf8(szFilePath);
     if (!g_file_test(path, G_FILE_TEST_IS_REGULAR)) {
         g_free(path);
         return ERROR_BAD_PATHNAME;
