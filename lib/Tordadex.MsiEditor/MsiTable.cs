@@ -261,10 +261,21 @@ namespace Tordadex.MsiEditor
 
         /// <summary>
         /// Adds a row (a new one, or one taken out before), at <paramref name="index"/> or at the
-        /// end.
+        /// end; a deleted row that is still in the table comes back.
         /// </summary>
         internal void AddRow(MsiRow row, int index = -1)
         {
+            if (row.IsAttached)
+            {
+                if (row.RowState == MsiRowState.Deleted)
+                {
+                    row.Undelete();
+                    this.OnRowChanged(row, null, MsiChangeType.RowChanged);
+                }
+
+                return;
+            }
+
             if (row.RowState == MsiRowState.Deleted)
             {
                 // The row left the package at a save: it goes in again as a new row.

@@ -29,17 +29,8 @@ namespace Tordadex.MsiEditor.UndoRedo
         public override void Do()
         {
             MsiRow target = this.Row();
-            MsiTable table = target.Table;
             this.Values = ToText(target.Values);
-            if (!target.IsAttached)
-            {
-                table.AddRow(target);
-            }
-            else if (target.RowState == MsiRowState.Deleted)
-            {
-                target.Undelete();
-                table.OnRowChanged(target, null, MsiChangeType.RowChanged);
-            }
+            target.Table.AddRow(target);
         }
 
         public override void Undo()

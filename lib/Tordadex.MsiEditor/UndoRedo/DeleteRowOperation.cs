@@ -48,16 +48,7 @@ namespace Tordadex.MsiEditor.UndoRedo
             List<MsiRow> targets = this.Rows();
             for (int index = targets.Count - 1; index >= 0; index--)
             {
-                MsiRow row = targets[index];
-                if (!row.IsAttached)
-                {
-                    row.Table.AddRow(row, this.positions == null ? -1 : this.positions[index]);
-                }
-                else
-                {
-                    row.Undelete();
-                    row.Table.OnRowChanged(row, null, MsiChangeType.RowChanged);
-                }
+                targets[index].Table.AddRow(targets[index], this.positions == null ? -1 : this.positions[index]);
             }
         }
 
