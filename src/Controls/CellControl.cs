@@ -649,12 +649,12 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                     // new-row string cell.
                     var softValidation = new SoftValidationConfig(Configuration.GeneralConfig.SoftValidationConfigXmlPath);
                     var value = viewModel.Value as string;
-                    if (!string.IsNullOrEmpty(value))
+                    if (!string.IsNullOrEmpty(value) && string.IsNullOrEmpty(errorText))
                     {
                         switch (viewModel.SoftValidationColumnType)
                         {
                             case ValidationColumnType.Identifier:
-                                // This can replace a message set by the size check above. Only
+                                // Runs only when no earlier check left a message. Only
                                 // Identifier and Directory_ columns get this check.
                                 softValidation.ValidateIdentifier(viewModel.Value as string, out errorText);
                                 break;
@@ -729,7 +729,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                         structure.Add(new SpecialLookupCollectionItem(kvp.Value.ShortFileName, kvp.Value.FileTargetPath));
                     }
 
-                    return Table.Msi.LookupHelper.SpecialLookupStorage[SpecialLookupType.Directory];
+                    return structure;
 
                 default:
                     return null;

@@ -23,8 +23,8 @@ namespace Tordadex.MsiEditor.Wpf.Controls
         private ToolTip ToolTipText { get; set; }
 
         /// <summary>
-        /// oldText starts null so the first TextChanged records the text present then as the
-        /// fallback value. The tooltip sits below the text box and is not focusable, so opening it
+        /// oldText starts null until the text the cell is bound with is recorded as the fallback
+        /// value. The tooltip sits below the text box and is not focusable, so opening it
         /// does not take focus from typing.
         /// </summary>
         public GuidDataEditor()
@@ -86,7 +86,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             Value = IsValid(false, stringValue) ? stringValue : oldText;
 
             // The tooltip closes on every lost focus. Invalid text is replaced by oldText, which
-            // is the first text seen and may be null.
+            // is the text the cell was bound with.
             DisposeToolTipContent();
         }
 
@@ -163,7 +163,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
         /// <param name="e">param not used.</param>
         private void TxtGuidTextChanged(object sender, TextChangedEventArgs e)
         {
-            // Set only once, on the first text change, and never updated afterwards. Reverts on
+            // Set only once, from the bound text, and never updated afterwards. Reverts on
             // lost focus always return to that first text.
             if (oldText == null)
             {
@@ -201,6 +201,12 @@ namespace Tordadex.MsiEditor.Wpf.Controls
 
             ////Setting binding only for TextProperty instead of SelectedValuePath for Value
             this.txtGuid.SetBinding(TextBox.TextProperty, this.Binding);
+
+            // Empty bound text raises no TextChanged, so the fallback is taken here, before typing.
+            if (oldText == null)
+            {
+                oldText = txtGuid.Text;
+            }
         }
 
         protected override void SetFocus()

@@ -86,17 +86,16 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                         // Offsets are measured against the text before this edit, because the key
                         // may no longer be found in the current text once characters are gone.
                         int offset = GetOffsetFromKey(IntelliSenceText.CaretIndex, change.Offset);
-                        // A single-character delete passes this block and then the range-removal
-                        // block below, so the key can lose two characters for one keystroke when
-                        // the offset is in range for both.
-                        if (this.currentKey.Length - 1 >= 0 && offset < currentKey.Length)
+                        // A single-character delete is handled here alone; the range-removal
+                        // block below takes longer removals.
+                        if (this.currentKey.Length - 1 >= 0 && offset >= 0 && offset < currentKey.Length)
                         {
                             this.currentKey = this.currentKey.Remove(offset, change.RemovedLength);
                         }
                         this.resolvedKey = this.ResolveKey(this.currentKey);
                     }
                     // If we cut or delete selection
-                    if (change.RemovedLength > 0)
+                    else if (change.RemovedLength > 0)
                     {
                         int offset = GetOffsetFromKey(IntelliSenceText.CaretIndex, change.Offset);
                         if (offset + change.RemovedLength <= this.currentKey.Length && offset >= 0)
@@ -193,9 +192,8 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                     // The +1 moves the caret one past the inserted value, matching the "]" that
                     // follows a key already in the text.
                     this.lastCaretIndex = this.IntelliSenceText.SelectionStart + key.Length + 1;
-                    // Replace changes every match of the selected text, not only the selection,
-                    // when the same substring appears more than once.
-                    this.IntelliSenceText.Text = this.IntelliSenceText.Text.Replace(this.IntelliSenceText.SelectedText, key);
+                    // Only the selection is replaced, not other matches of the same text.
+                    this.IntelliSenceText.Text = this.IntelliSenceText.Text.Remove(this.IntelliSenceText.SelectionStart, this.IntelliSenceText.SelectionLength).Insert(this.IntelliSenceText.SelectionStart, key);
                 }
                 this.IntelliSenceText.CaretIndex = this.lastCaretIndex;
                 this.IntelliSenceText.Focus();
@@ -321,6 +319,8 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                     this.IntelliSenseList.SelectedIndex = 0;
                 }
                 this.IntelliSenseList.ScrollIntoView(this.IntelliSenseList.SelectedItem);
+                // Cleared here too: an unchanged selection raises no SelectionChanged to clear it.
+                this.isKeyBoardNavigation = false;
             }
             else if (key.Equals("Up"))
             {
@@ -334,6 +334,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                     this.IntelliSenseList.SelectedIndex = this.IntelliSenseList.Items.Count - 1;
                 }
                 this.IntelliSenseList.ScrollIntoView(this.IntelliSenseList.SelectedItem);
+                this.isKeyBoardNavigation = false;
             }
             else if (key.Equals("Left"))
             {

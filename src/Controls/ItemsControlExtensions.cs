@@ -71,12 +71,12 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                             // GetColumnNumber returns -1 and only the row is scrolled to.
                             if (columnIndex >= 0)
                             {
-                                // The column is found by its data index and then by its display
-                                // index, so reordered columns change which column is made current.
+                                // The column is found by its data index, so reordered columns
+                                // still make the requested column current.
                                 DataGridColumn column = dataGrid.Columns[columnIndex];
                                 if (column.DisplayIndex >= 0 && column.DisplayIndex < dataGrid.Columns.Count)
                                 {
-                                    dataGrid.CurrentColumn = dataGrid.Columns[column.DisplayIndex];
+                                    dataGrid.CurrentColumn = column;
                                     dataGrid.ScrollIntoView(dataGrid.SelectedItem, dataGrid.CurrentColumn);
                                 }
                             }
@@ -101,10 +101,8 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                 {
                     bool doAutoScroll = (bool) e.NewValue;
 
-                    // A new lambda is made on each change, so the removals below do not match the
-                    // handlers added earlier. Setting the flag to false leaves them attached, and
-                    // setting it to true twice adds them twice.
-                    SelectionChangedEventHandler handler = (sender, args) => AutoScrollToSelectedItem(itemsControl);
+                    // Static handlers, so the removals below match the handlers added earlier.
+                    SelectionChangedEventHandler handler = OnSelectionChanged;
 
                     if (doAutoScroll)
                     {
@@ -114,7 +112,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                             listBox.SelectionChanged += handler;
                             // Also scrolls when a ListBox becomes visible, because a selection
                             // made while it was hidden could not be scrolled into view.
-                            listBox.IsVisibleChanged += (sender, args) => AutoScrollToSelectedItem(itemsControl);
+                            listBox.IsVisibleChanged += OnIsVisibleChanged;
                         }
                         else if (itemsControl is DataGrid)
                         {
@@ -128,7 +126,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                         {
                             ListBox listBox = itemsControl as ListBox;
                             listBox.SelectionChanged -= handler;
-                            listBox.IsVisibleChanged -= (sender, args) => AutoScrollToSelectedItem(itemsControl);
+                            listBox.IsVisibleChanged -= OnIsVisibleChanged;
                         }
                         else if (itemsControl is DataGrid)
                         {
@@ -140,11 +138,25 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             }
         }
 
+        private static void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            AutoScrollToSelectedItem(sender as ItemsControl);
+        }
+
+        private static void OnIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            AutoScrollToSelectedItem(sender as ItemsControl);
+        }
+
         private static int GetColumnNumber(MsiRowView msiRowView)
         {
             int columnIndex = -1;
-            // Throws on a null row. The caller reaches here only after checking SelectedItem for
-            // null, but an item that is not an MsiRowView would still fail here.
+            // An item that is not an MsiRowView has no column request.
+            if (msiRowView == null)
+            {
+                return columnIndex;
+            }
+
             for (int i = 0; i < msiRowView.Row.Table.Columns.Count; i++)
             {
                 MsiCellView cellView = msiRowView[i];

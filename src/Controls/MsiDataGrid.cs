@@ -23,7 +23,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
         /// Property for the ShowEmptyTable.
         /// </summary>
         public static readonly DependencyProperty ShowEmptyTablesProperty =
-            DependencyProperty.Register("ShowEmptyTables", typeof(bool), typeof(MsiDataGrid), new UIPropertyMetadata(null));
+            DependencyProperty.Register("ShowEmptyTables", typeof(bool), typeof(MsiDataGrid), new UIPropertyMetadata(false));
 
         /// <summary>
         /// Property for InsertRowCommand.
@@ -511,6 +511,21 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                 return;
             }
 
+            // The previous table's handlers and the old columns' width listeners are removed, so
+            // they no longer keep this grid.
+            if (_view != null)
+            {
+                _view.Table.Update -= TableUpdate;
+                _view.Table.SetCellFocusEvent -= TableSetCellFocusEvent;
+                _view.Table.CancelEditEvent -= Table_CancelEdit;
+            }
+
+            var widthProperty = DependencyPropertyDescriptor.FromProperty(DataGridColumn.ActualWidthProperty, typeof(DataGridColumn));
+            foreach (var oldColumn in Columns)
+            {
+                widthProperty.RemoveValueChanged(oldColumn, this.ColumnWidthPropertyChanged);
+            }
+
             _view = view;
             // For a custom table the old column list is copied before Clear, so widths the user
             // set survive a rebuild and are matched again by header in UpdateColumns.
@@ -522,8 +537,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             var tableView = DataSource as MsiTableView;
             if (tableView != null)
             {
-                // Handlers are added on every data source change and never removed here, so a view
-                // assigned twice gets each handler twice.
+                // Handlers are added on every data source change and removed above on the next.
                 tableView.Table.Update += TableUpdate;
                 tableView.Table.SetCellFocusEvent += TableSetCellFocusEvent;
                 tableView.Table.CancelEditEvent += Table_CancelEdit;

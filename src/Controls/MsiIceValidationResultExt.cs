@@ -48,7 +48,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
 
                 // Keys are joined with single spaces. A single key comes back unchanged, with no
                 // separator.
-                return this.Key.Aggregate((x, summ) => summ + " " + x);
+                return this.Key.Aggregate((summ, x) => summ + " " + x);
             }
         }
     }

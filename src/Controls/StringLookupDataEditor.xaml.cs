@@ -94,5 +94,18 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                 editableTextBox.Focus();
             }
         }
+
+        /// <summary>
+        /// The column name goes to the box from the tabs template too, as it is the one shown.
+        /// </summary>
+        public override void SetColumnName(string columnName)
+        {
+            base.SetColumnName(columnName);
+
+            if (editableTextBox != null)
+            {
+                editableTextBox.ColumnName = columnName;
+            }
+        }
     }
 }

@@ -66,5 +66,13 @@ namespace Tordadex.MsiEditor.Tests
             Assert.False(rowView["Key"].CellState(StateFlags.IceInvalid));
             Assert.Null(rowView["Key"].IceValidationResult);
         }
+
+        [Fact]
+        public void AResultShowsItsKeysInTheirOrder()
+        {
+            var result = new Model.MsiIceValidationResult { Key = new[] { "Core", "ToolComponent", "Extra" } };
+
+            Assert.Equal("Core ToolComponent Extra", new Wpf.Controls.MsiIceValidationResultExt(result).KeyString);
+        }
     }
 }
