@@ -747,7 +747,10 @@ namespace Tordadex.MsiEditor.Wpf.Configuration
             try
             {
                 // A file that cannot be read or parsed leaves all current resources unchanged.
-                configXml.Load(new FileStream(userProfileFileConfigPath, FileMode.Open));
+                using (var stream = new FileStream(userProfileFileConfigPath, FileMode.Open))
+                {
+                    configXml.Load(stream);
+                }
             }
             catch (Exception e)
             {
@@ -1100,7 +1103,7 @@ namespace Tordadex.MsiEditor.Wpf.Configuration
                 if (enabledAttribute != null)
                 {
                     float opacity;
-                    float.TryParse(enabledAttribute.Value, out opacity);
+                    float.TryParse(enabledAttribute.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out opacity);
                     style.BackgroundOpacity = opacity;
                 }
                 else
@@ -1178,7 +1181,7 @@ namespace Tordadex.MsiEditor.Wpf.Configuration
                 enabledAttribute = node.Attributes["opacity"];
                 if (enabledAttribute != null)
                 {
-                    if (!double.TryParse(enabledAttribute.Value, out opacity))
+                    if (!double.TryParse(enabledAttribute.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out opacity))
                     {
                         Logger.Log(LogLevel.Error, string.Format("Can't load opacity in '{0}'.", style.Name.ToString()));
                         return false;
@@ -1242,7 +1245,7 @@ namespace Tordadex.MsiEditor.Wpf.Configuration
                 enabledAttribute = node.Attributes["opacity"];
                 if (enabledAttribute != null)
                 {
-                    if (!double.TryParse(enabledAttribute.Value, out opacity))
+                    if (!double.TryParse(enabledAttribute.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out opacity))
                     {
                         Logger.Log(LogLevel.Error, string.Format("Can't load opacity in '{0}'.", style.Name.ToString()));
                         return false;
@@ -1285,7 +1288,7 @@ namespace Tordadex.MsiEditor.Wpf.Configuration
                 var opacity = 1d;
                 if (opacityAttribute != null)
                 {
-                    double.TryParse(opacityAttribute.Value, out opacity);
+                    double.TryParse(opacityAttribute.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out opacity);
                 }
 
                 var key = new SolidColorBrush();
@@ -1540,7 +1543,7 @@ namespace Tordadex.MsiEditor.Wpf.Configuration
                 double opacity = 1;
                 if (opacityAttribute != null)
                 {
-                    double.TryParse(opacityAttribute.Value, out opacity);
+                    double.TryParse(opacityAttribute.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out opacity);
                 }
                 if (key == null)
                 {
@@ -1585,7 +1588,7 @@ namespace Tordadex.MsiEditor.Wpf.Configuration
                 double opacity = 1;
                 if (opacityAttribute != null)
                 {
-                    double.TryParse(opacityAttribute.Value, out opacity);
+                    double.TryParse(opacityAttribute.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out opacity);
                 }
                 if (key == null)
                 {
@@ -1631,7 +1634,7 @@ namespace Tordadex.MsiEditor.Wpf.Configuration
                 double opacity = 1;
                 if (opacityAttribute != null)
                 {
-                    double.TryParse(opacityAttribute.Value, out opacity);
+                    double.TryParse(opacityAttribute.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out opacity);
                 }
                 if (key == null)
                 {

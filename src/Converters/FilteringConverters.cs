@@ -32,17 +32,11 @@ namespace Tordadex.MsiEditor.Wpf.Converters
         }
 
         /// <summary>
-        /// ConvertBack also maps a bool to Visibility, the same as Convert, rather than the
-        /// reverse.
+        /// ConvertBack maps Visibility back to a bool: Visible gives true, anything else false.
         /// </summary>
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            bool bool1 = (bool)value;
-            if (bool1)
-            {
-                return Visibility.Visible;
-            }
-            return Visibility.Hidden;
+            return (Visibility)value == Visibility.Visible;
         }
     }
 }

@@ -50,6 +50,7 @@ namespace Tordadex.MsiEditor.Wpf.Notifications
         {
             if (inThread)
             {
+                IsWindowVisible = true;
                 pm = new ProgressManager();
                 pm.BeginWaiting();
                 var timer = new DispatcherTimer(DispatcherPriority.Normal);
@@ -128,6 +129,7 @@ namespace Tordadex.MsiEditor.Wpf.Notifications
                     model.MessageType = type;
                     model.Title = title;
                     commonNotification.ResetTimeShowing();
+                    return;
                 }                
             }
 

@@ -174,9 +174,13 @@ namespace Tordadex.MsiEditor.Wpf.Views
         /// </param>
         private void WindowLoaded(object sender, RoutedEventArgs e1)
         {
-            // This hard cast throws if the data context is not an AddFilesViewModel.
-            var context = (AddFilesViewModel)this.DataContext;
-            context.WindowClose += (s, e) =>
+            var context = this.DataContext as ActiveScriptingViewModel;
+            if (context == null)
+            {
+                return;
+            }
+
+            context.RequestClose += (s, e) =>
                 {
                     this.Close();
                 };

@@ -281,7 +281,7 @@ namespace Tordadex.MsiEditor.Wpf.Views
                 var cell = (DataGridCell)presenter.ItemContainerGenerator.ContainerFromIndex(column);
                 if (cell == null)
                 {
-                    dgTable.ScrollIntoView(rowContainer, dgTable.Columns[column]);
+                    dgTable.ScrollIntoView(rowContainer.Item, dgTable.Columns[column]);
                     cell = (DataGridCell)presenter.ItemContainerGenerator.ContainerFromIndex(column);
                 }
 
@@ -331,7 +331,7 @@ namespace Tordadex.MsiEditor.Wpf.Views
             }
 
             var row = dgTable.CurrentCell.Item as MsiRowView;
-            var index = dgTable.CurrentCell.Column.DisplayIndex;
+            var index = dgTable.Columns.IndexOf(dgTable.CurrentCell.Column);
 
             if (row != null && index >= 0)
             {
@@ -342,7 +342,7 @@ namespace Tordadex.MsiEditor.Wpf.Views
                     return;
                 }
 
-                var cell = GetCell(row.IndexOf, index);
+                var cell = GetCell(dgTable.Items.IndexOf(row), index);
 
                 // The commit below only runs when the clicked cell is actually in edit mode.
                 if (cell == null || !cell.IsEditing)

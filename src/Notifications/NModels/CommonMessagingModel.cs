@@ -11,6 +11,7 @@ namespace Tordadex.MsiEditor.Wpf.Notifications.NModels
         #region Fields
         private string title;
         private string mainMessage;
+        private IconType messageType;
         private Command hyperlinkClickCommand;    // click on link command
         #endregion
 
@@ -31,8 +32,16 @@ namespace Tordadex.MsiEditor.Wpf.Notifications.NModels
 
         public IconType MessageType
         {
-            get;
-            set;
+            get
+            {
+                return messageType;
+            }
+
+            set
+            {
+                messageType = value;
+                OnPropertyChanged("MessageType");
+            }
         }
 
         public string Message
