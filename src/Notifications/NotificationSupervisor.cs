@@ -50,7 +50,6 @@ namespace Tordadex.MsiEditor.Wpf.Notifications
         {
             if (inThread)
             {
-                IsWindowVisible = true;
                 pm = new ProgressManager();
                 pm.BeginWaiting();
                 var timer = new DispatcherTimer(DispatcherPriority.Normal);
@@ -129,7 +128,6 @@ namespace Tordadex.MsiEditor.Wpf.Notifications
                     model.MessageType = type;
                     model.Title = title;
                     commonNotification.ResetTimeShowing();
-                    return;
                 }                
             }
 
