@@ -1372,7 +1372,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 // raises the warning and disables Add. Files are still collected.
                 if (msi.LookupConfig.RootDirectories.FirstOrDefault(x => x.DirecotryId == dir.KeyName) == null)
                 {
-                    if (this.msi.LookupMaps.DirectoryMap[dir.KeyName].Parent == null)
+                    if (this.msi.LookupMaps.DirectoryMap.ContainsKey(dir.KeyName) && this.msi.LookupMaps.DirectoryMap[dir.KeyName].Parent == null)
                     {
                         this.WarningFolderParent = true;
                         this.EnableAddFilesButton = false;
@@ -1380,8 +1380,11 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 }
 
                 // The container is added to directoriesManager before the files are built so that
-                // later lookups by KeyName find it.
-                this.directoriesManager.Add(dir);
+                // later lookups by KeyName find it; one collected there already is not added again.
+                if (!this.directoriesManager.Contains(dir))
+                {
+                    this.directoriesManager.Add(dir);
+                }
                 var selectedFiles = this.MakeFileInfoContainers(this.OpenFileNames, dir);
                 this.ProcessFolder(selectedFiles, dir);                                             
                 this.ShowAdditionalInformation();                
@@ -1751,7 +1754,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 // reset at the end is skipped.
                 if (this.msi.LookupConfig.RootDirectories.FirstOrDefault(x => x.DirecotryId == curDir.KeyName) == null)
                 {
-                    if (this.msi.LookupMaps.DirectoryMap[curDir.KeyName].Parent == null)
+                    if (this.msi.LookupMaps.DirectoryMap.ContainsKey(curDir.KeyName) && this.msi.LookupMaps.DirectoryMap[curDir.KeyName].Parent == null)
                     {
                         this.WarningFolderParent = true;
                         this.EnableAddFilesButton = false;
@@ -1769,7 +1772,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 // Child folders collected under the previous directory are reparented to the new
                 // one. Their paths are recomputed and their components are pointed at the updated
                 // containers.
-                var dirInfos = this.directoriesManager.Where(item => this.NormalizeName(item.Parent) == this.previousDirectory).ToList();
+                var dirInfos = this.directoriesManager.Where(item => item != curDir && this.NormalizeName(item.Parent) == this.previousDirectory).ToList();
                 if (dirInfos.Count > 0)
                 {
                     dirInfos.ForEach(item =>

@@ -20,12 +20,13 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
     public class CreateRegValueViewModel : ViewModelBase
     {
         /// <summary>
-        /// Each value type maps to the rules bound to the Value input; multiline string and binary
-        /// map to null, so the lookup in ValidationRule must accept a null result for them.
+        /// Each value type maps to the rules bound to the Value input; expandable string, multiline
+        /// string and binary map to null, so the lookup in ValidationRule must accept a null result
+        /// for them.
         /// </summary>
         private readonly Dictionary<RegistryType, Collection<ValidationRule>> validationRules = new Dictionary<RegistryType, Collection<ValidationRule>>
             {
-                { RegistryType.expandable, new Collection<ValidationRule>(new List<ValidationRule> {new HexValidationRule()})},
+                { RegistryType.expandable, null },
                 { RegistryType.integer, new Collection<ValidationRule>(new List<ValidationRule> {new UIntegerValidationRule()})},
                 { RegistryType.multilineString, null},
                 { RegistryType.binary, null },

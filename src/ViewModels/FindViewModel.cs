@@ -370,6 +370,11 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             {
                 return;
             }
+            if (irow != null && !tables.Contains(irow.Table))
+            {
+                irow = null;
+                icolumn = null;
+            }
 
             var listOfEnabledColumns = Columns.Where(x => x.Cheked).ToList();
             if (irow == null)
@@ -460,6 +465,11 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             if (string.IsNullOrEmpty(SelectedColumn) || tables.Count == 0)
             {
                 return;
+            }
+            if (irow != null && !tables.Contains(irow.Table))
+            {
+                irow = null;
+                icolumn = null;
             }
 
             var listOfEnabledColumns = Columns.Where(x => x.Cheked).ToList();
@@ -705,15 +715,20 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             }
         }
         /// <summary>
-        /// Searches every column of the given tables. With no current position, the tables are
-        /// searched from the start. Otherwise the search continues from the current cell, then
-        /// recurses into the tables that follow it in the list.
+        /// Searches every column of the given tables. With no current position, or one in a table
+        /// that is not among them, the tables are searched from the start. Otherwise the search
+        /// continues from the current cell, then recurses into the tables that follow it in the list.
         /// </summary>
         private void FindRowAndColumn(List<MsiTable> tables, ref MsiRow irow, ref MsiColumn icolumn)
         {
             if (tables.Count == 0)
             {
                 return;
+            }
+            if (irow != null && !tables.Contains(irow.Table))
+            {
+                irow = null;
+                icolumn = null;
             }
             if (irow == null && icolumn == null)
             {
@@ -747,9 +762,12 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             {
                 return;
             }
+            if (irow != null && !tables.Contains(irow.Table))
+            {
+                irow = null;
+                icolumn = null;
+            }
 
-            // Reverses the caller's list in place, so the caller's list is left reversed.
-            tables.Reverse();
             if (irow == null && icolumn == null)
             {
                 foreach (MsiTable msiTable in tables)
@@ -849,8 +867,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 try
                 {
                     // The pattern is rebuilt for every cell that is checked. An ArgumentException
-                    // here is the only way WrongRegexValue becomes true, and Find clears the flag
-                    // again once it has shown the error.
+                    // here is the only way WrongRegexValue becomes true, and Find and FindPreviouse
+                    // clear the flag again once they have shown the error.
                     regex = new Regex(Query);
                 }
                 catch (ArgumentException)
@@ -1284,8 +1302,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             SelectedTable = SelectedTable ?? tablesText;
             SelectedColumn = SelectedColumn ?? tablesText;
             // tables[0] is null when "all tables" is checked, because that entry matches no real
-            // table. In that case every table is searched.
-            tables = tables[0] != null ? tables : msi.Tables.Select(x => x).ToList();
+            // table. In that case every table is searched. With no table checked nothing is searched.
+            tables = tables.Count == 0 || tables[0] != null ? tables : msi.Tables.Select(x => x).ToList();
             tables.Reverse();
             if (listOfEnabledColumns.Find(x => x.Name.Equals(columnsText)) != null
                 && listOfEnabledTables.Find(x => x.TableName.Equals(tablesText)) != null)
@@ -1306,6 +1324,18 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 && listOfEnabledTables.Find(x => x.TableName.Equals(tablesText)) != null)
             {
                 FindOnColumnInAllTablePreviouse(tables, ref row, ref column);
+            }
+            if (WrongRegexValue)
+            {
+                WrongRegexValue = false;
+                ErrorText = string.Format(TranslationByMarkupExtension.ResxTranslationProvider.TranslateFromResource("PatternCannotBeParsed"), Query);
+                if (FormVisibility == Visibility.Collapsed)
+                {
+                    FormVisibility = Visibility.Visible;
+                    IsWindowShowing = true;
+                    OnPropertyChanged("FormVisibility");
+                }
+                return;
             }
             if (row != null)
             {
@@ -1359,9 +1389,10 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             }
 
             object value = row[column.IndexOf];
-            if (!value.ToString().Equals(QueryToReplace) && IsValid(QueryToReplace) && row.RowState != MsiRowState.Deleted)
+            string replaceValue = PrepareStringReplace(value.ToString(), Query, QueryToReplace);
+            if (!value.ToString().Equals(QueryToReplace) && IsValid(replaceValue) && row.RowState != MsiRowState.Deleted)
             {
-                var operation = new EditCellOperation(row, column, value, PrepareStringReplace(value.ToString(), Query, QueryToReplace));
+                var operation = new EditCellOperation(row, column, value, replaceValue);
 
                 // The operation is recorded in the history before it is applied, so Undo can
                 // restore the old value that was captured in the operation.
@@ -1440,9 +1471,9 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 if (row != null && column != null && !(column.DataType == typeof(MsiBinary)))
                 {
                     object columnValue = row[column.IndexOf];
-                    if (IsValid(QueryToReplace) && row.RowState != MsiRowState.Deleted && !row.Table.IsSystem)
+                    var replaceValue = PrepareStringReplace(columnValue.ToString(), Query, QueryToReplace);
+                    if (IsValid(replaceValue) && row.RowState != MsiRowState.Deleted && !row.Table.IsSystem)
                     {
-                        var replaceValue = PrepareStringReplace(columnValue.ToString(), Query, QueryToReplace);
                         var validate = ValidateValueToReplace(replaceValue, column, row);
                         if (validate)
                         {
@@ -1462,14 +1493,14 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                     {
                         if (!listOfEnabledColumns[0].Name.Equals(tableName))
                         {
-                            FindOnColumnFromCurent(table, ref row, ref column);
+                            FindOnColumn(new List<MsiTable> { table }, ref row, ref column);
                         }
                         else
                         {
                             FindFromCurrent(msi.Tables[row.Table.TableName], ref row, ref column);
                         }
 
-                        if (row != null && column != null && IsValid(QueryToReplace) && row.RowState != MsiRowState.Deleted && !(column.DataType == typeof(MsiBinary)))
+                        if (row != null && column != null && IsValid(PrepareStringReplace(row[column.IndexOf].ToString(), Query, QueryToReplace)) && row.RowState != MsiRowState.Deleted && !(column.DataType == typeof(MsiBinary)))
                         {
                             object str = QueryToReplace;
                             // An empty replacement is stored as DBNull. Key cells are skipped in
@@ -1552,6 +1583,10 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             if (oldValue == sourceString)
                 return newValue;
 
+            // A match found by a regular expression replaces what the expression matches.
+            if (UseRegex != null && UseRegex.Value)
+                return Regex.Replace(sourceString, oldValue, newValue);
+
             // When case is ignored, the first occurrence is found without regard to case, and its
             // actual spelling in the cell is what gets replaced. For example, with source
             // "FooBarfoo", old "foo" and new "x", startIndex is 0 and resultValue is "Foo", giving
@@ -1559,9 +1594,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             // is case-sensitive.
             if (MatchCase == null || (MatchCase.HasValue && !MatchCase.Value))
             {
-                // The cell reached this point only because CheckValue matched it. If the match
-                // came from a regular expression or a whole-word test, oldValue may not occur
-                // literally, startIndex is -1, and Substring throws.
+                // The cell reached this point only because CheckValue matched it without a
+                // regular expression, so oldValue occurs in it regardless of case.
                 int startIndex = sourceString.ToLower().IndexOf(oldValue.ToLower());
                 string resultValue = sourceString.Substring(startIndex, oldValue.Length);
                 return sourceString.Replace(resultValue, newValue);

@@ -571,7 +571,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 // is replaced with a new collection. The setter does not notify, so
                 // OnPropertyChanged is raised explicitly. Otherwise only this batch's rows are
                 // removed, and entries from earlier files remain.
-                if (this.RegItems.Count == regItemRow.Count)
+                if (this.RegItems.SequenceEqual(regItemRow))
                 {
                     this.RegItems = new ObservableCollection<RegItem>();
                 }

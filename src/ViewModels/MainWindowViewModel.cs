@@ -1310,12 +1310,19 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             var doc = new XmlDocument();
             // No resolver, so external entities and DTDs in the downloaded XML are not fetched.
             doc.XmlResolver = null;
-            doc.LoadXml(e.Result);
+            try
+            {
+                doc.LoadXml(e.Result);
+            }
+            catch (XmlException)
+            {
+                return;
+            }
             var versionNodes = doc.GetElementsByTagName("Program_Version");
             XmlNodeList downloadNodes = doc.GetElementsByTagName("Primary_Download_URL");
 
             // Only the first Program_Version element is used. A value that Version cannot parse
-            // throws in this callback.
+            // ends the check like a missing one.
             if (versionNodes.Count == 0)
             {
                 return;
@@ -1324,8 +1331,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             var assembly = Assembly.GetExecutingAssembly();
             Version currentVersion = assembly.GetName().Version;
 
-            Version verSer = new Version(versionNodes[0].InnerText);
-            if (verSer <= currentVersion)
+            Version verSer;
+            if (!Version.TryParse(versionNodes[0].InnerText, out verSer) || verSer <= currentVersion)
             {
                 return;
             }
@@ -2101,6 +2108,10 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
 
             viewModel.PluginHost.FinalizeAllPlugins();
             viewModel.Msi.Close();
+            // The setter ignores null, so the closed package is let go here for OpenMsi to open
+            // the next one.
+            viewModel.TitleChanged -= this.CurrentViewTitleChanged;
+            this.currentView = null;
         }
 
         /// <summary>
@@ -3706,8 +3717,11 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             
             // Deserialization of Operation History
             UndoRedoHistory history = viewModel.Msi.UndoRedoHistory.DeSerialize(path);
-            // These handlers are added without removal, so each load adds another subscription.
+            // Removed before being added, so a package that OpenMsi already subscribed is not
+            // subscribed twice.
+            viewModel.Msi.NeedReopenMsi -= this.MsiNeedReopenMsi;
             viewModel.Msi.NeedReopenMsi += this.MsiNeedReopenMsi;
+            viewModel.Msi.NeedReopenMsiMst -= this.MsiMstNeedReopen;
             viewModel.Msi.NeedReopenMsiMst += this.MsiMstNeedReopen;
 
             if (history != null)

@@ -475,7 +475,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
 
                 if (FileSystemCustomTable != null)
 				{
-					FileSystemCustomTable.SelectedItemIDs = new HashSet<string>(
+					FileSystemCustomTable.SelectedItemIDs = selectedDirectoryInTree == null ? null : new HashSet<string>(
 						selectedDirectoryInTree.IdList.Select(id => (id as ExpandedDirId).DirectoryPath.MapItemId));
 				}
                 OnPropertyChanged("SelectedDirectoryInTree");
@@ -708,7 +708,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                             iceValidationResultExts.Add(new MsiIceValidationResultExt(Msi.IceValidationResults[i]));
                         }
                     }
-                    else if (newL == 0)
+                    else
                     {
                         iceValidationResultExts.Clear();
                         for (int i = 0; i < Msi.IceValidationResults.Count; i++)
@@ -1724,7 +1724,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             var dirRow = dirTable.NewRow();
             dirRow[MsiStandardColumns.Directory.ToString()] = directory.DirecotryId;
             dirRow[MsiStandardColumns.DefaultDir.ToString()] = directory.DefaultDir;
-            var parentDir = Msi.LookupMaps.DirectoryMap.Values.FirstOrDefault(x => x.FullTargetPath == directory.DirectoryParent);
+            var parentDir = Msi.LookupMaps.DirectoryMap.Values.FirstOrDefault(x => x.MapItemId == directory.DirectoryParent);
             if (parentDir == null)
             {
                 var parent = Msi.LookupConfig.RootDirectories;
@@ -2385,7 +2385,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
 
         bool CanUseAddStandardFolder()
         {
-            return StandartFolderList.Any();
+            return StandartFolderList != null && StandartFolderList.Any();
         }
 
         #region DataChangedHandlers
