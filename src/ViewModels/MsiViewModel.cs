@@ -475,7 +475,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
 
                 if (FileSystemCustomTable != null)
 				{
-					FileSystemCustomTable.SelectedItemIDs = selectedDirectoryInTree == null ? null : new HashSet<string>(
+					FileSystemCustomTable.SelectedItemIDs = new HashSet<string>(selectedDirectoryInTree == null ? new string[0] :
 						selectedDirectoryInTree.IdList.Select(id => (id as ExpandedDirId).DirectoryPath.MapItemId));
 				}
                 OnPropertyChanged("SelectedDirectoryInTree");
