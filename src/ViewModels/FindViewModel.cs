@@ -1255,7 +1255,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 FindOnColumnInAllTable(ref row, ref column);
             }
 
-            if (row != null)
+            // A pattern that cannot be parsed leaves the last match in place; it is reported below.
+            if (row != null && !WrongRegexValue)
             {
                 msi.SelectMsiTable(row.Table, row, column);
                 ErrorText = string.Empty;
@@ -1545,6 +1546,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 operationSummury.UpdateLookups();
             }
             Mouse.OverrideCursor = null;
+            // A pattern that cannot be parsed ends the scan; the flag is not left for the next search.
+            WrongRegexValue = false;
             // isDublicateKeyError is set by IsValid and is cleared only by ResetErrorKeys, which
             // is called only from the constructor. Once set, the flag stays set for later calls.
             if (isDublicateKeyError)

@@ -2154,8 +2154,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
 
             viewModel.Msi.Close();
 
-            // CurrentView cannot be set to null, so this temp cleanup only runs when no package
-            // was ever shown.
+            // CurrentView's setter ignores null and only CloseCurrentMsi clears it, so this temp
+            // cleanup only runs when no package was ever shown.
             if (this.CurrentView == null)
             {
                 try
