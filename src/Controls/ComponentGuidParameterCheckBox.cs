@@ -54,8 +54,8 @@ namespace Tordadex.MsiEditor.Wpf.Controls
 
     /// <summary>
     /// One callback serves both properties, told apart by name. Each MsiViewModel assignment
-    /// subscribes to MsiChanged. KeysValues recomputes the check state only once MsiViewModel is
-    /// set, so setting keys first leaves the state unset until the next change.
+    /// moves the MsiChanged subscription from the old model to the new one. The check state is
+    /// recomputed once both are set, whichever of KeysValues and MsiViewModel comes first.
     /// </summary>
     private static void PropertyChangedCallback(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs dependencyPropertyChangedEventArgs)
     {
@@ -65,23 +65,26 @@ namespace Tordadex.MsiEditor.Wpf.Controls
       var contl = dependencyObject as ComponentGuidParameterCheckBox;      
       if (dependencyPropertyChangedEventArgs.Property.Name == "MsiViewModel")
       {        
+        var oldModel = dependencyPropertyChangedEventArgs.OldValue as MsiViewModel;
+        if (oldModel != null && oldModel.Msi != null)
+          oldModel.Msi.MsiChanged -= contl.OnMsiChanged;
         contl.SubscribeToTableChange();
       }
 
-      if (dependencyPropertyChangedEventArgs.Property.Name == "KeysValues" && contl.MsiViewModel != null)
+      if ((dependencyPropertyChangedEventArgs.Property.Name == "KeysValues" || contl.KeysValues != null) && contl.MsiViewModel != null)
       {        
         contl.ChangeIsSelectedInThread(MsiStandartTables.MsiStandardTables.Component.ToString(), contl.KeysValues, MsiChangeType.Change);
       }
     }
     
     /// <summary>
-    /// A deleted row unchecks without any lookup. Otherwise the box is checked when the ComponentId
-    /// cell of the Component row keyed by KeysValues is null or empty, so checked means the
-    /// component has no identifier.
+    /// A deleted row or table unchecks without any lookup. Otherwise the box is checked when the
+    /// ComponentId cell of the Component row keyed by KeysValues is null or empty, so checked
+    /// means the component has no identifier.
     /// </summary>
     private void ChangeIsSelected(MsiChangeType changeType)
     {      
-      if (changeType == MsiChangeType.RowDelete)
+      if (changeType == MsiChangeType.RowDelete || changeType == MsiChangeType.TableDelete)
       {
         IsChecked = false;
         return;

@@ -78,7 +78,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             new PropertyMetadata(null, MainTextPropertyChangedCallback));
 
         public static readonly DependencyProperty ErrorValidationRulesProperty = DependencyProperty.Register(
-            "ErrorValidationRule",
+            "ErrorValidationRules",
             typeof(Collection<ValidationRule>),
             typeof(CustomValidationComboBox),
             new PropertyMetadata(null, MainTextPropertyChangedCallback));
@@ -332,6 +332,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             currentTextBox.HasError = false;
             currentTextBox.HasWarning = false;
             currentTextBox.WarningToolTip = string.Empty;
+            currentTextBox.ErrorToolTip = string.Empty;
 
             if (currentTextBox.WarningValidationRules != null)
             {

@@ -299,6 +299,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             this.HasError = false;
             this.HasWarning = false;
             this.WarningToolTip = string.Empty;
+            this.ErrorToolTip = string.Empty;
 
             if (this.WarningValidationRules != null)
             {

@@ -134,8 +134,8 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                 // flags; with 0x4 and 0x10 checked, the value is 20.
                 AttributeValue += maskedAttributeMenuItem.Value;
                     AttributesTextBox.Text = AttributeValue.ToString(CultureInfo.InvariantCulture);
-                // While this is true, losing focus no longer writes the text box back through
-                // Value.
+                // While this is true, the next focus loss does not write the text box back
+                // through Value.
                 isEnterInContextMenu = true;
             }
         }
@@ -193,6 +193,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             {
                 Value = AttributesTextBox.Text;
             }
+            isEnterInContextMenu = false;
         }
 
         protected override void SetBindingMode()

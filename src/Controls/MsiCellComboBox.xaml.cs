@@ -131,6 +131,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                     DispatcherHelper.CheckBeginInvokeOnUI(() => RefreshText(MsiChangeType.RowChanged));
                 }
             }
+            base.OnIsKeyboardFocusWithinChanged(e);
         }
         private static void IsPopUpOpenedPropertyChanged(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs dependencyPropertyChangedEventArgs)
         {
@@ -164,10 +165,15 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                 return;
             }
             // Only a table or view-model change can make a subscription possible. Each such change
-            // adds another handler, and none is ever removed.
+            // first removes the handler from the model it was added to, so at most one is attached.
             if (dependencyPropertyChangedEventArgs.Property.Name == "TableName"
                 || dependencyPropertyChangedEventArgs.Property.Name == "MsiViewModel")
             {
+                var oldModel = dependencyPropertyChangedEventArgs.Property.Name == "MsiViewModel" ? dependencyPropertyChangedEventArgs.OldValue as MsiViewModel : comboBox.MsiViewModel;
+                if (oldModel != null && oldModel.Msi != null)
+                {
+                    oldModel.Msi.MsiChanged -= comboBox.OnMsiChanged;
+                }
                 comboBox.SubscribeToTableChange();
             }
             // Any key property change triggers a refresh, queued so all bindings settle before the

@@ -213,11 +213,16 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             {
                 return;
             }
-            // Each change to the table or view model adds another MsiChanged handler, and none is
-            // ever removed.
+            // Each change to the table or view model first removes the handler from the model it
+            // was added to, so at most one MsiChanged handler is attached.
             if (dependencyPropertyChangedEventArgs.Property.Name == "TableName"
                 || dependencyPropertyChangedEventArgs.Property.Name == "MsiViewModel")
             {
+                var oldModel = dependencyPropertyChangedEventArgs.Property.Name == "MsiViewModel" ? dependencyPropertyChangedEventArgs.OldValue as MsiViewModel : editBox.MsiViewModel;
+                if (oldModel != null && oldModel.Msi != null)
+                {
+                    oldModel.Msi.MsiChanged -= editBox.OnMsiChanged;
+                }
                 editBox.SubscribeToTableChange();
             }
             DispatcherHelper.CheckBeginInvokeOnUI(() => editBox.RefreshText(MsiChangeType.RowChanged));

@@ -107,6 +107,8 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                     c.IsInEditMode = false;
                 }
             }
+
+            base.OnSelectionChanged(e);
         }
 
         /// <summary>

@@ -484,9 +484,9 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                     this.ValidateTextBoxValue(this.Text, this.ColumnMsi.ColumnInfo.IsRequired, this.ColumnMsi.IsKeyColumn, this.ColumnMsi.ColumnInfo.Type, this.ColumnMsi.ColumnInfo.Size, out errorText);
                 }
 
-                // The row's error flag copies IsErrorValue. At this point that is the value left
-                // after the reset in OnTextChanged.
-                msiRowView.Row.ErrorAvaliable = this.IsErrorValue;
+                // The row's error flag is set when non-empty text fails validation, the case in
+                // which OnTextChanged then records the error and shows its message.
+                msiRowView.Row.ErrorAvaliable = !string.IsNullOrEmpty(errorText) && !string.IsNullOrEmpty(this.Text);
             }
         }
 
@@ -521,7 +521,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                 string errorText;
                 // For tab cells an invalid value is rolled back to OldValue and the tooltip
                 // closed. The rest of the lost-focus handling is skipped.
-                this.ValidateTextBoxValue(cvmVal.Value.ToString(), cvmVal.IsRequired, cvmVal.IsKeyColumn, cvmVal.Type, cvmVal.Size, out errorText);
+                this.ValidateTextBoxValue(Convert.ToString(cvmVal.Value), cvmVal.IsRequired, cvmVal.IsKeyColumn, cvmVal.Type, cvmVal.Size, out errorText);
                 if (!string.IsNullOrEmpty(errorText))
                 {
                     cvmVal.Value = cvmVal.OldValue;
@@ -588,6 +588,8 @@ namespace Tordadex.MsiEditor.Wpf.Controls
         /// <param name="text">text tor ToolTip</param>
         private void SetToolTipConten(string text)
         {
+            // A new message drops the fade of an earlier one, which holds the opacity at 0.
+            this.ToolTipText.BeginAnimation(OpacityProperty, null);
             this.ToolTipText.Content = text;
             this.ToolTipText.IsOpen = true;
             this.IsErrorValue = true;
@@ -597,9 +599,10 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             if (cell != null && row != null)
             {
                 var column = row.Row.Table.Columns[cell.ColumnName];
-                // Text longer than the column Size keeps the tooltip open but does not mark an
-                // error. Return then still commits, and lost focus does not roll back.
-                if (column != null && this.Text.Length > column.ColumnInfo.Size)
+                // Text longer than a string column's Size keeps the tooltip open but does not mark
+                // an error. Return then still commits, and lost focus does not roll back. The Size
+                // of an integer column counts bytes, not characters, so it is not compared.
+                if (column != null && column.ColumnInfo.Type == typeof(string) && this.Text.Length > column.ColumnInfo.Size)
                 {
                     this.IsErrorValue = false;
                 } 
