@@ -134,7 +134,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         /// </summary>
         public Command EditScriptCommand
         {
-            get { return this.editScriptCommand ?? (this.editScriptCommand = new Command(param => this.EditScriptlet(), null)); }
+            get { return this.editScriptCommand ?? (this.editScriptCommand = new Command(param => this.EditScriptlet(), param => this.SelectedEditor != null && this.Editors.ContainsKey(this.SelectedEditor))); }
         } Command editScriptCommand;
 
         /// <summary>
@@ -215,8 +215,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         /// </summary>
         public void EditScriptlet()
         {
-            // SelectedEditor must be a key of Editors. A null or unknown name makes the dictionary
-            // lookup throw.
+            // SelectedEditor must be a key of Editors; EditScriptCommand can run only then.
             this.scrEditor.ExecApplicationPath = this.Editors[this.SelectedEditor];
             // Runs before the external editor opens, so a new scriptlet opens with a stub instead
             // of an empty body.

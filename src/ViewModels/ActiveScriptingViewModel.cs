@@ -278,6 +278,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             // Three outcomes: null is a critical error, true is success, and false is either
             // "nothing done" or script errors, as told by HasScriptErrors.
             var scriptsExecResult = this.Msi.Scripts(this.handler);
+            this.Msi.ActiveScriptingDone -= new Action(Msi_ActiveScriptingDone);
 
             if (scriptsExecResult == null)
             {

@@ -368,7 +368,10 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
 
       // A component name that is not in the ComponentMap is reported here as an error.
       if (CurrentComponentMapItem == null)
+      {
+        isInitializing = false;
         throw new Exception("ComponentMapItem is not contained in ComponentMap");
+      }
 
       // Backing fields are set directly, so no EditAttribute or undo operation runs while loading.
       // UpdateAllCheckBoxes then refreshes the bindings.
@@ -618,13 +621,17 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
       switch (currentValue)
       {
         // Optional and SourceOnly exclude each other: setting one clears the other's bit if
-        // present.
+        // present, and its box with it.
         case ComponentAttributes.Optional:
           if (isPlus)
           {
             Attributes += (int) ComponentAttributes.Optional;
             if ((Attributes & (int) (ComponentAttributes.SourceOnly)) == (int) ComponentAttributes.SourceOnly)
+            {
               Attributes -= (int) (ComponentAttributes.SourceOnly);
+              isRunFromSourceOnly = false;
+              OnPropertyChanged("IsRunFromSourceOnly");
+            }
           }
           else
             Attributes -= (int) ComponentAttributes.Optional;
@@ -634,7 +641,11 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
           {
             Attributes += (int) ComponentAttributes.SourceOnly;
             if ((Attributes & (int) ComponentAttributes.Optional) == (int) ComponentAttributes.Optional)
+            {
               Attributes -= (int) ComponentAttributes.Optional;
+              isOptional = false;
+              OnPropertyChanged("IsOptional");
+            }
           }
           else
             Attributes -= (int) ComponentAttributes.SourceOnly;

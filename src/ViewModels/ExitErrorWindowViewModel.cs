@@ -105,19 +105,19 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         }
 
         /// <summary>
-        /// Opens the newest log file with its associated application; failure to start it shows a
-        /// warning instead of throwing.
+        /// Opens the newest log file with its associated application; failure to find or start it
+        /// shows a warning instead of throwing.
         /// </summary>
         public void OpenLog(object arg)
         {
-            string lastlog = this.LastLogFilePath();
-            if (string.IsNullOrEmpty(lastlog))
-            {
-                return;
-            }
-
             try
             {
+                string lastlog = this.LastLogFilePath();
+                if (string.IsNullOrEmpty(lastlog))
+                {
+                    return;
+                }
+
                 var process = new Process { StartInfo = { FileName = lastlog } };
                 process.Start();
             }
@@ -155,8 +155,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
 
         private string LastLogFilePath()
         {
-            // Directory.GetFiles throws if the configured log folder does not exist; that
-            // exception is not caught by OpenLog.
+            // Directory.GetFiles throws if the configured log folder does not exist; OpenLog
+            // shows that as its warning.
             string[] fullPathToLogDirectory = Directory.GetFiles(GeneralConfig.PathToLog);
 
             // An empty folder yields null, which OpenLog treats as nothing to open.

@@ -480,6 +480,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
 
                     if (subtree == null)
                     {
+                        appropriateParentList = null;
                         return null;
                     }
 
@@ -571,7 +572,10 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             // Throws when the lookup yields null. With no CurrentView, the item from the previous
             // feature is kept and no exception is raised.
             if (CurrentFeatureMapItem == null)
+            {
+                isInitializing = false;
                 throw new Exception("FeatureMapItem is not contained in FeatureMap");
+            }
 
             Title = CurrentFeatureMapItem.FeatureTitle;
             Level = CurrentFeatureMapItem.FeatureLevel;

@@ -122,8 +122,17 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             this.operationType = type;
             this.bw.DoWork += new DoWorkEventHandler(BwDoWork);
             // RunWorkerCompleted fires whether the work finished, threw or was cancelled, so the
-            // window is closed through CloseWindowEvent in every case.
-            this.bw.RunWorkerCompleted += (sender, args) => { this.Close(); };
+            // window is closed through CloseWindowEvent in every case. Work that threw is marked
+            // cancelled, so the callers, which read isCanceled, keep nothing of it.
+            this.bw.RunWorkerCompleted += (sender, args) =>
+            {
+                if (args.Error != null)
+                {
+                    this.SearchRegFileOperation.isCanceled = true;
+                }
+
+                this.Close();
+            };
             this.bw.WorkerSupportsCancellation = true;
             this.bw.WorkerReportsProgress = true;
         }

@@ -301,6 +301,10 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         public void Reset()
         {
             this.Operations.Clear();
+            // The placeholder stays at index 0, and nothing of the cleared entries stays selected.
+            this.SetNullOperation();
+            this.Pointers.Clear();
+            this.Current = null;
             this.window.UpdateLayout();
         }
 

@@ -28,10 +28,9 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         {
             try
             {
-                // IsMatch searches anywhere and the optional group may match nothing, so a value
-                // passes when "xml" follows at least one character. "C:\lib\a.xml" and "myxml"
-                // pass, "xml" alone fails.
-                string txt = "([a-zA-Z]:(\\w+)*\\[a-zA-Z0_9]+)?.xml";
+                // The optional group may match nothing, so a value passes when it ends in ".xml".
+                // "C:\lib\a.xml" passes, "myxml" and "a.xml.txt" fail.
+                string txt = "([a-zA-Z]:(\\w+)*\\[a-zA-Z0_9]+)?\\.xml$";
                 // The cast throws for a non-string value and the exception is rethrown unchanged.
                 // Null counts as empty.
                 if (string.IsNullOrEmpty((string)value))

@@ -206,7 +206,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
 
             applyTransform = false;
 
-            var results = e.Result as object[];
+            // Work that threw anything other than the transform exception fails the same way.
+            var results = e.Error != null ? new object[] { false, this.CurrentTransform.FileName, e.Error } : e.Result as object[];
             if (results == null)
             {
                 return;

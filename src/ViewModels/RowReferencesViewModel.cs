@@ -217,9 +217,9 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 newRowLinks = newRowLinks.OrderBy(link => link.IsFormatted).ThenBy(link => link.State).ThenBy(link => link.Table).ThenBy(link => link.RowKeys).ToArray().ToList();
             }).ContinueWith(t =>
             {
-                // A result is dropped if the user has since switched to another table, so a slow
-                // lookup cannot overwrite newer links.
-                if (string.Equals(row.Table.TableName, GeneralConfig.MainWindowViewModel.CurrentView.GetSelectedTableName()))
+                // A result is dropped if the user has since switched to another row or table, so a
+                // slow lookup cannot overwrite newer links.
+                if (ReferenceEquals(row, this.currentRow) && string.Equals(row.Table.TableName, GeneralConfig.MainWindowViewModel.CurrentView.GetSelectedTableName()))
                 {
                     this.RowLinks = newRowLinks;
                 }

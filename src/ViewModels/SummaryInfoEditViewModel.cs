@@ -167,11 +167,13 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         }
 
         /// <summary>
-        /// Hands focus back to the owner window as this one closes; assumes the window was shown
-        /// with an Owner set.
+        /// Detaches both handlers, however the window closes, and hands focus back to the owner
+        /// window as this one closes; assumes the window was shown with an Owner set.
         /// </summary>
         private void WindowClosing(object param)
         {
+            Msi.SummaryInformation.SummaryInfoChanged -= OnSummaryInfoChanged;
+            MsiVM.TransformChanged -= OnTransformChanged;
             Window window = param as Window;
             if (window == null)
             {

@@ -140,10 +140,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                     DispatcherHelper.CheckBeginInvokeOnUI(() =>
                     {
                         Tables.Add(allTables.FirstOrDefault(x => x.TableName == e.Table.TableName));
+                        SortTables();
                     });
-                    // This sort can run before the queued add above, so the new entry may sit
-                    // unsorted until the next sort.
-                    SortTables();
                 }
             }
             else if (e.State == MsiTableState.Removed)
@@ -188,6 +186,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 if (t != null)
                 {
                     Tables = new ObservableCollection<TableViewModel>(allTables.Where(item => item.Table.DefaultView.Count > 0));
+                    SortTables();
                 }
             }
         }

@@ -102,20 +102,25 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                     return;
                 }
 
+                // The previous table's handler goes, so each table has it at most once.
+                if (this.selectedTable != null)
+                {
+                    this.selectedTable.Table.PriorityStatusChanged -= this.TablePriorityStatusChanged;
+                }
+
                 this.selectedTable = value;
                 // A null selection falls back to the first listed table, so this assumes the list
                 // is never empty; an empty list throws here.
                 if (this.selectedTable == null)
                 {
                     // ReSharper disable AssignNullToNotNullAttribute
-                    this.SelectTableCommand.Execute(this.tableList.Tables[0]);
+                    this.SelectTableCommand.Execute(this.tableList.Tables[0].Table);
                     this.selectedTable = this.tableList.Tables[0];
                     // ReSharper restore AssignNullToNotNullAttribute
                 }
 
                 this.OnPropertyChanged("SelectedTable");
-                // Subscribed on every assignment without unsubscribing the previous table, so a
-                // table selected more than once raises the handler more than once.
+                // Subscribed on every assignment; the previous table was unsubscribed above.
                 this.SelectedTable.Table.PriorityStatusChanged += this.TablePriorityStatusChanged;
 
                 // The list is copied with ToArray before searching so a change to the collection
@@ -241,6 +246,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             // Clipboard text is expected to be an MsiTableInfo serialized as XML; anything else
             // fails in Deserialize and is reported through the catch below.
             string info = Clipboard.GetText();
+            List<MsiTable> systemtables = new List<MsiTable>();
 
             try
             {
@@ -255,7 +261,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
 
                 // Filtered system tables are snapshotted and their filters cleared so the paste
                 // operates on all rows; the same list is used to restore the filters afterwards.
-                List<MsiTable> systemtables = this.SelectedTable.Table.Msi.Tables.Where(x => x.IsSystem && x.IsFiltered).ToList();
+                systemtables = this.SelectedTable.Table.Msi.Tables.Where(x => x.IsSystem && x.IsFiltered).ToList();
 
                 foreach (var systemtable in systemtables)
                 {
@@ -269,8 +275,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 pasteTableViewModel.Initialize();
                 pasteTableViewModel.View();
 
-                // Not reached if the paste throws, in which case the system tables keep their
-                // filters reset.
+                // Not reached if the paste throws; the catch below restores the filters then.
                 foreach (var systemtable in systemtables)
                 {
                     systemtable.ReloadFilters();
@@ -278,6 +283,11 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             }
             catch (Exception exc)
             {
+                foreach (var systemtable in systemtables)
+                {
+                    systemtable.ReloadFilters();
+                }
+
                 Logger.Log(LogLevel.Error, exc, "Cannot paste table");
                 NotificationSupervisor.ShowCommonNotification(ResxTranslationProvider.TranslateFromResource("CannotPasteTableTitle"), ResxTranslationProvider.TranslateFromResource("CannotPasteTableMessage"), IconType.Error, false);
             }

@@ -10,6 +10,7 @@ using Tordadex.MsiEditor.Helpers;
 using Tordadex.MsiEditor.Lookup;
 using Tordadex.MsiEditor.Registry;
 using Tordadex.MsiEditor.UndoRedo;
+using Tordadex.MsiEditor.Wpf.ViewModels;
 using Xunit;
 
 namespace Tordadex.MsiEditor.Tests
@@ -168,6 +169,24 @@ namespace Tordadex.MsiEditor.Tests
             Assert.Null(msi.Tables["Registry"]);
             Assert.Equal(componentRows, msi.Tables["Component"].Rows.Count);
             Assert.False(msi.IsChanged);
+        }
+
+        [Fact]
+        public void AParseThatFailsBehindTheProgressWindowIsNotTakenAsDone()
+        {
+            string path = TestPackage.Copy();
+            TestPackage.Run("msibuild", string.Format("\"{0}\" -q \"DROP TABLE `Component`\"", path), TestPackage.DataFolder);
+            var operation = new ImportRegFileOperation(TestPackage.Open(path)) { RegItems = Items(Version5File) };
+            var closed = new ManualResetEvent(false);
+            using (var progress = new ImportProgressBarViewModel(ImportOperationType.Parse) { SearchRegFileOperation = operation })
+            {
+                progress.CloseWindowEvent += () => closed.Set();
+                // Started from the thread pool, as from a thread without a synchronization context.
+                ThreadPool.QueueUserWorkItem(state => progress.OperationRun());
+                Assert.True(closed.WaitOne(30000));
+            }
+
+            Assert.True(operation.isCanceled);
         }
 
         [Fact]
