@@ -2411,7 +2411,12 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 if (resultSaveAs == MessageBoxResult.OK)
                 {
                     string primaryPath = viewModel.Msi.OriginalMsiFilePath;
-                    this.SaveAsMsi();
+                    // A cancelled Save As keeps the package open, with its changes.
+                    if (!this.SaveAsMsi())
+                    {
+                        return;
+                    }
+
                     this.CloseCurrentMsi();
                     this.OpenMsi(primaryPath, true);
                     viewModel = this.CurrentView;
@@ -2963,9 +2968,9 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         /// <summary>
         /// Filter order matters: FilterIndex 5 selects the appended transform entry after compare.
         /// When transforms are involved the transform entry is put first, and index 0 falls back to
-        /// the first entry.
+        /// the first entry. Returns false when the dialog is cancelled.
         /// </summary>
-        private void SaveAsMsi()
+        private bool SaveAsMsi()
         {
             var viewModel = this.CurrentView;
             var filterIndex = 0;
@@ -3016,7 +3021,11 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 {
                     this.recentFiles.SaveRecentFile(saveFileDialog.FileName);
                 }
+
+                return true;
             }
+
+            return false;
         }
 
         /// <summary>

@@ -75,8 +75,8 @@ namespace Tordadex.MsiEditor.Wpf.Notifications.NViews
 
         private void WindowLoaded(object sender, RoutedEventArgs e)
         {
-            // MessageType and IsLinkShow raise no change notification and are set after the
-            // DataContext, so their bindings are read again now that the model is complete.
+            // IsLinkShow raises no change notification, and both are set after the DataContext,
+            // so their bindings are read again now that the model is complete.
             this.imgIcon.GetBindingExpression(Image.SourceProperty).UpdateTarget();
             this.tbLink.GetBindingExpression(UIElement.VisibilityProperty).UpdateTarget();
             this.UpdateLayout();
