@@ -1326,26 +1326,17 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             {
                 FindOnColumnInAllTablePreviouse(tables, ref row, ref column);
             }
-            if (WrongRegexValue)
-            {
-                WrongRegexValue = false;
-                ErrorText = string.Format(TranslationByMarkupExtension.ResxTranslationProvider.TranslateFromResource("PatternCannotBeParsed"), Query);
-                if (FormVisibility == Visibility.Collapsed)
-                {
-                    FormVisibility = Visibility.Visible;
-                    IsWindowShowing = true;
-                    OnPropertyChanged("FormVisibility");
-                }
-                return;
-            }
-            if (row != null)
+            if (row != null && !WrongRegexValue)
             {
                 msi.SelectMsiTable(row.Table, row, column);
                 ErrorText = string.Empty;
                 return;
             }
 
-            ErrorText = string.Format(TranslationByMarkupExtension.ResxTranslationProvider.TranslateFromResource("NoMatchesText"), Query);
+            // A pattern that cannot be parsed is reported instead of "no matches", and the flag
+            // is cleared for the next search.
+            ErrorText = string.Format(TranslationByMarkupExtension.ResxTranslationProvider.TranslateFromResource(WrongRegexValue ? "PatternCannotBeParsed" : "NoMatchesText"), Query);
+            WrongRegexValue = false;
             if (FormVisibility == Visibility.Collapsed)
             {
                 FormVisibility = Visibility.Visible;

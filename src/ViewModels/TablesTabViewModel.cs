@@ -274,22 +274,19 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 pasteTableViewModel.Do();
                 pasteTableViewModel.Initialize();
                 pasteTableViewModel.View();
-
-                // Not reached if the paste throws; the catch below restores the filters then.
-                foreach (var systemtable in systemtables)
-                {
-                    systemtable.ReloadFilters();
-                }
             }
             catch (Exception exc)
             {
+                Logger.Log(LogLevel.Error, exc, "Cannot paste table");
+                NotificationSupervisor.ShowCommonNotification(ResxTranslationProvider.TranslateFromResource("CannotPasteTableTitle"), ResxTranslationProvider.TranslateFromResource("CannotPasteTableMessage"), IconType.Error, false);
+            }
+            finally
+            {
+                // Restored whether the paste succeeds or throws.
                 foreach (var systemtable in systemtables)
                 {
                     systemtable.ReloadFilters();
                 }
-
-                Logger.Log(LogLevel.Error, exc, "Cannot paste table");
-                NotificationSupervisor.ShowCommonNotification(ResxTranslationProvider.TranslateFromResource("CannotPasteTableTitle"), ResxTranslationProvider.TranslateFromResource("CannotPasteTableMessage"), IconType.Error, false);
             }
 
             // Raised after both success and failure, with null sender and args.
